@@ -1,0 +1,226 @@
+// Stand-in for the Unity engine's core types (UnityEngine), which can't be had here.
+// Plain working versions: a GameObject holds its components, a Transform holds a position.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        private static int _nextId;
+        private readonly int _id = System.Threading.Interlocked.Increment(ref _nextId);
+        internal bool destroyed;
+        public string name { get; set; } = string.Empty;
+        public int GetInstanceID() => _id;
+        public static bool operator ==(Object a, Object b)
+        {
+            bool aNull = a is null || a.destroyed, bNull = b is null || b.destroyed;
+            if (aNull || bNull) return aNull && bNull;
+            return ReferenceEquals(a, b);
+        }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
+        public override int GetHashCode() => _id;
+        public override string ToString() => name;
+        public static void Destroy(Object obj)
+        {
+            if (obj is null) return;
+            obj.destroyed = true;
+            if (obj is GameObject go) go.DestroyAll();
+            else if (obj is Component c && c.gameObject is GameObject owner) owner.RemoveComponent(c);
+        }
+        public static void Destroy(Object obj, float delay) => Destroy(obj);
+        public static void DestroyImmediate(Object obj) => Destroy(obj);
+        public static void DontDestroyOnLoad(Object obj) { }
+    }
+
+    public class Component : Object
+    {
+        public GameObject gameObject { get; internal set; }
+        public Transform transform => gameObject?.transform;
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
+        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
+        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
+        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
+        public new string name { get => gameObject?.name ?? base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
+    }
+
+    public class Behaviour : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
+    }
+
+    public class GameObject : Object
+    {
+        private readonly List<Component> _components = new List<Component>();
+        private bool _active = true;
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            AddComponent<Transform>();
+            foreach (Type type in components) AddComponent(type);
+        }
+        public Transform transform => (Transform)_components[0];
+        public GameObject gameObject => this;
+        public bool activeSelf => _active;
+        public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public int layer { get; set; }
+        public void SetActive(bool value) => _active = value;
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type type)
+        {
+            Component component = (Component)Activator.CreateInstance(type, true);
+            component.gameObject = this;
+            _components.Add(component);
+            MonoBehaviour.OnAdded(component);
+            return component;
+        }
+        internal void RemoveComponent(Component component) => _components.Remove(component);
+        internal void DestroyAll()
+        {
+            foreach (Component c in _components.ToArray()) { c.destroyed = true; MonoBehaviour.OnRemoved(c); }
+            foreach (Transform child in transform.Children.ToArray()) Destroy(child.gameObject);
+            transform.SetParent(null);
+        }
+        public T GetComponent<T>() => _components.OfType<T>().FirstOrDefault();
+        public Component GetComponent(Type type) => _components.FirstOrDefault(type.IsInstanceOfType);
+        public T[] GetComponents<T>() => _components.OfType<T>().ToArray();
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            List<T> found = new List<T>();
+            Collect(this, includeInactive, found);
+            return found.ToArray();
+        }
+        private static void Collect<T>(GameObject go, bool includeInactive, List<T> found)
+        {
+            if (!includeInactive && !go.activeSelf) return;
+            found.AddRange(go._components.OfType<T>());
+            foreach (Transform child in go.transform.Children) Collect(child.gameObject, includeInactive, found);
+        }
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                T c = t.gameObject.GetComponent<T>();
+                if (c != null) return c;
+            }
+            return default;
+        }
+        public static GameObject Find(string name) => null;
+    }
+
+    public class Transform : Component, IEnumerable
+    {
+        private Transform _parent;
+        internal readonly List<Transform> Children = new List<Transform>();
+        public Vector3 localPosition { get; set; }
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public Vector3 localScale { get; set; } = Vector3.one;
+        public Transform parent { get => _parent; set => SetParent(value); }
+        public Vector3 position
+        {
+            get => _parent == null ? localPosition : _parent.position + _parent.rotation * localPosition;
+            set => localPosition = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * (value - _parent.position);
+        }
+        public Quaternion rotation
+        {
+            get => _parent == null ? localRotation : _parent.rotation * localRotation;
+            set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
+        }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
+        public int childCount => Children.Count;
+        public Transform GetChild(int index) => Children[index];
+        public Transform root => _parent == null ? this : _parent.root;
+        public void SetParent(Transform parent) => SetParent(parent, true);
+        public void SetParent(Transform parent, bool worldPositionStays)
+        {
+            Vector3 world = position;
+            _parent?.Children.Remove(this);
+            _parent = parent;
+            _parent?.Children.Add(this);
+            if (worldPositionStays) position = world;
+        }
+        public Transform Find(string name) => Children.FirstOrDefault(c => c.gameObject.name == name);
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
+        public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
+        internal readonly List<IEnumerator> Routines = new List<IEnumerator>();
+        internal static void OnAdded(Component c) { if (c is MonoBehaviour m) { Live.Add(m); m.Invoke("Awake"); } }
+        internal static void OnRemoved(Component c) { if (c is MonoBehaviour m) { Live.Remove(m); m.Invoke("OnDestroy"); } }
+        internal void Invoke(string method)
+        {
+            var info = GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            try { info?.Invoke(this, null); }
+            catch (System.Reflection.TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+        }
+        public Coroutine StartCoroutine(IEnumerator routine) { Routines.Add(routine); return new Coroutine(routine); }
+        public void StopCoroutine(Coroutine routine) { if (routine != null) Routines.Remove(routine.Routine); }
+        public void StopAllCoroutines() => Routines.Clear();
+        public void InvokeRepeating(string methodName, float time, float repeatRate) { }
+        public void CancelInvoke() { }
+    }
+
+    public sealed class Coroutine
+    {
+        internal readonly IEnumerator Routine;
+        internal Coroutine(IEnumerator routine) { Routine = routine; }
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; internal set; }
+        public Rect rect { get; internal set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
+    }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; protected set; }
+        public virtual int height { get; protected set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        private Color32[] _pixels;
+        public Texture2D(int width, int height) { this.width = width; this.height = height; _pixels = new Color32[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
+        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
+        public void SetPixels32(Color32[] pixels) => _pixels = (Color32[])pixels.Clone();
+        public void Apply() { }
+    }
+
+    public enum TextureFormat { RGBA32, ARGB32, RGB24 }
+
+    public class Camera : Behaviour { }
+    public class Animator : Behaviour { }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
+        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
+        public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
+    }
+}
