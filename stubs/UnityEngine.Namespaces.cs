@@ -5,5 +5,3 @@ namespace UnityEngine.SceneManagement { internal static class NamespaceMarker { 
 namespace UnityEngine.UI { internal static class NamespaceMarker { } }
 namespace UnityEngine.Audio { internal static class NamespaceMarker { } }
 namespace TMPro { internal static class NamespaceMarker { } }
-namespace BepInEx { internal static class NamespaceMarker { } }
-namespace BepInEx.Configuration { internal static class NamespaceMarker { } }
