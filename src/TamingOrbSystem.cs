@@ -19,6 +19,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using System.ComponentModel;
+using Component = UnityEngine.Component;
 
 namespace FeedLikeGrandma
 {

@@ -1,85 +1,323 @@
-// Stand-in for the game's creature classes (Character, Humanoid, Player, BaseAI, MonsterAI, Tameable,
-// Procreation, Growup, EggGrow, Sadle, ZSyncAnimation), which can't be had here.
+// Stand-in for the game's creature classes (Character, Humanoid, Player, IDoodadController, BaseAI, MonsterAI, Tameable,
+// Procreation, Growup, EggGrow, Sadle, ZSyncAnimation, SEMan, StatusEffect, Attack), which can't be had here.
 // Private fields keep the game's names, since the mod reads them by reflection.
+using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Character : MonoBehaviour
 {
+    public enum Faction
+    {
+        Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss,
+        MistlandsMonsters, Dverger, PlayerSpawned
+    }
+
+    private static readonly List<Character> s_characters = new List<Character>();
+    public static List<Character> Instances => s_characters;
+    public static List<Character> GetAllCharacters() => s_characters;
+
+    public string m_name = string.Empty;
+    public Faction m_faction = Faction.AnimalsVeg;
+    public bool m_flying;
+    public float m_health = 10f;
     private ZNetView m_nview;
-    private float m_waterLevel;
-    private float m_tarLevel;
+    private float m_waterLevel = -10000f;
+    private float m_tarLevel = -10000f;
+    private float m_currentHealth = -1f;
+    private float m_maxHealth = -1f;
+    private int m_level = 1;
+    private bool m_tamed;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (!s_characters.Contains(this)) s_characters.Add(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual bool IsEncumbered() => false;
+    public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
+    public string GetHoverName() => m_name;
+    public int GetLevel() => m_level;
+    public void SetLevel(int level) => m_level = Math.Max(1, level);
+    public bool IsTamed() => m_tamed;
+    public void SetTamed(bool tamed) => m_tamed = tamed;
+    public float GetMaxHealth() => m_maxHealth < 0f ? m_health : m_maxHealth;
+    public void SetMaxHealth(float health) => m_maxHealth = health;
+    public float GetHealth() => m_currentHealth < 0f ? GetMaxHealth() : m_currentHealth;
+    public void SetHealth(float health) => m_currentHealth = Mathf.Max(0f, health);
+    public void Heal(float hp, bool showText = true) => SetHealth(Mathf.Min(GetHealth() + hp, GetMaxHealth()));
+    public bool IsDead() => GetHealth() <= 0f;
+    public bool InWater() => m_waterLevel > transform.position.y;
+    public Vector3 GetCenterPoint() => transform.position + Vector3.up * 1f;
+    public Vector3 GetTopPoint() => transform.position + Vector3.up * 2f;
+    public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.6f;
 }
 
 public class Humanoid : Character
 {
+    public GameObject[] m_defaultItems = Array.Empty<GameObject>();
+    protected Inventory m_inventory;
+    protected ItemDrop.ItemData m_rightItem;
     private float m_attackDrawTime;
+    private PieceTable m_buildPieces;
+    public ItemDrop.ItemData RightItem => m_rightItem;
+    public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
+    public PieceTable GetBuildTool() => m_buildPieces;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetPlaceMode(PieceTable buildPieces) { }
+    private void SetPlaceMode(PieceTable buildPieces) => m_buildPieces = buildPieces;
 }
 
-public class Player : Humanoid { }
+public class Player : Humanoid
+{
+    public static Player m_localPlayer;
+    private static readonly List<Player> s_players = new List<Player>();
+    public float m_maxInteractDistance = 5f;
+    public float m_maxCarryWeight = 300f;
+    private long m_playerID;
+    private IDoodadController m_doodadController;
+    private GameObject m_hovering;
+    private Character m_hoveringCreature;
+    private bool m_crouching;
+    private Heightmap.Biome m_currentBiome;
+    private readonly SEMan m_seman = new SEMan();
+    private ZSyncAnimation m_zanim;
+    public string LastMessage { get; private set; }
+
+    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
+    {
+        foreach (Player player in s_players)
+            if (player != null && Vector3.Distance(player.transform.position, point) < range) players.Add(player);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { if (!s_players.Contains(this)) s_players.Add(this); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void PlayerAttackInput(float dt) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge) => m_crouching = crouch;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartDoodadControl(IDoodadController shipControl) => m_doodadController = shipControl;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StopDoodadControl() => m_doodadController = null;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnInventoryChanged() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddKnownBiome(BiomeSector biome) => m_currentBiome = biome.Biome;
+    public IDoodadController GetDoodadController() => m_doodadController;
+    public bool IsRiding() => m_doodadController is Sadle;
+    public long GetPlayerID() => m_playerID;
+    public GameObject GetHoverObject() => m_hovering;
+    public Character GetHoverCreature() => m_hoveringCreature;
+    public bool IsCrouching() => m_crouching;
+    public SEMan GetSEMan() => m_seman;
+    public ZSyncAnimation GetZAnim() => m_zanim ?? (m_zanim = GetComponent<ZSyncAnimation>());
+    public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
+    public float GetMaxCarryWeight() => m_maxCarryWeight;
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        LastMessage = msg;
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
+}
+
+public interface IDoodadController { }
+
+public class SEMan
+{
+    private readonly HashSet<StatusEffect.StatusAttribute> m_attributes = new HashSet<StatusEffect.StatusAttribute>();
+    public void AddStatusAttribute(StatusEffect.StatusAttribute attribute) => m_attributes.Add(attribute);
+    public bool HaveStatusAttribute(StatusEffect.StatusAttribute value) => m_attributes.Contains(value);
+}
+
+public class StatusEffect : ScriptableObject
+{
+    [Flags]
+    public enum StatusAttribute { None = 0, ColdResistance = 1, DoubleImpactDamage = 2, SailingPower = 4, TamingBoost = 8 }
+}
+
+public class Attack
+{
+    public float m_attackRange = 1.5f;
+    public float m_attackHeight = 0.6f;
+    public string m_drawAnimationState = string.Empty;
+}
 
 public class BaseAI : MonoBehaviour
 {
     private Tameable m_tamable;
     private ZSyncAnimation m_animator;
+    private bool m_alerted;
+    private readonly DateTime m_spawnTime = DateTime.UtcNow;
+    public bool IsAlerted() => m_alerted;
+    public void SetAlerted(bool alert) => m_alerted = alert;
+    public TimeSpan GetTimeSinceSpawned() => DateTime.UtcNow - m_spawnTime;
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool HavePath(Vector3 target) => true;
 }
 
-public class MonsterAI : BaseAI { }
+public class MonsterAI : BaseAI
+{
+    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+}
 
 public class Tameable : MonoBehaviour
 {
+    public float m_fedDuration = 30f;
+    public float m_tamingTime = 1800f;
+    public bool m_startsTamed;
+    public bool m_commandable;
+    public float m_tamingBoostMultiplier = 2f;
+    public EffectList m_sootheEffect = new EffectList();
+    public ItemDrop m_saddleItem;
+    public Sadle m_saddle;
+    public ZNetView m_nview;
+    private Character m_character;
+    private float m_remainingTime = -1f;
+    private double m_fedUntil;
+    private static double Now() => (DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
+    private bool m_haveSaddle;
+    private string m_name = string.Empty;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool HaveSaddle() => false;
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_character = GetComponent<Character>();
+        if (m_startsTamed && m_character != null) m_character.SetTamed(true);
+    }
+    public bool IsTamed() => m_character != null && m_character.IsTamed();
+    public bool IsHungry() => Now() >= m_fedUntil;
+    public void OnConsumedItem() => m_fedUntil = Now() + m_fedDuration;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private float GetRemainingTime() => 0f;
+    public string GetHoverText() => (m_character != null ? m_character.GetHoverName() : m_name) + (IsTamed() ? " (tame)" : string.Empty);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void RPC_SetName(long sender, string name, string authorId) { }
+    private bool HaveSaddle() => m_haveSaddle && m_saddle != null;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetSaddle(bool enabled) { }
+    private float GetRemainingTime() => m_remainingTime < 0f ? m_tamingTime : m_remainingTime;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Tame() { }
+    private void RPC_SetName(long sender, string name, string authorId) => m_name = name;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void SetSaddle(bool enabled) => m_haveSaddle = enabled;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Tame()
+    {
+        m_remainingTime = 0f;
+        if (m_character != null) m_character.SetTamed(true);
+    }
 }
 
 public class Procreation : MonoBehaviour
 {
+    public float m_totalCheckRange = 10f;
+    public int m_maxCreatures = 4;
+    public GameObject m_offspring;
     private ZNetView m_nview;
     private GameObject m_myPrefab;
     private GameObject m_offspringPrefab;
     private Tameable m_tameable;
+    private bool m_pregnant;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool IsPregnant() => false;
+    private bool IsPregnant() => m_pregnant;
 }
 
 public class Growup : MonoBehaviour
 {
-    private ZNetView m_nview;
+    [Serializable]
+    public class GrownEntry
+    {
+        public GameObject m_prefab;
+        public float m_weight = 1f;
+    }
+
+    private static readonly System.Random s_random = new System.Random();
+    public float m_growTime = 60f;
+    public bool m_inheritTame = true;
+    public GameObject m_grownPrefab;
+    public List<GrownEntry> m_altGrownPrefabs = new List<GrownEntry>();
+    // Public because the mod also reads it directly in a patch.
+    public ZNetView m_nview;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private GameObject GetPrefab() => null;
+    private void Start() => m_nview = GetComponent<ZNetView>();
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private GameObject GetPrefab()
+    {
+        if (m_altGrownPrefabs == null || m_altGrownPrefabs.Count == 0) return m_grownPrefab;
+        float total = 0f;
+        foreach (GrownEntry entry in m_altGrownPrefabs) total += entry.m_weight;
+        float pick = (float)(s_random.NextDouble() * total);
+        foreach (GrownEntry entry in m_altGrownPrefabs)
+        {
+            if (pick < entry.m_weight) return entry.m_prefab;
+            pick -= entry.m_weight;
+        }
+        return m_altGrownPrefabs[m_altGrownPrefabs.Count - 1].m_prefab;
+    }
 }
 
 public class EggGrow : MonoBehaviour
 {
+    public float m_growTime = 60f;
+    public bool m_requireUnderRoof = true;
+    public float m_requireCoverPercentige = 0.7f;
     private ZNetView m_nview;
     private ItemDrop m_item;
 }
 
-public class Sadle : MonoBehaviour
+public class Sadle : MonoBehaviour, IDoodadController
 {
+    public float m_maxStamina = 100f;
+    public float m_runStaminaDrain = 10f;
+    public float m_staminaRegen = 10f;
+    public float m_staminaRegenHungry = 10f;
     private ZNetView m_nview;
+    private Character m_character;
+    private Tameable m_tambable;
     private int m_speed;
+    private float m_stamina = -1f;
+    private float m_riderSkill;
+    private bool m_localUser;
+
+    public Character GetCharacter() => m_character ?? (m_character = GetComponentInParent<Character>());
+    public float GetStamina() => m_stamina < 0f ? m_maxStamina : m_stamina;
+    public float GetMaxStamina() => m_maxStamina;
+    public float GetRiderSkill() => m_riderSkill;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool IsLocalUser() => false;
+    private bool IsLocalUser() => m_localUser;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SetStamina(float stamina) { }
+    private void SetStamina(float stamina) => m_stamina = Mathf.Clamp(stamina, 0f, m_maxStamina);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UseStamina(float v) { }
+    private void UseStamina(float v) => SetStamina(GetStamina() - v);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateStamina(float dt)
+    {
+        Tameable tameable = m_tambable ?? GetComponentInParent<Tameable>();
+        bool hungry = tameable != null && tameable.IsHungry();
+        SetStamina(GetStamina() + (hungry ? m_staminaRegenHungry : m_staminaRegen) * dt);
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UpdateRiding(float dt)
+    {
+        UpdateStamina(dt);
+        return m_localUser;
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
+    {
+        if (run && moveDir.magnitude > 0f) UseStamina(m_runStaminaDrain * 0.02f);
+    }
 }
 
 public class ZSyncAnimation : MonoBehaviour
 {
     private Animator m_animator;
+    private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
+    public string LastTrigger { get; private set; }
+    public void SetTrigger(string name) => LastTrigger = name;
+    public void SetBool(string name, bool value) => m_values[name] = value;
+    public void SetFloat(string name, float value) => m_values[name] = value;
 }

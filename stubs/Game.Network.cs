@@ -132,6 +132,70 @@ public class ZDO
     public Quaternion GetQuaternion(string name, Quaternion defaultValue) => Get(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => Get(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string name) => Get(name.GetStableHashCode(), ZDOID.None);
+    public void Set(int hash, int value, bool okForNotOwner) => m_values[hash] = value;
+    public void Set(int hash, byte[] value) => m_values[hash] = value;
+    public void Set(int hash, Quaternion value) => m_values[hash] = value;
+    public void Set(int hash, ZDOID value) => m_values[hash] = value;
+    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
+    public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
+    private bool TryGet<T>(int hash, out T value)
+    {
+        bool found = m_values.TryGetValue(hash, out object v) && v is T;
+        value = found ? (T)v : default;
+        return found;
+    }
+    public bool GetInt(int hash, out int value) => TryGet(hash, out value);
+    public bool GetLong(int hash, out long value) => TryGet(hash, out value);
+    public bool GetFloat(int hash, out float value) => TryGet(hash, out value);
+    public bool GetBool(int hash, out bool value) => TryGet(hash, out value);
+    public bool GetString(int hash, out string value) => TryGet(hash, out value);
+    public bool GetVec3(int hash, out Vector3 value) => TryGet(hash, out value);
+    internal bool Has(ZDOExtraData.Type type, int hash) => m_values.TryGetValue(hash, out object v) && type switch
+    {
+        ZDOExtraData.Type.Float => v is float,
+        ZDOExtraData.Type.Vec3 => v is Vector3,
+        ZDOExtraData.Type.Quat => v is Quaternion,
+        ZDOExtraData.Type.Int => v is int,
+        ZDOExtraData.Type.Long => v is long,
+        ZDOExtraData.Type.String => v is string,
+        ZDOExtraData.Type.ByteArray => v is byte[],
+        _ => false
+    };
+}
+
+// Finds stored objects by which keys they carry.
+public static class ZDOExtraData
+{
+    public enum Type { Float, Vec3, Quat, Int, Long, String, ByteArray }
+
+    public static List<ZDOID> GetAllZDOIDsWithHash(Type type, int hash) =>
+        ZDOMan.instance == null ? new List<ZDOID>() : ZDOMan.instance.AllZDOs().Where(z => z.Has(type, hash)).Select(z => z.m_uid).ToList();
+}
+
+// Hashes of the keys objects are stored under.
+public static class ZDOVars
+{
+    public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_playerID = "playerID".GetStableHashCode();
+    public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_maxHealth = "max_health".GetStableHashCode();
+    public static readonly int s_level = "level".GetStableHashCode();
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_tamedName = "TamedName".GetStableHashCode();
+    public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
+    public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
+    public static readonly int s_spawnTime = "spawn_time".GetStableHashCode();
+    public static readonly int s_growStart = "GrowStart".GetStableHashCode();
+    public static readonly int s_haveSaddleHash = "HaveSaddle".GetStableHashCode();
+    public static readonly int s_stamina = "stamina".GetStableHashCode();
+    public static readonly int s_rightItem = "RightItem".GetStableHashCode();
+    public static readonly int s_items = "items".GetStableHashCode();
+    public static readonly int s_itemData = "itemData".GetStableHashCode();
+    public static readonly int s_stack = "stack".GetStableHashCode();
+    public static readonly int s_quality = "quality".GetStableHashCode();
+    public static readonly int s_variant = "variant".GetStableHashCode();
+    public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();
+    public static readonly int s_dataCount = "dataCount".GetStableHashCode();
 }
 
 public class ZDOMan
@@ -152,6 +216,7 @@ public class ZDOMan
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
+    internal IEnumerable<ZDO> AllZDOs() => m_objectsByID.Values;
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.GetValueOrDefault(id);
     public void DestroyZDO(ZDO zdo) { m_objectsByID.Remove(zdo.m_uid); Owners.Remove(zdo.m_uid); }
     public void ForceSendZDO(ZDOID id) { }
@@ -220,6 +285,7 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
+    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     private Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
     private void Awake() => instance = this;
@@ -227,6 +293,7 @@ public class ZNetScene : MonoBehaviour
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.GetValueOrDefault(hash);
+    public void AddNonNetViewPrefab(GameObject prefab) { m_nonNetViewPrefabs.Add(prefab); m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab; }
     public GameObject FindInstance(ZDOID id)
     {
         ZDO zdo = ZDOMan.instance?.GetZDO(id);
@@ -276,7 +343,7 @@ public static class ZInput
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => s_down.Contains(key.ToString());
 }
 
-// Placeholders for other groups' types, to be removed when they land
+// The world a session runs in.
 public class World
 {
     public string m_name = string.Empty;
