@@ -261,6 +261,46 @@ namespace FeedLikeGrandma
             return true;
         }
 
+        /// <summary>
+        /// The middle of the container's collider, or its position when it has none.
+        /// </summary>
+        private static Vector3 GetContainerCenter(Container container)
+        {
+            var collider = container.GetComponentInChildren<Collider>();
+            return collider != null ? collider.bounds.center : container.transform.position;
+        }
+
+        /// <summary>
+        /// Tries the spots just outside the container in the order of DropPointAngles, turned from
+        /// the side that faces the animal, and takes the first one with ground the animal can reach.
+        /// </summary>
+        private static bool TryGetReachableDropPoint(
+            MonsterAI monsterAI,
+            Container container,
+            Vector3 animalPosition,
+            float maxRange,
+            out Vector3 dropPosition)
+        {
+            var center = GetContainerCenter(container);
+            var collider = container.GetComponentInChildren<Collider>();
+            var radius = (collider != null ? Mathf.Max(collider.bounds.extents.x, collider.bounds.extents.z) : 0.5f) + 0.5f;
+            var preferred = HorizontalNormalized(animalPosition - center);
+
+            if (preferred == Vector3.zero)
+                preferred = HorizontalNormalized(container.transform.forward);
+
+            foreach (var angle in DropPointAngles)
+            {
+                var point = center + (Quaternion.Euler(0f, angle, 0f) * preferred * radius);
+
+                if (TryUseDropPoint(monsterAI, container, animalPosition, point, maxRange, out dropPosition))
+                    return true;
+            }
+
+            dropPosition = Vector3.zero;
+            return false;
+        }
+
         private static Vector3 HorizontalNormalized(Vector3 vector)
         {
             vector.y = 0f;

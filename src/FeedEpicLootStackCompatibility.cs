@@ -453,8 +453,9 @@ namespace FeedLikeGrandma
                 // instruction just before that point must be a branch. Its target is reused, so a
                 // false ComposeItemData skips the merge exactly as that branch would.
                 int originalStoreFrom = stackWrite - 7;
+                Label? dataGuardTarget = null;
                 Require(originalStoreFrom > candidateLookup && code[originalStoreFrom - 1].Branches(
-                    out Label? dataGuardTarget) && dataGuardTarget.HasValue,
+                    out dataGuardTarget) && dataGuardTarget.HasValue,
                     "ItemDataManager merge insertion point");
                 var guardedStart = new CodeInstruction(OpCodes.Ldarg_0);
                 // Jumps that targeted the old first instruction now land on the guard, so no path

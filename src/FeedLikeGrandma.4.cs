@@ -13,9 +13,9 @@ namespace FeedLikeGrandma
     {
         private static void Postfix(Tameable __instance)
         {
-            // Runs after the original Awake so the network view is already set; every tameable
-            // animal gets the feed RPC as it spawns.
-            FeedSystem.RegisterTargetRpc(__instance.m_nview);
+            // Runs after the original Awake; the first tameable animal that spawns registers the
+            // routed feed RPCs, once per routed RPC instance.
+            FeedSystem.RegisterManualFeedNetworkRpcs();
         }
     }
 
@@ -24,8 +24,8 @@ namespace FeedLikeGrandma
     {
         private static void Postfix(Growup __instance)
         {
-            // Growing young creatures register the same RPC, after Start.
-            FeedSystem.RegisterTargetRpc(__instance.m_nview);
+            // Growing young creatures register the same RPCs, after Start.
+            FeedSystem.RegisterManualFeedNetworkRpcs();
         }
     }
 }

@@ -399,7 +399,7 @@ namespace FeedLikeGrandma
 
         private enum OrbCaptureClientPhase
         {
-            Requesting,
+            Preparing,
             Committing
         }
 

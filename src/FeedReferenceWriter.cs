@@ -365,7 +365,7 @@ namespace FeedLikeGrandma
             MonsterAI monsterAI = prefab.GetComponent<MonsterAI>();
             // The consume list joins the items the game resolves with names already configured by
             // this mod. Those names are deduplicated ignoring case and sorted.
-            FeedSystem.ResolvedFeedData resolvedData = FeedSystem.ResolveConsumeData(prefab);
+            FeedConsumeData resolvedData = FeedSystem.ResolveConsumeData(prefab);
             List<string> consumeItemNames = resolvedData.ConsumeItems
                 .Where(static item => item != null)
                 .Select(FeedExternalReferenceSupport.ExtractItemDropPrefabName)

@@ -574,7 +574,7 @@ namespace FeedLikeGrandma
             {
                 prepared.RetryOwner = true;
             }
-            else if (GetCaptureEligibility(creature, view) != OrbCaptureEligibility.Allowed ||
+            else if (GetCaptureEligibility(creature, view) != CaptureEligibility.Allowed ||
                      !TryGetPrefabName(creature.gameObject, out string prefab) ||
                      !prefab.Equals(request.ExpectedPrefab, StringComparison.OrdinalIgnoreCase))
             {
@@ -867,7 +867,7 @@ namespace FeedLikeGrandma
             {
                 result.RetryOwner = true;
             }
-            else if (GetCaptureEligibility(creature, view) != OrbCaptureEligibility.Allowed ||
+            else if (GetCaptureEligibility(creature, view) != CaptureEligibility.Allowed ||
                      !TryGetPrefabName(creature.gameObject, out string prefab) ||
                      !prefab.Equals(request.ExpectedPrefab, StringComparison.OrdinalIgnoreCase))
             {

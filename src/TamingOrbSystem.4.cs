@@ -519,7 +519,7 @@ internal static partial class TamingOrbSystem
 		Player? player = Player.m_localPlayer;
 		if (player == null) return false;
 		foreach (ClientCaptureTransaction transaction in ClientCaptureTransactions.Values)
-			if (transaction.Request.OrbId == orbId && (transaction.Request.TransactionId != txId || transaction.Phase != OrbCaptureClientPhase.WaitingServer || transaction.Prepared != null)) return false;
+			if (transaction.Request.OrbId == orbId && (transaction.Request.TransactionId != txId || transaction.Phase != OrbCaptureClientPhase.Preparing || transaction.Prepared != null)) return false;
 		foreach (ClientReleaseTransaction transaction in ClientReleaseTransactions.Values)
 			if (transaction.Request.OrbId == orbId) return false;
 		if (!TryRenewEmptyOrbIdentity(player.GetInventory(), txId, orbId, OrbWorldUid(), requestData)) return false;

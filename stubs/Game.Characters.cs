@@ -55,12 +55,13 @@ public class Character : MonoBehaviour
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * 1f;
     public Vector3 GetTopPoint() => transform.position + Vector3.up * 2f;
     public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.6f;
+    public CapsuleCollider GetCollider() => GetComponent<CapsuleCollider>();
 }
 
 public class Humanoid : Character
 {
     public GameObject[] m_defaultItems = Array.Empty<GameObject>();
-    protected Inventory m_inventory;
+    protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     protected ItemDrop.ItemData m_rightItem;
     private float m_attackDrawTime;
     private PieceTable m_buildPieces;

@@ -146,6 +146,8 @@ public class Inventory
     public int NrOfItems() => m_inventory.Count;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
+    public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
+    public float GetTotalWeight() => m_inventory.Sum(i => i.m_shared.m_weight * i.m_stack);
 
     private bool IsFree(int x, int y) => !m_inventory.Any(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
 

@@ -1,5 +1,6 @@
 // Stand-in for Unity's math value types (Vector2/3, Quaternion, Color, Rect, Mathf), which can't be had here.
 using System;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -64,6 +65,17 @@ namespace UnityEngine
         }
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
+        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        {
+            Vector3 n = axis.normalized;
+            float half = angle * Mathf.Deg2Rad / 2f, sin = Mathf.Sin(half);
+            return new Quaternion(n.x * sin, n.y * sin, n.z * sin, Mathf.Cos(half));
+        }
+        // Equal when they turn the same way (a quaternion and its negation included).
+        public static bool operator ==(Quaternion a, Quaternion b) => Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w) > 0.999999f;
+        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
+        public override bool Equals(object obj) => obj is Quaternion q && x == q.x && y == q.y && z == q.z && w == q.w;
+        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
             a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
             a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
@@ -97,6 +109,10 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
+        public static bool operator !=(Rect a, Rect b) => !(a == b);
+        public override bool Equals(object obj) => obj is Rect r && this == r;
+        public override int GetHashCode() => HashCode.Combine(x, y, width, height);
     }
 
     public static class Mathf
@@ -107,7 +123,14 @@ namespace UnityEngine
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
+        public const float Infinity = float.PositiveInfinity;
         public static float Max(float a, float b) => Math.Max(a, b);
+        public static float Max(params float[] values) => values.Max();
+        public static float Min(params float[] values) => values.Min();
+        public static int Min(params int[] values) => values.Min();
+        public static float Ceil(float v) => (float)Math.Ceiling(v);
+        public static float Round(float v) => (float)Math.Round(v, MidpointRounding.ToEven);
+        public static float Tan(float v) => (float)Math.Tan(v);
         public static int Max(int a, int b) => Math.Max(a, b);
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int Min(int a, int b) => Math.Min(a, b);

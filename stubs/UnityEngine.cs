@@ -10,7 +10,7 @@ namespace UnityEngine
     public class Object
     {
         private static int _nextId;
-        private readonly int _id = System.Threading.Interlocked.Increment(ref _nextId);
+        private int _id = System.Threading.Interlocked.Increment(ref _nextId);
         internal bool destroyed;
         public string name { get; set; } = string.Empty;
         public int GetInstanceID() => _id;
@@ -35,6 +35,73 @@ namespace UnityEngine
         public static void Destroy(Object obj, float delay) => Destroy(obj);
         public static void DestroyImmediate(Object obj) => Destroy(obj);
         public static void DontDestroyOnLoad(Object obj) { }
+
+        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, null, parent, false);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Clone(original, null, parent, worldPositionStays);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, (position, rotation), null, true);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, (position, rotation), parent, true);
+
+        // A copy of the object, or of the component's whole object tree, as the engine makes it: fields are copied
+        // deeply, references inside the tree point at the copies, and the copy's scripts wake when it is active.
+        private static T Clone<T>(T original, (Vector3 position, Quaternion rotation)? pose, Transform parent, bool worldPositionStays) where T : Object
+        {
+            Dictionary<object, object> map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
+            if (!(original is Component) && !(original is GameObject))
+            {
+                Object copy = (Object)CopyFields(original, map);
+                copy.name = original.name + "(Clone)";
+                return (T)copy;
+            }
+            GameObject source = original is Component component ? component.gameObject : (GameObject)(Object)original;
+            GameObject root = GameObject.CloneTree(source, map);
+            root.name = source.name + "(Clone)";
+            if (pose == null && parent == null) { root.transform.localPosition = source.transform.position; root.transform.localRotation = source.transform.rotation; }
+            if (parent != null) root.transform.SetParent(parent, false);
+            if (pose != null) root.transform.SetPositionAndRotation(pose.Value.position, pose.Value.rotation);
+            else if (parent != null && worldPositionStays) root.transform.SetPositionAndRotation(source.transform.position, source.transform.rotation);
+            foreach (KeyValuePair<object, object> pair in map.ToArray())
+                if (pair.Value is Component made && !(made is Transform)) CopyInto(pair.Key, made, map);
+            foreach (MonoBehaviour script in root.GetComponentsInChildren<MonoBehaviour>(true)) MonoBehaviour.OnAdded(script, script.gameObject.activeInHierarchy);
+            return (T)map[original];
+        }
+
+        private static object CopyFields(object source, Dictionary<object, object> map)
+        {
+            object copy = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(source.GetType());
+            if (copy is Object made) made._id = System.Threading.Interlocked.Increment(ref _nextId);
+            map[source] = copy;
+            CopyInto(source, copy, map);
+            return copy;
+        }
+
+        private static void CopyInto(object source, object copy, Dictionary<object, object> map)
+        {
+            for (Type type = source.GetType(); type != null && type != typeof(Object) && type != typeof(Component) && type != typeof(object); type = type.BaseType)
+                foreach (System.Reflection.FieldInfo field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    if (field.Name != nameof(MonoBehaviour.Routines)) field.SetValue(copy, CopyValue(field.GetValue(source), map));
+        }
+
+        private static object CopyValue(object value, Dictionary<object, object> map)
+        {
+            if (value == null || value is string || value.GetType().IsValueType || value is Delegate) return value;
+            if (map.TryGetValue(value, out object mapped)) return mapped;
+            if (value is Object) return value;
+            if (value is Array array)
+            {
+                Array copy = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
+                for (int i = 0; i < array.Length; i++) copy.SetValue(CopyValue(array.GetValue(i), map), i);
+                return copy;
+            }
+            if (value is IList list && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>))
+            {
+                IList copy = (IList)Activator.CreateInstance(value.GetType());
+                foreach (object item in list) copy.Add(CopyValue(item, map));
+                return copy;
+            }
+            // Other framework objects are shared; the game's and the mod's own data is copied.
+            return value.GetType().Namespace?.StartsWith("System") == true ? value : CopyFields(value, map);
+        }
     }
 
     public class Component : Object
@@ -44,6 +111,7 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public new string name { get => gameObject?.name ?? base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
@@ -91,6 +159,25 @@ namespace UnityEngine
         public T GetComponent<T>() => _components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => _components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => _components.OfType<T>().ToArray();
+        public Component[] GetComponents(Type type) => _components.Where(type.IsInstanceOfType).ToArray();
+        internal static GameObject CloneTree(GameObject source, Dictionary<object, object> map)
+        {
+            GameObject copy = new GameObject(source.name) { layer = source.layer, _active = source._active };
+            map[source] = copy;
+            map[source.transform] = copy.transform;
+            copy.transform.localPosition = source.transform.localPosition;
+            copy.transform.localRotation = source.transform.localRotation;
+            copy.transform.localScale = source.transform.localScale;
+            foreach (Component component in source._components.Skip(1))
+            {
+                Component made = (Component)Activator.CreateInstance(component.GetType(), true);
+                made.gameObject = copy;
+                copy._components.Add(made);
+                map[component] = made;
+            }
+            foreach (Transform child in source.transform.Children) CloneTree(child.gameObject, map).transform.SetParent(copy.transform, false);
+            return copy;
+        }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -143,6 +230,7 @@ namespace UnityEngine
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
         public Transform root => _parent == null ? this : _parent.root;
+        public bool IsChildOf(Transform parent) => this == parent || _parent != null && _parent.IsChildOf(parent);
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -161,7 +249,7 @@ namespace UnityEngine
     {
         internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
         internal readonly List<IEnumerator> Routines = new List<IEnumerator>();
-        internal static void OnAdded(Component c) { if (c is MonoBehaviour m) { Live.Add(m); m.Invoke("Awake"); } }
+        internal static void OnAdded(Component c, bool awake = true) { if (c is MonoBehaviour m) { Live.Add(m); if (awake) m.Invoke("Awake"); } }
         internal static void OnRemoved(Component c) { if (c is MonoBehaviour m) { Live.Remove(m); m.Invoke("OnDestroy"); } }
         internal void Invoke(string method)
         {
@@ -174,6 +262,7 @@ namespace UnityEngine
         public void StopAllCoroutines() => Routines.Clear();
         public void InvokeRepeating(string methodName, float time, float repeatRate) { }
         public void CancelInvoke() { }
+        public void CancelInvoke(string methodName) { }
     }
 
     public sealed class Coroutine
@@ -191,6 +280,7 @@ namespace UnityEngine
     {
         public Texture2D texture { get; internal set; }
         public Rect rect { get; internal set; }
+        public Rect textureRect => rect;
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
     }
@@ -205,16 +295,30 @@ namespace UnityEngine
     {
         private Color32[] _pixels;
         public Texture2D(int width, int height) { this.width = width; this.height = height; _pixels = new Color32[width * height]; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { this.format = format; }
+        public TextureFormat format { get; } = TextureFormat.RGBA32;
+        public bool isReadable => true;
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
+        // Copies the region of the active render texture to the given corner of this texture.
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            RenderTexture from = RenderTexture.active;
+            for (int y = 0; y < (int)source.height && destY + y < height; y++)
+                for (int x = 0; x < (int)source.width && destX + x < width; x++)
+                    _pixels[(destY + y) * width + destX + x] = from.Pixels[((int)source.y + y) * from.width + (int)source.x + x];
+        }
+        public void LoadRawTextureData(byte[] data)
+        {
+            for (int i = 0; i < _pixels.Length; i++) _pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
+        }
+        public byte[] GetRawTextureData() => _pixels.SelectMany(p => new[] { p.r, p.g, p.b, p.a }).ToArray();
         public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public void SetPixels32(Color32[] pixels) => _pixels = (Color32[])pixels.Clone();
         public void Apply() { }
     }
 
     public enum TextureFormat { RGBA32, ARGB32, RGB24 }
-
-    public class Camera : Behaviour { }
-    public class Animator : Behaviour { }
 
     public static class Debug
     {

@@ -58,6 +58,9 @@ internal sealed class DiagnosticReport
         return builder.ToString();
     }
 
+    // Keeps a fact on its own "key = value" line in the text report.
+    internal static string Safe(string text) => (text ?? string.Empty).Replace("\r", " ").Replace("\n", " ");
+
     private static void AppendFacts(StringBuilder builder, string indent, Dictionary<string, string> facts)
     {
         foreach (KeyValuePair<string, string> fact in facts) builder.AppendLine(indent + fact.Key + " = " + fact.Value);
