@@ -47,14 +47,22 @@ namespace BepInEx
 
     public static class ThreadingHelper
     {
-        /// <summary>Runs invoked calls at once on the calling thread.</summary>
-        public static ISynchronizeInvoke SynchronizingObject { get; } = new Immediate();
-        private sealed class Immediate : ISynchronizeInvoke
+        /// <summary>Queues calls from other threads for the main thread, which runs them at its next frame.</summary>
+        public static ISynchronizeInvoke SynchronizingObject { get; } = new MainThreadQueue();
+        private static readonly System.Collections.Concurrent.ConcurrentQueue<(Delegate method, object[] args)> Queued = new System.Collections.Concurrent.ConcurrentQueue<(Delegate, object[])>();
+
+        // For the host's frame loop, on the main thread.
+        internal static void RunQueued()
         {
-            public bool InvokeRequired => false;
-            public IAsyncResult BeginInvoke(Delegate method, object[] args) { method.DynamicInvoke(args); return null; }
+            while (Queued.TryDequeue(out var call)) call.method.DynamicInvoke(call.args);
+        }
+
+        private sealed class MainThreadQueue : ISynchronizeInvoke
+        {
+            public bool InvokeRequired => true;
+            public IAsyncResult BeginInvoke(Delegate method, object[] args) { Queued.Enqueue((method, args)); return null; }
             public object EndInvoke(IAsyncResult result) => null;
-            public object Invoke(Delegate method, object[] args) => method.DynamicInvoke(args);
+            public object Invoke(Delegate method, object[] args) { Queued.Enqueue((method, args)); return null; }
         }
     }
 

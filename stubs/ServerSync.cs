@@ -53,8 +53,10 @@ namespace ServerSync
         public string CurrentVersion { get; set; }
         public string MinimumRequiredVersion { get; set; }
         public bool ModRequired { get; set; }
-        /// <summary>Set by the host: a server instance publishes to the client instances with the same Name.</summary>
-        public bool IsServer { get; set; }
+        /// <summary>A server instance publishes to the client instances with the same Name. It follows the game's
+        /// role unless set, as one process may hold both a server and a client instance.</summary>
+        public bool IsServer { get => _isServer ?? ZNet.instance != null && ZNet.instance.IsServer(); set => _isServer = value; }
+        private bool? _isServer;
         public bool IsLocked => _lockingEntry != null && Convert.ToInt64(_lockingEntry.BoxedValue) != 0;
         public bool IsSourceOfTruth
         {
@@ -80,7 +82,8 @@ namespace ServerSync
 
         internal void AddCustomValue(CustomSyncedValueBase value)
         {
-            if (_values.Any(v => v.Identifier == value.Identifier)) throw new InvalidOperationException("Duplicate synced value identifier " + value.Identifier);
+            // A value made again under a name (a plug-in started anew) takes the name over.
+            _values.RemoveAll(v => v.Identifier == value.Identifier);
             _values.Add(value);
         }
 

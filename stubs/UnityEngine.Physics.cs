@@ -17,6 +17,7 @@ namespace UnityEngine
         public static double realtimeSinceStartupAsDouble => Clock.Elapsed.TotalSeconds + _offset;
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static float time => realtimeSinceStartup;
+        public static double timeAsDouble => realtimeSinceStartupAsDouble;
         public static float unscaledTime => realtimeSinceStartup;
 
         // For a host: ends one frame that took the given seconds, moving the clock on by them.

@@ -27,10 +27,10 @@ namespace UnityEngine
         public override string ToString() => name;
         public static void Destroy(Object obj)
         {
-            if (obj is null) return;
-            obj.destroyed = true;
+            if (obj is null || obj.destroyed) return;
             if (obj is GameObject go) go.DestroyAll();
-            else if (obj is Component c && c.gameObject is GameObject owner) owner.RemoveComponent(c);
+            else if (obj is Component c && c.gameObject is GameObject owner) { MonoBehaviour.OnRemoved(c); owner.RemoveComponent(c); }
+            obj.destroyed = true;
         }
         public static void Destroy(Object obj, float delay) => Destroy(obj);
         public static void DestroyImmediate(Object obj) => Destroy(obj);
@@ -62,7 +62,7 @@ namespace UnityEngine
             else if (parent != null && worldPositionStays) root.transform.SetPositionAndRotation(source.transform.position, source.transform.rotation);
             foreach (KeyValuePair<object, object> pair in map.ToArray())
                 if (pair.Value is Component made && !(made is Transform)) CopyInto(pair.Key, made, map);
-            foreach (MonoBehaviour script in root.GetComponentsInChildren<MonoBehaviour>(true)) MonoBehaviour.OnAdded(script, script.gameObject.activeInHierarchy);
+            foreach (MonoBehaviour script in root.GetComponentsInChildren<MonoBehaviour>(true)) MonoBehaviour.OnAdded(script);
             return (T)map[original];
         }
 
@@ -79,7 +79,7 @@ namespace UnityEngine
         {
             for (Type type = source.GetType(); type != null && type != typeof(Object) && type != typeof(Component) && type != typeof(object); type = type.BaseType)
                 foreach (System.Reflection.FieldInfo field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
-                    if (field.Name != nameof(MonoBehaviour.Routines)) field.SetValue(copy, CopyValue(field.GetValue(source), map));
+                    if (field.DeclaringType != typeof(MonoBehaviour)) field.SetValue(copy, CopyValue(field.GetValue(source), map));
         }
 
         private static object CopyValue(object value, Dictionary<object, object> map)
@@ -139,7 +139,12 @@ namespace UnityEngine
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public int layer { get; set; }
-        public void SetActive(bool value) => _active = value;
+        public void SetActive(bool value)
+        {
+            _active = value;
+            // Scripts added while the object was inactive wake when it becomes active.
+            if (value) foreach (MonoBehaviour script in GetComponentsInChildren<MonoBehaviour>()) script.Wake();
+        }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
@@ -152,7 +157,7 @@ namespace UnityEngine
         internal void RemoveComponent(Component component) => _components.Remove(component);
         internal void DestroyAll()
         {
-            foreach (Component c in _components.ToArray()) { c.destroyed = true; MonoBehaviour.OnRemoved(c); }
+            foreach (Component c in _components.ToArray()) { MonoBehaviour.OnRemoved(c); c.destroyed = true; }
             foreach (Transform child in transform.Children.ToArray()) Destroy(child.gameObject);
             transform.SetParent(null);
         }
@@ -249,20 +254,29 @@ namespace UnityEngine
     {
         internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
         internal readonly List<IEnumerator> Routines = new List<IEnumerator>();
-        internal static void OnAdded(Component c, bool awake = true) { if (c is MonoBehaviour m) { Live.Add(m); if (awake) m.Invoke("Awake"); } }
-        internal static void OnRemoved(Component c) { if (c is MonoBehaviour m) { Live.Remove(m); m.Invoke("OnDestroy"); } }
+        internal readonly List<(string Method, double Next, float Rate)> Repeats = new List<(string, double, float)>();
+        internal bool Awoken, Started;
+        internal static void OnAdded(Component c) { if (c is MonoBehaviour m) { Live.Add(m); m.Wake(); } }
+        internal void Wake()
+        {
+            if (Awoken || destroyed || !gameObject.activeInHierarchy) return;
+            Awoken = true;
+            Invoke("Awake");
+        }
+        internal static void OnRemoved(Component c) { if (c is MonoBehaviour m && Live.Remove(m) && m.Awoken) m.Invoke("OnDestroy"); }
         internal void Invoke(string method)
         {
             var info = GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null);
             try { info?.Invoke(this, null); }
             catch (System.Reflection.TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
         }
-        public Coroutine StartCoroutine(IEnumerator routine) { Routines.Add(routine); return new Coroutine(routine); }
+        // Runs to the first yield now, as the engine does; the host's frames run the rest.
+        public Coroutine StartCoroutine(IEnumerator routine) { if (routine.MoveNext()) Routines.Add(routine); return new Coroutine(routine); }
         public void StopCoroutine(Coroutine routine) { if (routine != null) Routines.Remove(routine.Routine); }
         public void StopAllCoroutines() => Routines.Clear();
-        public void InvokeRepeating(string methodName, float time, float repeatRate) { }
-        public void CancelInvoke() { }
-        public void CancelInvoke(string methodName) { }
+        public void InvokeRepeating(string methodName, float time, float repeatRate) => Repeats.Add((methodName, Time.timeAsDouble + time, repeatRate));
+        public void CancelInvoke() => Repeats.Clear();
+        public void CancelInvoke(string methodName) => Repeats.RemoveAll(r => r.Method == methodName);
     }
 
     public sealed class Coroutine

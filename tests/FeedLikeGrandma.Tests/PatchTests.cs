@@ -6,11 +6,13 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
+[Collection("Game")]
 public class PatchTests
 {
     [Fact]
     public void TameableAwakeTakesTheModsPatchAndRegistersTheFeedRpcs()
     {
+        ZRoutedRpc game = ZRoutedRpc.instance;
         var rpc = new ZRoutedRpc(1L, 1L);
         var functions = (IDictionary)typeof(ZRoutedRpc).GetField("m_functions", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(rpc);
         var harmony = new Harmony("test.TameableAwakePatch");
@@ -26,6 +28,7 @@ public class PatchTests
         finally
         {
             harmony.UnpatchAll(harmony.Id);
+            ZRoutedRpc.instance = game;
         }
     }
 }

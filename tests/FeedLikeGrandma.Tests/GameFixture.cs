@@ -1,0 +1,30 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// One host for the test run: the plug-in's paths and singletons are process-wide, as in the game.
+public sealed class GameFixture
+{
+    public GameHost Host { get; } = new GameHost(null);
+    public GameFixture() => Host.Start();
+
+    public string Rules => Path.Combine(Host.Folder, "config", "FeedLikeGrandma", "feed.yml");
+
+    // Writes the file and runs frames until the plug-in's quiet period has passed and it reloaded.
+    public void Rewrite(string path, string text)
+    {
+        File.WriteAllText(path, text);
+        for (int i = 0; i < 40; i++)
+        {
+            System.Threading.Thread.Sleep(10);
+            Host.Step(1, 0.05f);
+        }
+    }
+
+    public static bool Logged(string text) => BepInEx.Logging.Logger.Lines.Any(line => line.Contains(text));
+}
+
+[CollectionDefinition("Game")]
+public sealed class GameCollection : ICollectionFixture<GameFixture> { }
