@@ -29,3 +29,30 @@ namespace FeedLikeGrandma
         }
     }
 }
+
+namespace FeedLikeGrandma
+{
+    [HarmonyPatch(typeof(Tameable), nameof(Tameable.UseItem))]
+    internal static class TameableUseItemPatch
+    {
+        private static bool Prefix(Tameable __instance, Humanoid user, ItemDrop.ItemData item, ref bool __result)
+        {
+            // A food the creature's rule lists goes through the mod's feed exchange instead of the
+            // game's own use of the item.
+            if (!FeedSystem.TryHandleTameableUseItem(__instance, user, item))
+                return true;
+            __result = true;
+            return false;
+        }
+    }
+
+    [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.UseItem))]
+    internal static class HumanoidUseItemPatch
+    {
+        private static bool Prefix(Humanoid __instance, ItemDrop.ItemData item)
+        {
+            // Young creatures without a Tameable are fed from the hovered object the same way.
+            return !(__instance is Player player && FeedSystem.TryHandleGrowupUseItem(player, player.GetHoverObject(), item));
+        }
+    }
+}

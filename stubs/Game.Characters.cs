@@ -71,6 +71,16 @@ public class Humanoid : Character
     public PieceTable GetBuildTool() => m_buildPieces;
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetPlaceMode(PieceTable buildPieces) => m_buildPieces = buildPieces;
+
+    // Using an item from the inventory: on the hovered creature when it takes it, else the game says it can't.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        GameObject hover = (this as Player)?.GetHoverObject();
+        Tameable tameable = hover != null ? hover.GetComponentInParent<Tameable>() : null;
+        if (tameable != null && tameable.UseItem(this, item)) return;
+        (this as Player)?.Message(MessageHud.MessageType.Center, "$msg_cantuseon");
+    }
 }
 
 public class Player : Humanoid
@@ -194,6 +204,9 @@ public class Tameable : MonoBehaviour
     public bool IsTamed() => m_character != null && m_character.IsTamed();
     public bool IsHungry() => Now() >= m_fedUntil;
     public void OnConsumedItem() => m_fedUntil = Now() + m_fedDuration;
+    // The game's own use of an item on a creature (putting on a saddle) is not part of this stand-in.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => (m_character != null ? m_character.GetHoverName() : m_name) + (IsTamed() ? " (tame)" : string.Empty);
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -30,7 +30,7 @@ public static class Program
 
 public sealed class GameHost
 {
-    public const string Help = "Host commands: spawn <prefab> [x z], step [frames], quit; anything else goes to the game console.";
+    public const string Help = "Host commands: spawn <prefab> [x z], give <item> [count], feed <item>, state, step [frames], quit; anything else goes to the game console.";
     public readonly string Folder;
     public GameObject PrefabHolder { get; private set; }
     public Player Player { get; private set; }
@@ -158,6 +158,17 @@ public sealed class GameHost
             case "spawn":
                 Vector3 at = words.Length >= 4 ? new Vector3(float.Parse(words[2]), 0f, float.Parse(words[3])) : Player.transform.position + Vector3.forward * 2f;
                 return Spawn(words.Length > 1 ? words[1] : string.Empty, at) is GameObject spawned ? "Spawned " + spawned.name + " at " + at : "No such prefab.";
+            case "give":
+                return Give(words.Length > 1 ? words[1] : string.Empty, words.Length > 2 ? int.Parse(words[2]) : 1) ? "Gave " + line.Substring(5) : "No such item.";
+            case "feed":
+                ItemDrop.ItemData food = Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == (words.Length > 1 ? words[1] : string.Empty));
+                Character target = Nearest();
+                if (food == null || target == null) return "Nothing to feed, or nobody near.";
+                Hover(target.gameObject);
+                Player.UseItem(Player.GetInventory(), food, false);
+                return State();
+            case "state":
+                return State();
             case "step":
                 Step(words.Length > 1 ? int.Parse(words[1]) : 1);
                 return "Time " + Time.time.ToString("F2");
@@ -166,6 +177,31 @@ public sealed class GameHost
                 if (!Terminal.TryRunCommand(line)) return "Unknown command. " + Help;
                 return string.Join(Environment.NewLine, Terminal.m_chatBuffer.Skip(before));
         }
+    }
+
+    public bool Give(string itemName, int count)
+    {
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(itemName);
+        if (prefab == null) return false;
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_stack = count;
+        item.m_dropPrefab = prefab;
+        return Player.GetInventory().AddItem(item);
+    }
+
+    // The creature nearest the player, which the game would show under the crosshair.
+    public Character Nearest() => Character.GetAllCharacters().Where(c => c && c != Player && c.gameObject.activeInHierarchy)
+        .OrderBy(c => Vector3.Distance(c.transform.position, Player.transform.position)).FirstOrDefault();
+
+    public void Hover(GameObject target) => typeof(Player).GetField("m_hovering", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(Player, target);
+
+    public string State()
+    {
+        Character target = Nearest();
+        Tameable tameable = target ? target.GetComponent<Tameable>() : null;
+        string creature = tameable == null ? "No creature near." : $"{target.name}: tamed {target.IsTamed()}, hungry {tameable.IsHungry()}, fedDuration {tameable.m_fedDuration}, tamingTime {tameable.m_tamingTime}, level {target.GetLevel()}.";
+        string items = string.Join(", ", Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab?.name + " x" + i.m_stack));
+        return creature + " Inventory: " + items + ". Last message: " + Player.LastMessage;
     }
 
     public void Stop() => UnityEngine.Object.Destroy(PluginObject);
