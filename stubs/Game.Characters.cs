@@ -44,7 +44,7 @@ public class Character : MonoBehaviour
     public int GetLevel() => m_level;
     public void SetLevel(int level) => m_level = Math.Max(1, level);
     public bool IsTamed() => m_tamed;
-    public void SetTamed(bool tamed) => m_tamed = tamed;
+    public void SetTamed(bool tamed) { m_tamed = tamed; m_nview?.GetZDO()?.Set(ZDOVars.s_tamed, tamed); }
     public float GetMaxHealth() => m_maxHealth < 0f ? m_health : m_maxHealth;
     public void SetMaxHealth(float health) => m_maxHealth = health;
     public float GetHealth() => m_currentHealth < 0f ? GetMaxHealth() : m_currentHealth;

@@ -1,5 +1,5 @@
 // Stand-in for the game's networking classes (ZPackage, ZDOID, ZDO, ZDOMan, ZNet, ZNetPeer, ZNetView, ZNetScene,
-// ZRoutedRpc, ZSyncTransform, ZInput), which can't be had here. One process hosts both sides: calls are delivered locally.
+// ZRoutedRpc, ZSyncTransform, ZInput), which can't be had here. One process hosts both sides: calls are delivered locally, a package as a fresh copy read from its start.
 // Private fields keep the game's names, since the mod reads them by reflection.
 using System;
 using System.Collections;
@@ -262,7 +262,7 @@ public class ZNetView : MonoBehaviour
     private void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, gameObject.name.GetStableHashCode());
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, gameObject.name.Replace("(Clone)", string.Empty).GetStableHashCode());
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
     public ZDO GetZDO() => m_zdo;
@@ -326,7 +326,7 @@ public class ZRoutedRpc
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         if (targetPeerID != Everybody && targetPeerID != m_id && targetPeerID != m_serverId) return;
-        if (m_functions[methodName.GetStableHashCode()] is Action<long, object[]> handler) handler(m_id, parameters);
+        if (m_functions[methodName.GetStableHashCode()] is Action<long, object[]> handler) handler(m_id, parameters.Select(p => p is ZPackage sent ? new ZPackage(sent.GetArray()) : p).ToArray());
     }
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
 }
