@@ -61,13 +61,16 @@ public class CompatibilityTests
             Equip(player, bucket);
             Traverse.Create(player).Field("m_hovering").SetValue(lox);
 
-            ZInput.SetButton(CuisineStandIn.Key.ToString(), true);
-            host.Step(1);
-            ZInput.SetButton(CuisineStandIn.Key.ToString(), false);
-
+            PressMilkingKey(host);
             Assert.Equal(5, player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == "$VC_LoxMilk").Sum(i => i.m_stack));
             Assert.StartsWith("1|", loxZdo.GetString("flg.vc.milk.v1"));
             Assert.Equal(0, CuisineStandIn.LocalMilkings);
+
+            // The server refuses a second milking while the stored cooldown runs.
+            host.Step(1, 1f);
+            PressMilkingKey(host);
+            Assert.Equal(5, player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == "$VC_LoxMilk").Sum(i => i.m_stack));
+            Assert.Equal(FeedLocalization.Format("$flg_cuisine_milk_cooldown"), player.LastMessage);
         }
         finally
         {
@@ -79,6 +82,13 @@ public class CompatibilityTests
             CuisineStandIn.Unload(cuisine);
             host.StartPlugin();
         }
+    }
+
+    private static void PressMilkingKey(GameHost host)
+    {
+        ZInput.SetButton(CuisineStandIn.Key.ToString(), true);
+        host.Step(1);
+        ZInput.SetButton(CuisineStandIn.Key.ToString(), false);
     }
 
     [Fact]
@@ -100,29 +110,56 @@ public class CompatibilityTests
         }
     }
 
+    private static bool TraceHooked() =>
+        Harmony.GetAllPatchedMethods().Any(m => Harmony.GetPatchInfo(m).Owners.Contains("zenritor.FeedLikeGrandma.OrbDiagnostics.Builtin"));
+
+    private static bool ServerReportOn() =>
+        Traverse.Create(typeof(TamingOrbSystem)).Type("OrbServerReport").Field("_enabled").GetValue<bool>();
+
     [Fact]
     public void OrbDiagnosticsSettingSwitchesTheClientTraceAndTheServerReportAtRunTime()
     {
         ConfigEntry<FeedLikeGrandmaPlugin.Toggle> setting = FeedLikeGrandmaPlugin.OrbDiagnostics;
-        Traverse serverReport = Traverse.Create(typeof(TamingOrbSystem)).Type("OrbServerReport").Field("_enabled");
-        bool TraceHooked() => Harmony.GetAllPatchedMethods().Any(m => Harmony.GetPatchInfo(m).Owners.Contains("zenritor.FeedLikeGrandma.OrbDiagnostics.Builtin"));
         try
         {
             setting.Value = FeedLikeGrandmaPlugin.Toggle.On;
             _game.Host.Step(2);
             Assert.True(GameFixture.Logged("Orb diagnostics On: use the affected Orb normally"));
             Assert.True(TraceHooked());
-            Assert.True(serverReport.GetValue<bool>());
+            Assert.True(ServerReportOn());
 
             setting.Value = FeedLikeGrandmaPlugin.Toggle.Off;
             _game.Host.Step(2);
             Assert.False(TraceHooked());
-            Assert.False(serverReport.GetValue<bool>());
+            Assert.False(ServerReportOn());
         }
         finally
         {
             setting.Value = FeedLikeGrandmaPlugin.Toggle.Off;
             _game.Host.Step(2);
+        }
+    }
+
+    [Fact]
+    public void StandaloneOrbDiagnosticPlugInsKeepTheBuiltInTraceAndReportOffWithAWarningEach()
+    {
+        string[] standalone = { "zenritor.FeedLikeGrandma.OrbDiagnostics", "zenritor.FeedLikeGrandma.OrbServerDiagnostics" };
+        foreach (string guid in standalone) Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, guid, "1.0.0") };
+        try
+        {
+            Restart();
+            FeedLikeGrandmaPlugin.OrbDiagnostics.Value = FeedLikeGrandmaPlugin.Toggle.On;
+            _game.Host.Step(2);
+            Assert.True(GameFixture.Logged("Built-in Orb client diagnostics disabled because the standalone OrbDiagnostics DLL is installed."));
+            Assert.True(GameFixture.Logged("Built-in Orb server diagnostics skipped: standalone OrbServerDiagnostics is installed."));
+            Assert.False(TraceHooked());
+            Assert.False(ServerReportOn());
+        }
+        finally
+        {
+            FeedLikeGrandmaPlugin.OrbDiagnostics.Value = FeedLikeGrandmaPlugin.Toggle.Off;
+            foreach (string guid in standalone) Chainloader.PluginInfos.Remove(guid);
+            Restart();
         }
     }
 
