@@ -24,12 +24,19 @@ public class CompatibilityTests
 
     private static ItemDrop.ItemData Item(GameHost host, string name)
     {
-        if (ObjectDB.instance.GetItemPrefab(name) == null)
-        {
-            host.AddItem(name, "$" + name, 10);
-            ObjectDB.instance.UpdateRegisters();
-        }
-        return ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.Clone();
+        GameObject prefab = host.AddItem(name, "$" + name, 10);
+        ObjectDB.instance.UpdateRegisters();
+        return prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+    }
+
+    private static void RemovePrefab(string name)
+    {
+        GameObject prefab = ZNetScene.instance.GetPrefab(name);
+        ObjectDB.instance.m_items.Remove(prefab);
+        ObjectDB.instance.UpdateRegisters();
+        ZNetScene.instance.m_prefabs.Remove(prefab);
+        Traverse.Create(ZNetScene.instance).Field<Dictionary<int, GameObject>>("m_namedPrefabs").Value.Remove(name.GetStableHashCode());
+        Object.Destroy(prefab);
     }
 
     // What the game's equip does: the hand item on the player and in the player's ZDO.
@@ -48,7 +55,7 @@ public class CompatibilityTests
         Player player = host.Player;
         ItemDrop.ItemData bucket = Item(host, "VC_MilkinBucket");
         Item(host, "VC_LoxMilk");
-        if (ZNetScene.instance.GetPrefab("Lox") == null) host.AddCreature("Lox", "$enemy_lox");
+        host.AddCreature("Lox", "$enemy_lox");
         GameObject cuisine = CuisineStandIn.Load();
         GameObject lox = host.Spawn("Lox", player.transform.position + Vector3.right);
         try
@@ -80,6 +87,7 @@ public class CompatibilityTests
             ZNetScene.instance.Destroy(lox);
             host.Stop();
             CuisineStandIn.Unload(cuisine);
+            foreach (string prefab in new[] { "Lox", "VC_MilkinBucket", "VC_LoxMilk" }) RemovePrefab(prefab);
             host.StartPlugin();
         }
     }
