@@ -922,9 +922,9 @@ namespace FeedLikeGrandma
         /// Runs first, so a restricted toggle skips BetterRiding's prefix before it reads the key.
         /// </summary>
         [HarmonyPriority(Priority.First)]
-        private static bool Prefix(Player __instance, ref bool jump)
+        private static bool Prefix(Player __0, ref bool jump)
         {
-            return FeedDragonFlightRestrictionSystem.BlockFlightToggleIfRestricted(__instance, ref jump);
+            return FeedDragonFlightRestrictionSystem.BlockFlightToggleIfRestricted(__0, ref jump);
         }
     }
 
@@ -942,9 +942,9 @@ namespace FeedLikeGrandma
         }
 
         [HarmonyPriority(Priority.First)]
-        private static bool Prefix(Player __instance)
+        private static bool Prefix(Player __0)
         {
-            return FeedDragonFlightRestrictionSystem.AllowBetterRidingPlayerUpdate(__instance);
+            return FeedDragonFlightRestrictionSystem.AllowBetterRidingPlayerUpdate(__0);
         }
     }
 

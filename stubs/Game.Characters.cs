@@ -95,16 +95,26 @@ public class Player : Humanoid
             if (player != null && Vector3.Distance(player.transform.position, point) < range) players.Add(player);
     }
 
+    // The inventory reports its changes to its player, as Humanoid's Awake hooks them up in the game.
+    private void Awake() => m_inventory.m_onChanged = OnInventoryChanged;
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update() { if (!s_players.Contains(this)) s_players.Add(this); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void PlayerAttackInput(float dt) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge) => m_crouching = crouch;
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
+    {
+        m_crouching = crouch;
+        if (m_doodadController is Sadle saddle) saddle.ApplyControlls(movedir, transform.forward, run, autoRun, blockHold);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartDoodadControl(IDoodadController shipControl) => m_doodadController = shipControl;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StopDoodadControl() => m_doodadController = null;
+    public void StopDoodadControl()
+    {
+        if (m_doodadController is Sadle saddle) saddle.OnUseStop(this);
+        m_doodadController = null;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnInventoryChanged() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -154,6 +164,7 @@ public class BaseAI : MonoBehaviour
     private ZSyncAnimation m_animator;
     private bool m_alerted;
     private readonly DateTime m_spawnTime = DateTime.UtcNow;
+    protected void Awake() => m_tamable = GetComponent<Tameable>();
     public bool IsAlerted() => m_alerted;
     public void SetAlerted(bool alert) => m_alerted = alert;
     public TimeSpan GetTimeSinceSpawned() => DateTime.UtcNow - m_spawnTime;
@@ -283,6 +294,28 @@ public class Sadle : MonoBehaviour, IDoodadController
     private float m_riderSkill;
     private bool m_localUser;
 
+    // The saddle sits on its creature and shares the creature's network object.
+    private void Awake()
+    {
+        m_nview = GetComponentInParent<ZNetView>();
+        m_character = GetComponentInParent<Character>();
+        m_tambable = GetComponentInParent<Tameable>();
+    }
+
+    // Riding goes on each frame while a local player holds the saddle.
+    private void Update() { if (m_localUser) UpdateRiding(Time.deltaTime); }
+
+    // A player takes the reins; the local player rides on this peer.
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (!(character is Player player) || player.IsRiding()) return false;
+        m_localUser = player == Player.m_localPlayer;
+        player.StartDoodadControl(this);
+        return true;
+    }
+
+    public void OnUseStop(Player player) { if (player == Player.m_localPlayer) m_localUser = false; }
+
     public Character GetCharacter() => m_character ?? (m_character = GetComponentInParent<Character>());
     public float GetStamina() => m_stamina < 0f ? m_maxStamina : m_stamina;
     public float GetMaxStamina() => m_maxStamina;
@@ -309,6 +342,8 @@ public class Sadle : MonoBehaviour, IDoodadController
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
     {
+        // Speed 0 stands, 1 walks, 2 runs.
+        m_speed = moveDir.magnitude > 0f ? (run ? 2 : 1) : 0;
         if (run && moveDir.magnitude > 0f) UseStamina(m_runStaminaDrain * 0.02f);
     }
 }

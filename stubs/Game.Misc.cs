@@ -19,13 +19,15 @@ public class GameCamera : MonoBehaviour
         m_camera = GetComponent<Camera>();
     }
 
-    // Levels the camera when a player is given; a tilt is only kept while there is none.
+    private void LateUpdate() => ApplyCameraTilt(Player.m_localPlayer, Time.deltaTime);
+
+    // Tilts the camera with the player's body, so a mount's lean reaches the view.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ApplyCameraTilt(Player player, float dt)
     {
         if (player == null) return;
-        m_tilt = Quaternion.identity;
-        transform.rotation = transform.rotation * m_tilt;
+        m_tilt = player.transform.rotation;
+        transform.rotation = m_tilt;
     }
 }
 

@@ -7,6 +7,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using FeedLikeGrandma;
 using UnityEngine;
@@ -30,7 +31,7 @@ public static class Program
 
 public sealed class GameHost
 {
-    public const string Help = "Host commands: spawn <prefab> [x z], step [frames], quit; anything else goes to the game console.";
+    public const string Help = "Host commands: spawn <prefab> [x z], step [frames], mount <prefab>, ride [frames] [run|jump|<held key>], biome <name>, dismount, quit; anything else goes to the game console.";
     public readonly string Folder;
     public GameObject PrefabHolder { get; private set; }
     public Player Player { get; private set; }
@@ -61,12 +62,14 @@ public sealed class GameHost
         AddItem("RawMeat", "$item_meat_raw", 50);
         AddCreature("Boar", "$enemy_boar");
         AddCreature("Wolf", "$enemy_wolf");
+        AddCreature("Dragon", "$enemy_dragon");
         world.GetComponent<ObjectDB>().UpdateRegisters();
 
         GameObject playerObject = new GameObject("Player", typeof(ZNetView), typeof(Player));
         Player = playerObject.GetComponent<Player>();
         Player.m_localPlayer = Player;
 
+        LoadPlugins();
         StartPlugin();
     }
 
@@ -77,6 +80,18 @@ public sealed class GameHost
         FeedLikeGrandmaPlugin plugin = PluginObject.AddComponent<FeedLikeGrandmaPlugin>();
         BepInEx.Bootstrap.Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
         Step(1);
+    }
+
+    // The loader's part for other plug-ins in the plug-in folder: each is started and listed, before this one.
+    private static void LoadPlugins()
+    {
+        if (!Directory.Exists(Paths.PluginPath)) return;
+        foreach (string path in Directory.GetFiles(Paths.PluginPath, "*.dll"))
+        foreach (Type type in Assembly.LoadFrom(path).GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract))
+        {
+            BaseUnityPlugin plugin = (BaseUnityPlugin)new GameObject(type.Name).AddComponent(type);
+            BepInEx.Bootstrap.Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
+        }
     }
 
     public GameObject AddItem(string name, string token, int maxStack)
@@ -161,12 +176,53 @@ public sealed class GameHost
             case "step":
                 Step(words.Length > 1 ? int.Parse(words[1]) : 1);
                 return "Time " + Time.time.ToString("F2");
+            case "mount":
+                return Mount(words.Length > 1 ? words[1] : "Boar") != null ? RideState() : "No such prefab.";
+            case "ride":
+                return Ride(words.Length > 1 ? int.Parse(words[1]) : 10, words.Length > 2 ? words[2] : string.Empty);
+            case "biome":
+                Player.AddKnownBiome(new BiomeSector { Biome = Enum.Parse<Heightmap.Biome>(words[1], true) });
+                return "Biome " + Player.GetCurrentBiome() + ". " + RideState();
+            case "dismount":
+                Player.StopDoodadControl();
+                return RideState();
             default:
                 int before = Terminal.m_chatBuffer.Count;
                 if (!Terminal.TryRunCommand(line)) return "Unknown command. " + Help;
                 return string.Join(Environment.NewLine, Terminal.m_chatBuffer.Skip(before));
         }
     }
+
+    // A tame creature of the prefab with a saddle on, which the local player mounts.
+    public Sadle Mount(string prefabName)
+    {
+        GameObject mount = Spawn(prefabName, Player.transform.position + Vector3.forward * 2f);
+        if (mount == null) return null;
+        mount.GetComponent<Character>().SetTamed(true);
+        GameObject saddleObject = new GameObject("Saddle");
+        saddleObject.transform.SetParent(mount.transform, false);
+        Sadle saddle = saddleObject.AddComponent<Sadle>();
+        mount.GetComponent<Tameable>().m_saddle = saddle;
+        saddle.Interact(Player, false, false);
+        return saddle;
+    }
+
+    // Frames of riding forward, walking or running, with a jump or a key held in each.
+    public string Ride(int frames, string how)
+    {
+        ZInput.SetButton(how, true);
+        for (int i = 0; i < frames; i++)
+        {
+            Player.SetControls(Vector3.forward, false, false, false, false, false, false, how == "jump", false, how == "run", false, false);
+            Step(1);
+        }
+        ZInput.SetButton(how, false);
+        return RideState();
+    }
+
+    public string RideState() => Player.GetDoodadController() is Sadle saddle
+        ? $"Riding {saddle.GetCharacter().name}: stamina {saddle.GetStamina():F1}/{saddle.GetMaxStamina():F0}, flying {saddle.GetCharacter().m_flying}. {Player.LastMessage}"
+        : "Not riding. " + Player.LastMessage;
 
     public void Stop() => UnityEngine.Object.Destroy(PluginObject);
 }
