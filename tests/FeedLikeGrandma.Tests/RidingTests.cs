@@ -36,12 +36,13 @@ public class RidingTests
             _game.Host.Player.transform.rotation = Quaternion.Euler(0f, 0f, 20f);
             _game.Host.Step(1);
             Assert.True(camera.transform.rotation == Quaternion.identity);
+            _game.Host.Player.StopDoodadControl();
+            _game.Host.Step(1);
+            Assert.True(camera.transform.rotation == Quaternion.Euler(0f, 0f, 20f));
         }
         finally
         {
             Dismount(saddle);
-            _game.Host.Step(1);
-            Assert.True(camera.transform.rotation == Quaternion.Euler(0f, 0f, 20f));
             _game.Host.Player.transform.rotation = Quaternion.identity;
             UnityEngine.Object.Destroy(camera);
             GameCamera.instance = null;
@@ -68,6 +69,7 @@ public class RidingTests
         }
         finally
         {
+            inventory.GetAllItems().RemoveAll(i => i.m_shared == stone.m_shared);
             Dismount(saddle);
         }
     }
