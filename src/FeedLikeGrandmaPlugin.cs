@@ -256,6 +256,7 @@ namespace FeedLikeGrandma
                 return;
             FeedBarrelDropProtection.Initialize();
             FeedAzuAutoStoreCompatibility.Initialize();
+            RegisterPersistentPrefabsNow();
             // Only the presence of the standalone plugins is checked. They remain active alongside
             // the built-in diagnostics, hence the warning.
             _legacyOrbServerDiagnostics = Chainloader.PluginInfos.ContainsKey("zenritor.FeedLikeGrandma.OrbServerDiagnostics");

@@ -112,6 +112,7 @@ public class Player : Humanoid
     public IDoodadController GetDoodadController() => m_doodadController;
     public bool IsRiding() => m_doodadController is Sadle;
     public long GetPlayerID() => m_playerID;
+    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_name = name; }
     public GameObject GetHoverObject() => m_hovering;
     public Character GetHoverCreature() => m_hoveringCreature;
     public bool IsCrouching() => m_crouching;

@@ -287,7 +287,11 @@ public class Piece : MonoBehaviour
     private long m_creator;
 
     public long GetCreator() => m_creator;
-    public void SetCreator(long uid) => m_creator = uid;
+    public void SetCreator(long uid)
+    {
+        m_creator = uid;
+        GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
+    }
 
     [Serializable]
     public class Requirement

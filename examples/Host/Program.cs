@@ -30,12 +30,13 @@ public static class Program
 
 public sealed class GameHost
 {
-    public const string Help = "Host commands: spawn <prefab> [x z], step [frames], quit; anything else goes to the game console.";
+    public const string Help = "Host commands: spawn <prefab> [x z], place <piece> [x z], fill <item> [count] (the last placed container), step [frames], quit; anything else goes to the game console.";
     public readonly string Folder;
     public GameObject PrefabHolder { get; private set; }
     public Player Player { get; private set; }
     public Terminal Terminal { get; private set; }
     public GameObject PluginObject { get; private set; }
+    public GameObject Placed { get; private set; }
 
     public GameHost(string folder)
     {
@@ -61,11 +62,13 @@ public sealed class GameHost
         AddItem("RawMeat", "$item_meat_raw", 50);
         AddCreature("Boar", "$enemy_boar");
         AddCreature("Wolf", "$enemy_wolf");
+        AddBarrelParts();
         world.GetComponent<ObjectDB>().UpdateRegisters();
 
         GameObject playerObject = new GameObject("Player", typeof(ZNetView), typeof(Player));
         Player = playerObject.GetComponent<Player>();
         Player.m_localPlayer = Player;
+        Player.SetPlayerID(1L, "Host");
 
         StartPlugin();
     }
@@ -98,6 +101,28 @@ public sealed class GameHost
         prefab.GetComponent<Character>().m_name = token;
         ZNetScene.instance.AddPrefab(prefab);
         return prefab;
+    }
+
+    // The feed barrel's world: its recipe's items, the hammer's piece table, a workbench, and the art its bundle holds.
+    public void AddBarrelParts()
+    {
+        foreach (string item in new[] { "BarrelRings", "Ectoplasm", "RoundLog", "ElderBark" }) AddItem(item, "$item_" + item.ToLowerInvariant(), 50);
+        GameObject hammer = AddItem("Hammer", "$item_hammer", 1);
+        hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
+        ZNetScene.instance.AddPrefab(Prefab("piece_workbench", typeof(ZNetView), typeof(CraftingStation)));
+        GameObject barrel = Prefab("FLG_FeedBarrel", typeof(ZNetView), typeof(Piece), typeof(Container), typeof(WearNTear));
+        GameObject body = new GameObject("new", typeof(BoxCollider), typeof(MeshFilter), typeof(MeshRenderer));
+        body.transform.SetParent(barrel.transform, false);
+        barrel.GetComponent<WearNTear>().m_new = body;
+        foreach (string asset in new[] { "flg_feedbarrel", "flg_feedbarrel_server" }) AssetBundle.Register("FeedLikeGrandma.ElderBarrel", asset, barrel);
+    }
+
+    // A piece the local player places, as building does: the prefab, then its creator.
+    public GameObject Place(string prefabName, Vector3 position)
+    {
+        GameObject placed = Spawn(prefabName, position);
+        if (placed && placed.GetComponent<Piece>() is Piece piece) piece.SetCreator(Player.GetPlayerID());
+        return placed;
     }
 
     // A prefab lies under the inactive holder, so its scripts stay asleep until it is instantiated.
@@ -158,6 +183,16 @@ public sealed class GameHost
             case "spawn":
                 Vector3 at = words.Length >= 4 ? new Vector3(float.Parse(words[2]), 0f, float.Parse(words[3])) : Player.transform.position + Vector3.forward * 2f;
                 return Spawn(words.Length > 1 ? words[1] : string.Empty, at) is GameObject spawned ? "Spawned " + spawned.name + " at " + at : "No such prefab.";
+            case "place":
+                Vector3 spot = words.Length >= 4 ? new Vector3(float.Parse(words[2]), 0f, float.Parse(words[3])) : Player.transform.position + Vector3.forward * 2f;
+                return (Placed = Place(words.Length > 1 ? words[1] : string.Empty, spot)) ? "Placed " + Placed.name + " at " + spot : "No such prefab.";
+            case "fill":
+                GameObject item = words.Length > 1 ? ObjectDB.instance.GetItemPrefab(words[1]) : null;
+                if (!item || !Placed || !Placed.GetComponent<Container>()) return "Usage: place a container, then fill <item> [count].";
+                ItemDrop.ItemData stack = item.GetComponent<ItemDrop>().m_itemData.Clone();
+                stack.m_stack = words.Length > 2 ? int.Parse(words[2]) : 1;
+                Placed.GetComponent<Container>().GetInventory().AddItem(stack);
+                return Placed.name + " holds " + Placed.GetComponent<Container>().GetInventory().NrOfItems() + " stacks.";
             case "step":
                 Step(words.Length > 1 ? int.Parse(words[1]) : 1);
                 return "Time " + Time.time.ToString("F2");
