@@ -19,6 +19,8 @@ public class ItemDrop : MonoBehaviour
     public ItemData m_itemData = new ItemData();
 
     private void Awake() => s_instances.Add(this);
+    // A drop that has landed merges nearby drops of its item into itself.
+    private void Start() => AutoStackItems();
     private void OnDestroy() => s_instances.Remove(this);
 
     public class ItemData
@@ -238,6 +240,13 @@ public class Container : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
+        if (TryGetComponent(out WearNTear wear)) wear.m_onDestroyed += OnDestroyed;
+    }
+
+    // A destroyed container's owner drops what it held.
+    private void OnDestroyed()
+    {
+        if (m_nview != null && m_nview.IsOwner()) DropAllItems();
     }
 
     public Inventory GetInventory() => m_inventory ??= new Inventory(m_name, m_bkg, m_width, m_height);
@@ -384,6 +393,14 @@ public class WearNTear : MonoBehaviour
     public GameObject m_new;
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_destroyedEffect = new EffectList();
+    public Action m_onDestroyed;
+
+    // A piece broken or torn down: its parts react, then it leaves the world.
+    public void Destroy()
+    {
+        m_onDestroyed?.Invoke();
+        ZNetScene.instance.Destroy(gameObject);
+    }
 }
 
 public class HotkeyBar : MonoBehaviour

@@ -30,7 +30,7 @@ public static class Program
 
 public sealed class GameHost
 {
-    public const string Help = "Host commands: spawn <prefab> [x z], place <piece> [x z], fill <item> [count] (the last placed container), step [frames], quit; anything else goes to the game console.";
+    public const string Help = "Host commands: spawn <prefab> [x z], place <piece> [x z], fill <item> [count] (the last placed container), look (items and creatures near it), step [frames], quit; anything else goes to the game console.";
     public readonly string Folder;
     public GameObject PrefabHolder { get; private set; }
     public Player Player { get; private set; }
@@ -125,6 +125,10 @@ public sealed class GameHost
         return placed;
     }
 
+    // Live scripts of a kind within range of a point, as a player looking around sees them.
+    public IEnumerable<T> Around<T>(Vector3 at, float range) where T : MonoBehaviour =>
+        Running().OfType<T>().Where(t => Vector3.Distance(t.transform.position, at) <= range);
+
     // A prefab lies under the inactive holder, so its scripts stay asleep until it is instantiated.
     private GameObject Prefab(string name, params Type[] components)
     {
@@ -193,6 +197,10 @@ public sealed class GameHost
                 stack.m_stack = words.Length > 2 ? int.Parse(words[2]) : 1;
                 Placed.GetComponent<Container>().GetInventory().AddItem(stack);
                 return Placed.name + " holds " + Placed.GetComponent<Container>().GetInventory().NrOfItems() + " stacks.";
+            case "look":
+                Vector3 here = Placed ? Placed.transform.position : Player.transform.position;
+                return string.Join(Environment.NewLine, Around<ItemDrop>(here, 10f).Select(d => "item " + d.name + " x" + d.m_itemData.m_stack)
+                    .Concat(Around<Tameable>(here, 10f).Select(t => "creature " + t.name + (t.IsHungry() ? " hungry" : " fed"))));
             case "step":
                 Step(words.Length > 1 ? int.Parse(words[1]) : 1);
                 return "Time " + Time.time.ToString("F2");

@@ -22,4 +22,40 @@ public class BarrelTests
         Container container = prefab.GetComponent<Container>();
         Assert.Equal((6, 2), (container.m_width, container.m_height));
     }
+
+    [Fact]
+    public void DropsFromABrokenBarrelAreMarkedAndStackingNeverTakesThem()
+    {
+        Vector3 at = new Vector3(-40f, 0f, -40f);
+        GameObject barrel = Barrel(at, "Raspberry", 5);
+        barrel.GetComponent<WearNTear>().Destroy();
+        ItemDrop loose = ItemDrop.DropItem(Item("Raspberry", 1), 1, at + Vector3.up, Quaternion.identity);
+        _game.Host.Step(2);
+        ItemDrop[] drops = _game.Host.Around<ItemDrop>(at, 3f).ToArray();
+        try
+        {
+            ItemDrop dropped = Assert.Single(drops, d => d != loose);
+            Assert.True(FeedBarrelDropProtection.IsProtected(dropped));
+            Assert.False(FeedBarrelDropProtection.IsProtected(loose));
+            Assert.Equal((5, 1), (dropped.m_itemData.m_stack, loose.m_itemData.m_stack));
+        }
+        finally
+        {
+            foreach (ItemDrop drop in drops) ZNetScene.instance.Destroy(drop.gameObject);
+        }
+    }
+
+    private GameObject Barrel(Vector3 at, string food, int count)
+    {
+        GameObject barrel = _game.Host.Place(FeedBarrelSystem.PrefabName, at);
+        barrel.GetComponent<Container>().GetInventory().AddItem(Item(food, count));
+        return barrel;
+    }
+
+    private static ItemDrop.ItemData Item(string name, int count)
+    {
+        ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_stack = count;
+        return item;
+    }
 }
