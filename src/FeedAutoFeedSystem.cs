@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 
 namespace FeedLikeGrandma
@@ -438,6 +439,27 @@ namespace FeedLikeGrandma
             // equal to the set of valid registrations.
             RegisteredFeedContainers.RemoveAll(container =>
                 !IsContainerAlive(container) || !FeedBarrelSystem.IsFeedBarrel(container));
+        }
+
+        [HarmonyPatch(typeof(Container), "Awake")]
+        private static class ContainerAwakePatch
+        {
+            private static void Postfix(Container __instance) => RegisterContainer(__instance);
+        }
+
+        /// <summary>
+        /// When a creature finds no food on the ground, the nearest barrel drops one for it, unless
+        /// the AzuAutoStore bridge pauses dispensing.
+        /// </summary>
+        [HarmonyPatch(typeof(MonsterAI), "FindClosestConsumableItem")]
+        private static class FindClosestConsumableItemPatch
+        {
+            private static void Postfix(MonsterAI __instance, float maxRange, ref ItemDrop __result)
+            {
+                if (__result == null && FeedAzuAutoStoreCompatibility.CanDispense(out _) &&
+                    TryFindClosestConsumableFromFeedBarrel(__instance, maxRange, out ItemDrop consumable))
+                    __result = consumable;
+            }
         }
     }
 }

@@ -165,6 +165,61 @@ public class BaseAI : MonoBehaviour
 public class MonsterAI : BaseAI
 {
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+    public float m_consumeRange = 1f;
+    public float m_consumeSearchRange = 5f;
+    public float m_consumeSearchInterval = 10f;
+    public Action<ItemDrop> m_onConsumedItem;
+    private ItemDrop m_consumeTarget;
+    private float m_consumeSearchTimer;
+    private const float WalkSpeed = 2f;
+
+    private void Update() => UpdateConsumeItem(Time.deltaTime);
+
+    // Now and then a creature that isn't fed looks for food it eats; it walks to the food and eats one.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool UpdateConsumeItem(float dt)
+    {
+        if (m_consumeItems == null || m_consumeItems.Count == 0) return false;
+        m_consumeSearchTimer += dt;
+        if (m_consumeSearchTimer > m_consumeSearchInterval)
+        {
+            m_consumeSearchTimer = 0f;
+            Tameable tameable = GetComponent<Tameable>();
+            if (tameable != null && !tameable.IsHungry()) return false;
+            m_consumeTarget = FindClosestConsumableItem(m_consumeSearchRange);
+        }
+        if (!m_consumeTarget) return false;
+        Vector3 way = m_consumeTarget.transform.position - transform.position;
+        way.y = 0f;
+        if (way.magnitude > m_consumeRange)
+        {
+            transform.position += way.normalized * Mathf.Min(WalkSpeed * dt, way.magnitude);
+            return true;
+        }
+        ItemDrop eaten = m_consumeTarget;
+        m_consumeTarget = null;
+        m_onConsumedItem?.Invoke(eaten);
+        if (--eaten.m_itemData.m_stack > 0) eaten.Save();
+        else ZNetScene.instance.Destroy(eaten.gameObject);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private ItemDrop FindClosestConsumableItem(float maxRange)
+    {
+        ItemDrop closest = null;
+        foreach (ItemDrop drop in ItemDrop.s_instances)
+        {
+            float distance = Vector3.Distance(drop.transform.position, transform.position);
+            if (distance > maxRange || !CanConsume(drop.m_itemData)) continue;
+            closest = drop;
+            maxRange = distance;
+        }
+        return closest;
+    }
+
+    public bool CanConsume(ItemDrop.ItemData item) =>
+        m_consumeItems.Exists(food => food != null && food.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class Tameable : MonoBehaviour
@@ -191,6 +246,7 @@ public class Tameable : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         m_character = GetComponent<Character>();
         if (m_startsTamed && m_character != null) m_character.SetTamed(true);
+        if (TryGetComponent(out MonsterAI monsterAI)) monsterAI.m_onConsumedItem += _ => OnConsumedItem();
     }
     public bool IsTamed() => m_character != null && m_character.IsTamed();
     public bool IsHungry() => Now() >= m_fedUntil;

@@ -15,7 +15,7 @@ public struct Vector2i
 
 public class ItemDrop : MonoBehaviour
 {
-    private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
+    internal static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
 
     private void Awake() => s_instances.Add(this);
@@ -236,6 +236,7 @@ public class Container : MonoBehaviour
     private Inventory m_inventory;
     private bool m_inUse;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();

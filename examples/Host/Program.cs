@@ -103,7 +103,7 @@ public sealed class GameHost
         return prefab;
     }
 
-    // The feed barrel's world: its recipe's items, the hammer's piece table, a workbench, and the art its bundle holds.
+    // The feed barrel's world: its recipe's items, the hammer's piece table, a workbench, the art its bundle holds, and ground for its food.
     public void AddBarrelParts()
     {
         foreach (string item in new[] { "BarrelRings", "Ectoplasm", "RoundLog", "ElderBark" }) AddItem(item, "$item_" + item.ToLowerInvariant(), 50);
@@ -115,6 +115,9 @@ public sealed class GameHost
         body.transform.SetParent(barrel.transform, false);
         barrel.GetComponent<WearNTear>().m_new = body;
         foreach (string asset in new[] { "flg_feedbarrel", "flg_feedbarrel_server" }) AssetBundle.Register("FeedLikeGrandma.ElderBarrel", asset, barrel);
+        GameObject ground = new GameObject("Ground", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("terrain") };
+        ground.GetComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);
+        ground.GetComponent<BoxCollider>().center = Vector3.down * 0.5f;
     }
 
     // A piece the local player places, as building does: the prefab, then its creator.

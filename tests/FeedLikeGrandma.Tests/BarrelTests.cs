@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using AzuAutoStore;
 using AzuAutoStore.Managers;
@@ -12,6 +13,7 @@ using Xunit;
 [Collection("Game")]
 public class BarrelTests
 {
+    private const string BoarRule = "Boar:\n  consumeItems:\n    - Raspberry\n  tame: [45, 900, false, true]\n";
     private readonly GameFixture _game;
     public BarrelTests(GameFixture game) => _game = game;
 
@@ -27,6 +29,30 @@ public class BarrelTests
         Assert.Equal(new[] { "BarrelRings:1", "Ectoplasm:3", "RoundLog:6", "ElderBark:9" }, piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
         Container container = prefab.GetComponent<Container>();
         Assert.Equal((6, 2), (container.m_width, container.m_height));
+    }
+
+    [Fact]
+    public void AFilledBarrelFeedsAHungryTameCreatureNearIt()
+    {
+        Vector3 at = new Vector3(-80f, 0f, 80f);
+        string rules = File.ReadAllText(_game.Rules);
+        _game.Rewrite(_game.Rules, BoarRule);
+        GameObject barrel = Barrel(at, "Raspberry", 3);
+        GameObject boar = _game.Host.Spawn("Boar", at + new Vector3(3f, 0f, 0f));
+        boar.GetComponent<Character>().SetTamed(true);
+        try
+        {
+            _game.Host.Step(30, 0.5f);
+            Assert.False(boar.GetComponent<Tameable>().IsHungry());
+            Assert.Equal(2, barrel.GetComponent<Container>().GetInventory().GetAllItems().Single().m_stack);
+            Assert.Empty(_game.Host.Around<ItemDrop>(at, 5f));
+        }
+        finally
+        {
+            ZNetScene.instance.Destroy(boar);
+            ZNetScene.instance.Destroy(barrel);
+            _game.Rewrite(_game.Rules, rules);
+        }
     }
 
     [Fact]
