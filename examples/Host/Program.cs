@@ -114,6 +114,10 @@ public sealed class GameHost
         GameObject body = new GameObject("new", typeof(BoxCollider), typeof(MeshFilter), typeof(MeshRenderer));
         body.transform.SetParent(barrel.transform, false);
         barrel.GetComponent<WearNTear>().m_new = body;
+        barrel.GetComponent<Piece>().m_icon = Sprite.Create(null, default, default);
+        Sprite plain = Sprite.Create(null, default, default);
+        plain.name = "plainIcon";
+        AssetBundle.Register("FeedLikeGrandma.ElderBarrel", "plainIcon", plain);
         foreach (string asset in new[] { "flg_feedbarrel", "flg_feedbarrel_server" }) AssetBundle.Register("FeedLikeGrandma.ElderBarrel", asset, barrel);
         GameObject ground = new GameObject("Ground", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("terrain") };
         ground.GetComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);

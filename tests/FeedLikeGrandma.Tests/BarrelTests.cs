@@ -7,6 +7,7 @@ using AzuAutoStore.Util;
 using BepInEx;
 using BepInEx.Bootstrap;
 using FeedLikeGrandma;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -29,6 +30,48 @@ public class BarrelTests
         Assert.Equal(new[] { "BarrelRings:1", "Ectoplasm:3", "RoundLog:6", "ElderBark:9" }, piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
         Container container = prefab.GetComponent<Container>();
         Assert.Equal((6, 2), (container.m_width, container.m_height));
+    }
+
+    [Fact]
+    public void TheBarrelTakesItsIconAndSizeFromTheSettings()
+    {
+        GameObject barrel = _game.Host.Place(FeedBarrelSystem.PrefabName, new Vector3(-60f, 0f, -60f));
+        GameObject prefab = ZNetScene.instance.GetPrefab(FeedBarrelSystem.PrefabName);
+        FeedLikeGrandmaPlugin.FeedBarrelMaterialStyle.Value = FeedLikeGrandmaPlugin.FeedBarrelMaterial.Default;
+        FeedLikeGrandmaPlugin.FeedBarrelContainerRows.Value = 3;
+        try
+        {
+            _game.Host.Step(3);
+            Assert.Equal("plainIcon", prefab.GetComponent<Piece>().m_icon.name);
+            Assert.Equal(3, prefab.GetComponent<Container>().m_height);
+            Assert.Equal(3, barrel.GetComponent<Container>().GetInventory().GetHeight());
+        }
+        finally
+        {
+            FeedLikeGrandmaPlugin.FeedBarrelMaterialStyle.Value = FeedLikeGrandmaPlugin.FeedBarrelMaterial.Ectoplasm;
+            FeedLikeGrandmaPlugin.FeedBarrelContainerRows.Value = 2;
+            _game.Host.Step(3);
+            ZNetScene.instance.Destroy(barrel);
+        }
+    }
+
+    [Fact]
+    public void ABlankRecipeTakesTheBarrelOffTheHammer()
+    {
+        GameObject prefab = ZNetScene.instance.GetPrefab(FeedBarrelSystem.PrefabName);
+        string recipe = FeedLikeGrandmaPlugin.FeedBarrelRecipe.Value;
+        FeedLikeGrandmaPlugin.FeedBarrelRecipe.Value = "";
+        try
+        {
+            _game.Host.Step(3);
+            Assert.DoesNotContain(prefab, ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces);
+            Assert.False(prefab.GetComponent<Piece>().m_enabled);
+        }
+        finally
+        {
+            FeedLikeGrandmaPlugin.FeedBarrelRecipe.Value = recipe;
+            _game.Host.Step(3);
+        }
     }
 
     [Fact]
@@ -81,14 +124,11 @@ public class BarrelTests
     public void AzuAutoStoreStoresLooseDropsButNeverBarrelDrops()
     {
         Vector3 at = new Vector3(3f, 0f, -3f);
-        GameObject azu = new GameObject("AzuAutoStore", typeof(AzuAutoStorePlugin));
-        Chainloader.PluginInfos[AzuAutoStorePlugin.Guid] = azu.GetComponent<AzuAutoStorePlugin>().Info;
+        GameObject azu = StartAzuAutoStore();
         GameObject chest = new GameObject("chest", typeof(ZNetView), typeof(Container));
         chest.transform.position = at + Vector3.right * 2f;
         chest.GetComponent<Container>().GetInventory().AddItem(Item("Raspberry", 1));
         Boxes.Containers.Add(chest.GetComponent<Container>());
-        _game.Host.Stop();
-        _game.Host.StartPlugin();
         GameObject barrel = Barrel(at, "Raspberry", 5);
         barrel.GetComponent<WearNTear>().Destroy();
         ItemDrop dropped = _game.Host.Around<ItemDrop>(at, 3f).Single();
@@ -106,12 +146,57 @@ public class BarrelTests
         {
             AzuAutoStoreItemDropManager.DropBuffer.Clear();
             Boxes.Containers.Clear();
-            Chainloader.PluginInfos.Remove(AzuAutoStorePlugin.Guid);
-            foreach (AzuAutoStoreItemDropManager manager in _game.Host.Around<AzuAutoStoreItemDropManager>(Vector3.zero, 1f)) Object.Destroy(manager.gameObject);
-            foreach (GameObject left in new[] { azu, chest, dropped.gameObject }) ZNetScene.instance.Destroy(left);
-            _game.Host.Stop();
-            _game.Host.StartPlugin();
+            foreach (GameObject left in new[] { chest, dropped.gameObject }) ZNetScene.instance.Destroy(left);
+            StopAzuAutoStore(azu);
         }
+    }
+
+    [Fact]
+    public void AnAzuAutoStoreRouteTheBridgeCannotVouchForPausesBarrelFeeding()
+    {
+        Vector3 at = new Vector3(-80f, 0f, -80f);
+        Harmony other = new Harmony("someone.else");
+        other.Patch(AccessTools.Method(typeof(Functions), nameof(Functions.CheckItemDropInstanceAndStore)), prefix: new HarmonyMethod(typeof(BarrelTests), nameof(Nothing)));
+        GameObject azu = StartAzuAutoStore();
+        string rules = File.ReadAllText(_game.Rules);
+        _game.Rewrite(_game.Rules, BoarRule);
+        GameObject barrel = Barrel(at, "Raspberry", 3);
+        GameObject boar = _game.Host.Spawn("Boar", at + new Vector3(3f, 0f, 0f));
+        try
+        {
+            _game.Host.Step(30, 0.5f);
+            Assert.True(GameFixture.Logged("AzuAutoStore Feed Barrel protection unavailable"));
+            Assert.True(boar.GetComponent<Tameable>().IsHungry());
+            Assert.Equal(3, barrel.GetComponent<Container>().GetInventory().GetAllItems().Single().m_stack);
+        }
+        finally
+        {
+            other.UnpatchSelf();
+            foreach (GameObject left in new[] { boar, barrel }) ZNetScene.instance.Destroy(left);
+            StopAzuAutoStore(azu);
+            _game.Rewrite(_game.Rules, rules);
+        }
+    }
+
+    private static void Nothing() { }
+
+    // The loader lists AzuAutoStore before this plug-in starts, so the plug-in is started again.
+    private GameObject StartAzuAutoStore()
+    {
+        GameObject azu = new GameObject("AzuAutoStore", typeof(AzuAutoStorePlugin));
+        Chainloader.PluginInfos[AzuAutoStorePlugin.Guid] = azu.GetComponent<AzuAutoStorePlugin>().Info;
+        _game.Host.Stop();
+        _game.Host.StartPlugin();
+        return azu;
+    }
+
+    private void StopAzuAutoStore(GameObject azu)
+    {
+        Chainloader.PluginInfos.Remove(AzuAutoStorePlugin.Guid);
+        foreach (AzuAutoStoreItemDropManager manager in _game.Host.Around<AzuAutoStoreItemDropManager>(Vector3.zero, 1f)) Object.Destroy(manager.gameObject);
+        Object.Destroy(azu);
+        _game.Host.Stop();
+        _game.Host.StartPlugin();
     }
 
     private GameObject Barrel(Vector3 at, string food, int count)
