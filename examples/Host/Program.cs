@@ -30,7 +30,7 @@ public static class Program
 
 public sealed class GameHost
 {
-    public const string Help = "Host commands: spawn <prefab> [x z], place <piece> [x z], fill <item> [count] (the last placed container), look (items and creatures near it), step [frames], quit; anything else goes to the game console.";
+    public const string Help = "Host commands: spawn <prefab> [x z], place <piece> [x z], fill <item> [count] (the last placed container), look (what it holds, items and creatures near it), step [frames], quit; anything else goes to the game console.";
     public readonly string Folder;
     public GameObject PrefabHolder { get; private set; }
     public Player Player { get; private set; }
@@ -206,7 +206,9 @@ public sealed class GameHost
                 return Placed.name + " holds " + Placed.GetComponent<Container>().GetInventory().NrOfItems() + " stacks.";
             case "look":
                 Vector3 here = Placed ? Placed.transform.position : Player.transform.position;
-                return string.Join(Environment.NewLine, Around<ItemDrop>(here, 10f).Select(d => "item " + d.name + " x" + d.m_itemData.m_stack)
+                IEnumerable<ItemDrop.ItemData> held = Placed && Placed.GetComponent<Container>() is Container box ? box.GetInventory().GetAllItems() : Enumerable.Empty<ItemDrop.ItemData>();
+                return string.Join(Environment.NewLine, held.Select(i => "holds " + i.m_shared.m_name + " x" + i.m_stack)
+                    .Concat(Around<ItemDrop>(here, 10f).Select(d => "item " + d.name + " x" + d.m_itemData.m_stack))
                     .Concat(Around<Tameable>(here, 10f).Select(t => "creature " + t.name + (t.IsHungry() ? " hungry" : " fed"))));
             case "step":
                 Step(words.Length > 1 ? int.Parse(words[1]) : 1);
