@@ -15,10 +15,12 @@ public struct Vector2i
 
 public class ItemDrop : MonoBehaviour
 {
-    private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
+    internal static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
 
     private void Awake() => s_instances.Add(this);
+    // A drop that has landed merges nearby drops of its item into itself.
+    private void Start() => AutoStackItems();
     private void OnDestroy() => s_instances.Remove(this);
 
     public class ItemData
@@ -234,10 +236,18 @@ public class Container : MonoBehaviour
     private Inventory m_inventory;
     private bool m_inUse;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
+        if (TryGetComponent(out WearNTear wear)) wear.m_onDestroyed += OnDestroyed;
+    }
+
+    // A destroyed container's owner drops what it held.
+    private void OnDestroyed()
+    {
+        if (m_nview != null && m_nview.IsOwner()) DropAllItems();
     }
 
     public Inventory GetInventory() => m_inventory ??= new Inventory(m_name, m_bkg, m_width, m_height);
@@ -287,7 +297,11 @@ public class Piece : MonoBehaviour
     private long m_creator;
 
     public long GetCreator() => m_creator;
-    public void SetCreator(long uid) => m_creator = uid;
+    public void SetCreator(long uid)
+    {
+        m_creator = uid;
+        GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
+    }
 
     [Serializable]
     public class Requirement
@@ -380,6 +394,14 @@ public class WearNTear : MonoBehaviour
     public GameObject m_new;
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_destroyedEffect = new EffectList();
+    public Action m_onDestroyed;
+
+    // A piece broken or torn down: its parts react, then it leaves the world.
+    public void Destroy()
+    {
+        m_onDestroyed?.Invoke();
+        ZNetScene.instance.Destroy(gameObject);
+    }
 }
 
 public class HotkeyBar : MonoBehaviour

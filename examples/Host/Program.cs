@@ -31,12 +31,13 @@ public static class Program
 
 public sealed class GameHost
 {
-    public const string Help = "Host commands: spawn <prefab> [x z], give <item> [count], feed <item>, state, step [frames], mount <prefab>, ride [frames] [run|jump|<held key>], biome <name>, dismount, quit; anything else goes to the game console.";
+    public const string Help = "Host commands: spawn <prefab> [x z], give <item> [count], feed <item>, state, place <piece> [x z], fill <item> [count] (the last placed container), look (what it holds, items and creatures near it), mount <prefab>, ride [frames] [run|jump|<held key>], biome <name>, dismount, step [frames], quit; anything else goes to the game console.";
     public readonly string Folder;
     public GameObject PrefabHolder { get; private set; }
     public Player Player { get; private set; }
     public Terminal Terminal { get; private set; }
     public GameObject PluginObject { get; private set; }
+    public GameObject Placed { get; private set; }
 
     public GameHost(string folder)
     {
@@ -63,11 +64,13 @@ public sealed class GameHost
         AddCreature("Boar", "$enemy_boar");
         AddCreature("Wolf", "$enemy_wolf");
         AddCreature("Dragon", "$enemy_dragon");
+        AddBarrelParts();
         world.GetComponent<ObjectDB>().UpdateRegisters();
 
         GameObject playerObject = new GameObject("Player", typeof(ZNetView), typeof(Player));
         Player = playerObject.GetComponent<Player>();
         Player.m_localPlayer = Player;
+        Player.SetPlayerID(1L, "Host");
 
         LoadPlugins();
         StartPlugin();
@@ -114,6 +117,39 @@ public sealed class GameHost
         ZNetScene.instance.AddPrefab(prefab);
         return prefab;
     }
+
+    // The feed barrel's world: its recipe's items, the hammer's piece table, a workbench, the art its bundle holds, and ground for its food.
+    public void AddBarrelParts()
+    {
+        foreach (string item in new[] { "BarrelRings", "Ectoplasm", "RoundLog", "ElderBark" }) AddItem(item, "$item_" + item.ToLowerInvariant(), 50);
+        GameObject hammer = AddItem("Hammer", "$item_hammer", 1);
+        hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
+        ZNetScene.instance.AddPrefab(Prefab("piece_workbench", typeof(ZNetView), typeof(CraftingStation)));
+        GameObject barrel = Prefab("FLG_FeedBarrel", typeof(ZNetView), typeof(Piece), typeof(Container), typeof(WearNTear));
+        GameObject body = new GameObject("new", typeof(BoxCollider), typeof(MeshFilter), typeof(MeshRenderer));
+        body.transform.SetParent(barrel.transform, false);
+        barrel.GetComponent<WearNTear>().m_new = body;
+        barrel.GetComponent<Piece>().m_icon = Sprite.Create(null, default, default);
+        Sprite plain = Sprite.Create(null, default, default);
+        plain.name = "plainIcon";
+        AssetBundle.Register("FeedLikeGrandma.ElderBarrel", "plainIcon", plain);
+        foreach (string asset in new[] { "flg_feedbarrel", "flg_feedbarrel_server" }) AssetBundle.Register("FeedLikeGrandma.ElderBarrel", asset, barrel);
+        GameObject ground = new GameObject("Ground", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("terrain") };
+        ground.GetComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);
+        ground.GetComponent<BoxCollider>().center = Vector3.down * 0.5f;
+    }
+
+    // A piece the local player places, as building does: the prefab, then its creator.
+    public GameObject Place(string prefabName, Vector3 position)
+    {
+        GameObject placed = Spawn(prefabName, position);
+        if (placed && placed.GetComponent<Piece>() is Piece piece) piece.SetCreator(Player.GetPlayerID());
+        return placed;
+    }
+
+    // Live scripts of a kind within range of a point, as a player looking around sees them.
+    public IEnumerable<T> Around<T>(Vector3 at, float range) where T : MonoBehaviour =>
+        Running().OfType<T>().Where(t => Vector3.Distance(t.transform.position, at) <= range);
 
     // A prefab lies under the inactive holder, so its scripts stay asleep until it is instantiated.
     private GameObject Prefab(string name, params Type[] components)
@@ -184,6 +220,22 @@ public sealed class GameHost
                 return State();
             case "state":
                 return State();
+            case "place":
+                Vector3 spot = words.Length >= 4 ? new Vector3(float.Parse(words[2]), 0f, float.Parse(words[3])) : Player.transform.position + Vector3.forward * 2f;
+                return (Placed = Place(words.Length > 1 ? words[1] : string.Empty, spot)) ? "Placed " + Placed.name + " at " + spot : "No such prefab.";
+            case "fill":
+                GameObject item = words.Length > 1 ? ObjectDB.instance.GetItemPrefab(words[1]) : null;
+                if (!item || !Placed || !Placed.GetComponent<Container>()) return "Usage: place a container, then fill <item> [count].";
+                ItemDrop.ItemData stack = item.GetComponent<ItemDrop>().m_itemData.Clone();
+                stack.m_stack = words.Length > 2 ? int.Parse(words[2]) : 1;
+                Placed.GetComponent<Container>().GetInventory().AddItem(stack);
+                return Placed.name + " holds " + Placed.GetComponent<Container>().GetInventory().NrOfItems() + " stacks.";
+            case "look":
+                Vector3 here = Placed ? Placed.transform.position : Player.transform.position;
+                IEnumerable<ItemDrop.ItemData> held = Placed && Placed.GetComponent<Container>() is Container box ? box.GetInventory().GetAllItems() : Enumerable.Empty<ItemDrop.ItemData>();
+                return string.Join(Environment.NewLine, held.Select(i => "holds " + i.m_shared.m_name + " x" + i.m_stack)
+                    .Concat(Around<ItemDrop>(here, 10f).Select(d => "item " + d.name + " x" + d.m_itemData.m_stack))
+                    .Concat(Around<Tameable>(here, 10f).Select(t => "creature " + t.name + (t.IsHungry() ? " hungry" : " fed"))));
             case "step":
                 Step(words.Length > 1 ? int.Parse(words[1]) : 1);
                 return "Time " + Time.time.ToString("F2");

@@ -1,0 +1,319 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using AzuAutoStore;
+using AzuAutoStore.Managers;
+using AzuAutoStore.Util;
+using BepInEx;
+using BepInEx.Bootstrap;
+using FeedLikeGrandma;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+[Collection("Game")]
+public class BarrelTests
+{
+    private const string BoarRule = "Boar:\n  consumeItems:\n    - Raspberry\n  tame: [45, 900, false, true]\n";
+    private readonly GameFixture _game;
+    public BarrelTests(GameFixture game) => _game = game;
+
+    [Fact]
+    public void TheBarrelIsABuildablePieceWithItsRecipeTokensAndSize()
+    {
+        GameObject prefab = ZNetScene.instance.GetPrefab(FeedBarrelSystem.PrefabName);
+        Piece piece = prefab.GetComponent<Piece>();
+        Assert.Contains(prefab, ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces);
+        Assert.True(piece.m_enabled);
+        Assert.Equal("$flg_feed_barrel", piece.m_name);
+        Assert.Equal("$flg_feed_barrel_description", piece.m_description);
+        Assert.Equal(new[] { "BarrelRings:1", "Ectoplasm:3", "RoundLog:6", "ElderBark:9" }, piece.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
+        Container container = prefab.GetComponent<Container>();
+        Assert.Equal((6, 2), (container.m_width, container.m_height));
+    }
+
+    [Fact]
+    public void TheBarrelTakesItsIconAndSizeFromTheSettings()
+    {
+        GameObject barrel = _game.Host.Place(FeedBarrelSystem.PrefabName, new Vector3(-60f, 0f, -60f));
+        GameObject prefab = ZNetScene.instance.GetPrefab(FeedBarrelSystem.PrefabName);
+        FeedLikeGrandmaPlugin.FeedBarrelMaterialStyle.Value = FeedLikeGrandmaPlugin.FeedBarrelMaterial.Default;
+        FeedLikeGrandmaPlugin.FeedBarrelContainerRows.Value = 3;
+        try
+        {
+            _game.Host.Step(3);
+            Assert.Equal("plainIcon", prefab.GetComponent<Piece>().m_icon.name);
+            Assert.Equal(3, prefab.GetComponent<Container>().m_height);
+            Assert.Equal(3, barrel.GetComponent<Container>().GetInventory().GetHeight());
+        }
+        finally
+        {
+            FeedLikeGrandmaPlugin.FeedBarrelMaterialStyle.Value = FeedLikeGrandmaPlugin.FeedBarrelMaterial.Ectoplasm;
+            FeedLikeGrandmaPlugin.FeedBarrelContainerRows.Value = 2;
+            _game.Host.Step(3);
+            ZNetScene.instance.Destroy(barrel);
+        }
+    }
+
+    [Fact]
+    public void ABlankRecipeTakesTheBarrelOffTheHammer()
+    {
+        GameObject prefab = ZNetScene.instance.GetPrefab(FeedBarrelSystem.PrefabName);
+        string recipe = FeedLikeGrandmaPlugin.FeedBarrelRecipe.Value;
+        FeedLikeGrandmaPlugin.FeedBarrelRecipe.Value = "";
+        try
+        {
+            _game.Host.Step(3);
+            Assert.DoesNotContain(prefab, ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces);
+            Assert.False(prefab.GetComponent<Piece>().m_enabled);
+        }
+        finally
+        {
+            FeedLikeGrandmaPlugin.FeedBarrelRecipe.Value = recipe;
+            _game.Host.Step(3);
+        }
+    }
+
+    [Fact]
+    public void AFilledBarrelFeedsAHungryTameCreatureNearIt()
+    {
+        Vector3 at = new Vector3(-80f, 0f, 80f);
+        string rules = File.ReadAllText(_game.Rules);
+        _game.Rewrite(_game.Rules, BoarRule);
+        GameObject barrel = Barrel(at, "Raspberry", 3);
+        GameObject boar = _game.Host.Spawn("Boar", at + new Vector3(3f, 0f, 0f));
+        boar.GetComponent<Character>().SetTamed(true);
+        try
+        {
+            _game.Host.Step(30, 0.5f);
+            Assert.False(boar.GetComponent<Tameable>().IsHungry());
+            Assert.Equal(2, barrel.GetComponent<Container>().GetInventory().GetAllItems().Single().m_stack);
+            Assert.Empty(_game.Host.Around<ItemDrop>(at, 5f));
+        }
+        finally
+        {
+            ZNetScene.instance.Destroy(boar);
+            ZNetScene.instance.Destroy(barrel);
+            _game.Rewrite(_game.Rules, rules);
+        }
+    }
+
+    [Fact]
+    public void DropsFromABrokenBarrelAreMarkedAndStackingNeverTakesThem()
+    {
+        Vector3 at = new Vector3(-40f, 0f, -40f);
+        GameObject barrel = Barrel(at, "Raspberry", 5);
+        barrel.GetComponent<WearNTear>().Destroy();
+        ItemDrop loose = ItemDrop.DropItem(Item("Raspberry", 1), 1, at + Vector3.up, Quaternion.identity);
+        _game.Host.Step(2);
+        ItemDrop[] drops = _game.Host.Around<ItemDrop>(at, 3f).ToArray();
+        try
+        {
+            ItemDrop dropped = Assert.Single(drops, d => d != loose);
+            Assert.True(FeedBarrelDropProtection.IsProtected(dropped));
+            Assert.False(FeedBarrelDropProtection.IsProtected(loose));
+            Assert.Equal((5, 1), (dropped.m_itemData.m_stack, loose.m_itemData.m_stack));
+        }
+        finally
+        {
+            foreach (ItemDrop drop in drops) ZNetScene.instance.Destroy(drop.gameObject);
+        }
+    }
+
+    [Fact]
+    public void AzuAutoStoreStoresLooseDropsButNeverBarrelDrops()
+    {
+        Vector3 at = new Vector3(3f, 0f, -3f);
+        GameObject azu = StartAzuAutoStore();
+        GameObject chest = new GameObject("chest", typeof(ZNetView), typeof(Container));
+        chest.transform.position = at + Vector3.right * 2f;
+        chest.GetComponent<Container>().GetInventory().AddItem(Item("Raspberry", 1));
+        Boxes.Containers.Add(chest.GetComponent<Container>());
+        GameObject barrel = Barrel(at, "Raspberry", 5);
+        barrel.GetComponent<WearNTear>().Destroy();
+        ItemDrop dropped = _game.Host.Around<ItemDrop>(at, 3f).Single();
+        ItemDrop loose = ItemDrop.DropItem(Item("Raspberry", 1), 1, at - Vector3.right * 5f, Quaternion.identity);
+        AzuAutoStoreItemDropManager.DropBuffer.AddRange(new[] { dropped, loose });
+        try
+        {
+            _game.Host.Step(60);
+            Assert.True(GameFixture.Logged("AzuAutoStore Feed Barrel protection enabled"));
+            Assert.Equal(2, chest.GetComponent<Container>().GetInventory().GetAllItems().Single().m_stack);
+            Assert.False(loose);
+            Assert.Equal(5, dropped.m_itemData.m_stack);
+        }
+        finally
+        {
+            AzuAutoStoreItemDropManager.DropBuffer.Clear();
+            Boxes.Containers.Clear();
+            foreach (GameObject left in new[] { chest, dropped.gameObject }) ZNetScene.instance.Destroy(left);
+            StopAzuAutoStore(azu);
+        }
+    }
+
+    [Fact]
+    public void AnAzuAutoStoreRouteTheBridgeCannotVouchForPausesBarrelFeeding()
+    {
+        Vector3 at = new Vector3(-80f, 0f, -80f);
+        Harmony other = new Harmony("someone.else");
+        other.Patch(AccessTools.Method(typeof(Functions), nameof(Functions.CheckItemDropInstanceAndStore)), prefix: new HarmonyMethod(typeof(BarrelTests), nameof(Nothing)));
+        GameObject azu = StartAzuAutoStore();
+        string rules = File.ReadAllText(_game.Rules);
+        _game.Rewrite(_game.Rules, BoarRule);
+        GameObject barrel = Barrel(at, "Raspberry", 3);
+        GameObject boar = _game.Host.Spawn("Boar", at + new Vector3(3f, 0f, 0f));
+        try
+        {
+            _game.Host.Step(30, 0.5f);
+            Assert.True(GameFixture.Logged("AzuAutoStore Feed Barrel protection unavailable"));
+            Assert.True(boar.GetComponent<Tameable>().IsHungry());
+            Assert.Equal(3, barrel.GetComponent<Container>().GetInventory().GetAllItems().Single().m_stack);
+        }
+        finally
+        {
+            other.UnpatchSelf();
+            foreach (GameObject left in new[] { boar, barrel }) ZNetScene.instance.Destroy(left);
+            StopAzuAutoStore(azu);
+            _game.Rewrite(_game.Rules, rules);
+        }
+    }
+
+    private static void Nothing() { }
+
+    // The loader lists AzuAutoStore before this plug-in starts, so the plug-in is started again.
+    private GameObject StartAzuAutoStore()
+    {
+        GameObject azu = new GameObject("AzuAutoStore", typeof(AzuAutoStorePlugin));
+        Chainloader.PluginInfos[AzuAutoStorePlugin.Guid] = azu.GetComponent<AzuAutoStorePlugin>().Info;
+        _game.Host.Stop();
+        _game.Host.StartPlugin();
+        return azu;
+    }
+
+    private void StopAzuAutoStore(GameObject azu)
+    {
+        Chainloader.PluginInfos.Remove(AzuAutoStorePlugin.Guid);
+        foreach (AzuAutoStoreItemDropManager manager in _game.Host.Around<AzuAutoStoreItemDropManager>(Vector3.zero, 1f)) Object.Destroy(manager.gameObject);
+        Object.Destroy(azu);
+        _game.Host.Stop();
+        _game.Host.StartPlugin();
+    }
+
+    private GameObject Barrel(Vector3 at, string food, int count)
+    {
+        GameObject barrel = _game.Host.Place(FeedBarrelSystem.PrefabName, at);
+        barrel.GetComponent<Container>().GetInventory().AddItem(Item(food, count));
+        return barrel;
+    }
+
+    private static ItemDrop.ItemData Item(string name, int count)
+    {
+        ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_stack = count;
+        return item;
+    }
+}
+
+// Stand-in for the AzuAutoStore plug-in, which can't be had here: its manager collects the listed
+// drops on the local player's side into nearby containers that already hold their item, through the
+// route the bridge inspects. The containers and drops it tracks are listed by a host.
+namespace AzuAutoStore
+{
+    [BepInPlugin(Guid, "AzuAutoStore", "1.0.0")]
+    public class AzuAutoStorePlugin : BaseUnityPlugin
+    {
+        public const string Guid = "Azumatt.AzuAutoStore";
+        private void Awake() => Managers.GameStartPatch.Postfix();
+    }
+}
+
+namespace AzuAutoStore.Managers
+{
+    public static class GameStartPatch
+    {
+        public static void Postfix() => new GameObject("AzuAutoStore items").AddComponent<AzuAutoStoreItemDropManager>();
+    }
+
+    public class AzuAutoStoreItemDropManager : MonoBehaviour
+    {
+        public static readonly List<ItemDrop> DropBuffer = new List<ItemDrop>();
+
+        private void Awake()
+        {
+            InvokeRepeating(nameof(ProcessItemDrops), 1f, 1f);
+            InvokeRepeating(nameof(ProcessAskedFor), 1f, 1f);
+        }
+
+        private void ProcessItemDrops()
+        {
+            if (ShouldPause()) return;
+            Functions.BuildNearbyContainers();
+            foreach (ItemDrop drop in DropBuffer.ToArray())
+                if (drop) Functions.CheckItemDropInstanceAndStore(drop);
+            Functions.ClearNearbyContainers();
+        }
+
+        private void ProcessAskedFor()
+        {
+            if (ShouldPause()) return;
+            Functions.BuildNearbyContainers();
+            foreach (ItemDrop drop in Functions.AskedFor.ToArray())
+                if (drop) Functions.CheckItemDropInstanceAndStore(drop);
+            Functions.ClearNearbyContainers();
+        }
+
+        public static bool ShouldPause() => Player.m_localPlayer == null || Player.m_localPlayer.IsDead();
+    }
+}
+
+namespace AzuAutoStore.Util
+{
+    public static class Boxes
+    {
+        public static readonly List<Container> Containers = new List<Container>();
+        public static void PruneDestroyed() => Containers.RemoveAll(container => !container);
+    }
+
+    public static class Functions
+    {
+        public static readonly List<ItemDrop> AskedFor = new List<ItemDrop>();
+        private static readonly List<Container> Nearby = new List<Container>();
+
+        public static float GetContainerRange(Container container) => 10f;
+
+        public static void BuildNearbyContainers()
+        {
+            Boxes.PruneDestroyed();
+            foreach (Container container in Boxes.Containers)
+                if (Vector3.Distance(container.transform.position, Player.m_localPlayer.transform.position) <= GetContainerRange(container)) Nearby.Add(container);
+        }
+
+        public static void ClearNearbyContainers() => Nearby.Clear();
+
+        // A drop another peer owns is asked for once it has lain long enough; an owned one goes into a
+        // container that wants it, and leaves the world once all of it is stored.
+        public static void CheckItemDropInstanceAndStore(ItemDrop item)
+        {
+            ZNetView view = item.GetComponent<ZNetView>();
+            if (!view.IsOwner())
+            {
+                if (SatLongEnoughToAskFor(item) && !AskedFor.Contains(item)) { AskedFor.Add(item); view.InvokeRPC("RPC_RequestOwn"); }
+                return;
+            }
+            AskedFor.Remove(item);
+            if (!AnyContainerWants(item)) return;
+            ItemDrop.ItemData data = item.m_itemData;
+            foreach (Container container in Nearby)
+                if (TryStore(container, ref data, false, false)) break;
+            if (data.m_stack > 0) item.Save();
+            else ZNetScene.instance.Destroy(item.gameObject);
+        }
+
+        public static bool SatLongEnoughToAskFor(ItemDrop item) => item.GetComponent<ZNetView>().IsValid();
+
+        public static bool AnyContainerWants(ItemDrop item) =>
+            Nearby.Exists(container => container.GetInventory().GetAllItems().Exists(held => held.m_shared == item.m_itemData.m_shared));
+
+        public static bool TryStore(Container container, ref ItemDrop.ItemData item, bool fromPlayer, bool isAsked) => container.GetInventory().AddItem(item);
+    }
+}
