@@ -255,9 +255,8 @@ public class Tameable : MonoBehaviour
     public Sadle m_saddle;
     public ZNetView m_nview;
     private Character m_character;
-    private float m_remainingTime = -1f;
-    private double m_fedUntil;
-    private static double Now() => (DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds;
+    // Fed and taming state live in the creature's ZDO, as the game keeps them.
+    private ZDO Zdo => m_nview != null ? m_nview.GetZDO() : null;
     private bool m_haveSaddle;
     private string m_name = string.Empty;
 
@@ -270,8 +269,8 @@ public class Tameable : MonoBehaviour
         if (TryGetComponent(out MonsterAI monsterAI)) monsterAI.m_onConsumedItem += _ => OnConsumedItem();
     }
     public bool IsTamed() => m_character != null && m_character.IsTamed();
-    public bool IsHungry() => Now() >= m_fedUntil;
-    public void OnConsumedItem() => m_fedUntil = Now() + m_fedDuration;
+    public bool IsHungry() => Zdo == null || (ZNet.instance.GetTime() - new DateTime(Zdo.GetLong(ZDOVars.s_tameLastFeeding, 0L))).TotalSeconds > m_fedDuration;
+    public void OnConsumedItem() => Zdo?.Set(ZDOVars.s_tameLastFeeding, ZNet.instance.GetTime().Ticks);
     // The game's own use of an item on a creature (putting on a saddle) is not part of this stand-in.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
@@ -280,7 +279,7 @@ public class Tameable : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool HaveSaddle() => m_haveSaddle && m_saddle != null;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private float GetRemainingTime() => m_remainingTime < 0f ? m_tamingTime : m_remainingTime;
+    private float GetRemainingTime() => Zdo == null ? m_tamingTime : Zdo.GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime);
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_SetName(long sender, string name, string authorId) => m_name = name;
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -288,7 +287,7 @@ public class Tameable : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Tame()
     {
-        m_remainingTime = 0f;
+        Zdo?.Set(ZDOVars.s_tameTimeLeft, 0f);
         if (m_character != null) m_character.SetTamed(true);
     }
 }

@@ -276,7 +276,7 @@ public sealed class GameHost
     {
         Character target = Nearest();
         Tameable tameable = target ? target.GetComponent<Tameable>() : null;
-        string creature = tameable == null ? "No creature near." : $"{target.name}: tamed {target.IsTamed()}, hungry {tameable.IsHungry()}, fedDuration {tameable.m_fedDuration}, tamingTime {tameable.m_tamingTime}, level {target.GetLevel()}.";
+        string creature = tameable == null ? "No creature near." : $"{target.name}: tamed {target.IsTamed()}, hungry {tameable.IsHungry()}, taming time left {target.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, tameable.m_tamingTime):F0}, fedDuration {tameable.m_fedDuration}, tamingTime {tameable.m_tamingTime}, level {target.GetLevel()}.";
         string items = string.Join(", ", Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab?.name + " x" + i.m_stack));
         return creature + " Inventory: " + items + ". Last message: " + Player.LastMessage;
     }

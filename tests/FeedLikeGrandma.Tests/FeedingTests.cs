@@ -1,0 +1,86 @@
+using System.Linq;
+using FeedLikeGrandma;
+using UnityEngine;
+using Xunit;
+
+[Collection("Game")]
+public class FeedingTests
+{
+    private const string Rules = "Boar:\n  consumeItems:\n    - Raspberry\n  tame: [45, 900, false, true]\nWolf:\n  consumeItems:\n    - RawMeat\n";
+    private readonly GameFixture _game;
+    public FeedingTests(GameFixture game) => _game = game;
+
+    private int Count(string item) => _game.Host.Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == item).Sum(i => i.m_stack);
+
+    // A creature where the player stands, away from the others, so it is the one the player faces.
+    private GameObject Beside(string prefab, float at)
+    {
+        _game.Host.Player.transform.position = new Vector3(at, 0f, at);
+        return _game.Host.Spawn(prefab, new Vector3(at, 0f, at + 1f));
+    }
+
+    [Fact]
+    public void FeedingByHandTakesTheFoodOnceFeedsTheCreatureAndAdvancesItsTaming()
+    {
+        _game.Rewrite(_game.Rules, Rules);
+        GameObject boar = Beside("Boar", 60f);
+        try
+        {
+            _game.Host.Give("Raspberry", 3);
+            _game.Host.Run("feed Raspberry");
+
+            Assert.Equal(0, Count("Raspberry"));
+            Assert.False(boar.GetComponent<Tameable>().IsHungry());
+            Assert.True(boar.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, 900f) < 900f);
+        }
+        finally
+        {
+            ZNetScene.instance.Destroy(boar);
+            _game.Host.Player.transform.position = Vector3.zero;
+        }
+    }
+
+    [Fact]
+    public void AFoodTheRuleDoesNotListAndASecondFeedWithinTheCooldownAreRefused()
+    {
+        _game.Rewrite(_game.Rules, Rules);
+        GameObject boar = Beside("Boar", 70f);
+        try
+        {
+            _game.Host.Give("RawMeat", 1);
+            _game.Host.Run("feed RawMeat");
+            Assert.Equal(1, Count("RawMeat"));
+            Assert.Equal("$msg_cantuseon", _game.Host.Player.LastMessage);
+
+            _game.Host.Give("Raspberry", 2);
+            _game.Host.Run("feed Raspberry");
+            _game.Host.Give("Raspberry", 1);
+            _game.Host.Run("feed Raspberry");
+            Assert.Equal(1, Count("Raspberry"));
+            Assert.Equal("$flg_feed_cooldown", _game.Host.Player.LastMessage);
+        }
+        finally
+        {
+            ZNetScene.instance.Destroy(boar);
+            _game.Host.Player.transform.position = Vector3.zero;
+            _game.Host.Player.GetInventory().GetAllItems().Clear();
+        }
+    }
+
+    [Fact]
+    public void ARuleThatOmitsItsTameValuesKeepsTheGamesOwn()
+    {
+        _game.Rewrite(_game.Rules, Rules);
+        GameObject wolf = _game.Host.Spawn("Wolf", new Vector3(40f, 0f, 40f));
+        try
+        {
+            Tameable tameable = wolf.GetComponent<Tameable>();
+            Assert.Equal(30f, tameable.m_fedDuration);
+            Assert.Equal(1800f, tameable.m_tamingTime);
+        }
+        finally
+        {
+            ZNetScene.instance.Destroy(wolf);
+        }
+    }
+}
