@@ -83,4 +83,33 @@ public class FeedingTests
             ZNetScene.instance.Destroy(wolf);
         }
     }
+
+    [Fact]
+    public void LevelUpFoodRaisesATameCreatureUpToTheLevelUpLimitSetting()
+    {
+        _game.Rewrite(_game.Rules, "Boar:\n  consumeItems:\n    - Raspberry\n  levelUpItems:\n    1:\n      - RawMeat, 5000\n");
+        GameObject boar = Beside("Boar", 80f);
+        try
+        {
+            boar.GetComponent<Character>().SetTamed(true);
+            FeedLikeGrandmaPlugin.LevelUpLimitMode.Value = FeedLikeGrandmaPlugin.LevelUpLimit.Level;
+            FeedLikeGrandmaPlugin.LevelUpMaxLevel.Value = 1;
+            _game.Host.Give("RawMeat", 1);
+            _game.Host.Run("feed RawMeat");
+            Assert.Equal(1, boar.GetComponent<Character>().GetLevel());
+            Assert.Equal(1, Count("RawMeat"));
+
+            FeedLikeGrandmaPlugin.LevelUpLimitMode.Value = FeedLikeGrandmaPlugin.LevelUpLimit.Vanilla;
+            _game.Host.Run("feed RawMeat");
+            Assert.Equal(2, boar.GetComponent<Character>().GetLevel());
+        }
+        finally
+        {
+            FeedLikeGrandmaPlugin.LevelUpLimitMode.Value = FeedLikeGrandmaPlugin.LevelUpLimit.Vanilla;
+            FeedLikeGrandmaPlugin.LevelUpMaxLevel.Value = 3;
+            ZNetScene.instance.Destroy(boar);
+            _game.Host.Player.transform.position = Vector3.zero;
+            _game.Host.Player.GetInventory().GetAllItems().Clear();
+        }
+    }
 }
