@@ -112,4 +112,21 @@ public class FeedingTests
             _game.Host.Player.GetInventory().GetAllItems().Clear();
         }
     }
+
+    [Fact]
+    public void TheRulesSetProcreationOnNewCreatures()
+    {
+        _game.Rewrite(_game.Rules, Rules.Replace("  tame: [45, 900, false, true]\n", "  tame: [45, 900, false, true]\n  procreation: [7, 12]\n"));
+        GameObject boar = _game.Host.Spawn("Boar", new Vector3(90f, 0f, 90f));
+        try
+        {
+            Procreation procreation = boar.GetComponent<Procreation>();
+            Assert.Equal(7, procreation.m_maxCreatures);
+            Assert.Equal(12f, procreation.m_totalCheckRange);
+        }
+        finally
+        {
+            ZNetScene.instance.Destroy(boar);
+        }
+    }
 }
