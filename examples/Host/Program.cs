@@ -30,7 +30,7 @@ public static class Program
 
 public sealed class GameHost
 {
-    public const string Help = "Host commands: spawn <prefab> [x z], step [frames], quit; anything else goes to the game console.";
+    public const string Help = "Host commands: spawn <prefab> [x z], step [frames], orb_craft (crafts a taming orb by its recipe into the player's inventory), quit; anything else goes to the game console.";
     public readonly string Folder;
     public GameObject PrefabHolder { get; private set; }
     public Player Player { get; private set; }
@@ -66,6 +66,7 @@ public sealed class GameHost
         GameObject playerObject = new GameObject("Player", typeof(ZNetView), typeof(Player));
         Player = playerObject.GetComponent<Player>();
         Player.m_localPlayer = Player;
+        RegisterOrbArt();
 
         StartPlugin();
     }
@@ -77,6 +78,24 @@ public sealed class GameHost
         FeedLikeGrandmaPlugin plugin = PluginObject.AddComponent<FeedLikeGrandmaPlugin>();
         BepInEx.Bootstrap.Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
         Step(1);
+    }
+
+    // In place of the mod's built art bundles: the taming orb's body and 128x128 icon, and its capture and release bursts.
+    private void RegisterOrbArt()
+    {
+        AssetBundle.Register("ChitinOrb", "body", Prefab("orb_body", typeof(Rigidbody), typeof(SphereCollider)));
+        Texture2D icon = new Texture2D(128, 128);
+        AssetBundle.Register("ChitinOrb", "icon", Sprite.Create(icon, new Rect(0f, 0f, 128f, 128f), Vector2.one * 0.5f));
+        foreach (string effect in new[] { "capture", "release" }) AssetBundle.Register("OrbEffects", effect, Prefab("orb_" + effect, typeof(AudioSource)));
+    }
+
+    // The crafting menu's part for the taming orb: the item its recipe makes goes into the player's inventory.
+    public ItemDrop.ItemData CraftOrb()
+    {
+        Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r && r.name == "Recipe_FLG_TamingOrb");
+        if (recipe == null) return null;
+        ItemDrop.ItemData item = recipe.m_item.m_itemData.Clone();
+        return Player.GetInventory().AddItem(item) ? item : null;
     }
 
     public GameObject AddItem(string name, string token, int maxStack)
@@ -161,6 +180,8 @@ public sealed class GameHost
             case "step":
                 Step(words.Length > 1 ? int.Parse(words[1]) : 1);
                 return "Time " + Time.time.ToString("F2");
+            case "orb_craft":
+                return CraftOrb() is ItemDrop.ItemData orb ? "Crafted " + orb.m_shared.m_name + "." : "No taming orb recipe.";
             default:
                 int before = Terminal.m_chatBuffer.Count;
                 if (!Terminal.TryRunCommand(line)) return "Unknown command. " + Help;
