@@ -262,7 +262,8 @@ public class ZNetView : MonoBehaviour
     private void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, gameObject.name.GetStableHashCode());
+        // The ZDO names the prefab, as the game's does: a clone's name less its "(Clone)".
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, gameObject.name.Replace("(Clone)", string.Empty).GetStableHashCode());
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
     public ZDO GetZDO() => m_zdo;
@@ -326,7 +327,8 @@ public class ZRoutedRpc
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         if (targetPeerID != Everybody && targetPeerID != m_id && targetPeerID != m_serverId) return;
-        if (m_functions[methodName.GetStableHashCode()] is Action<long, object[]> handler) handler(m_id, parameters);
+        // A package arrives as the bytes that were sent, read from their start.
+        if (m_functions[methodName.GetStableHashCode()] is Action<long, object[]> handler) handler(m_id, parameters.Select(p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p).ToArray());
     }
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
 }

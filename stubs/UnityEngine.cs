@@ -266,7 +266,10 @@ namespace UnityEngine
         internal static void OnRemoved(Component c) { if (c is MonoBehaviour m && Live.Remove(m) && m.Awoken) m.Invoke("OnDestroy"); }
         internal void Invoke(string method)
         {
-            var info = GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            // As the engine does, a private message method of a base class runs for a derived script too.
+            System.Reflection.MethodInfo info = null;
+            for (Type type = GetType(); info == null && type != null; type = type.BaseType)
+                info = type.GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
             try { info?.Invoke(this, null); }
             catch (System.Reflection.TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
         }

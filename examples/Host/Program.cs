@@ -49,6 +49,7 @@ public sealed class GameHost
         Paths.ConfigPath = Path.Combine(Folder, "config");
         Paths.PluginPath = Path.Combine(Folder, "plugins");
         Directory.CreateDirectory(Paths.ConfigPath);
+        Utils.SaveDataRoot = Path.Combine(Folder, "save");
 
         new ZDOMan(1L);
         new ZRoutedRpc(1L, 1L);
@@ -94,8 +95,7 @@ public sealed class GameHost
     {
         Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r && r.name == "Recipe_FLG_TamingOrb");
         if (recipe == null) return null;
-        ItemDrop.ItemData item = recipe.m_item.m_itemData.Clone();
-        return Player.GetInventory().AddItem(item) ? item : null;
+        return Player.GetInventory().AddItem(recipe.m_item.m_itemData.Clone()) ? Player.GetInventory().GetAllItems().Last() : null;
     }
 
     public GameObject AddItem(string name, string token, int maxStack)

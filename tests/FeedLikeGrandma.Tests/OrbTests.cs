@@ -53,4 +53,70 @@ public class OrbTests
         }
         finally { SetRecipe(old); }
     }
+
+    // No patch in the project calls the orb's use-item handlers or its RPC registration (see the report),
+    // so these tests call them as such a hook would, with the player holding an orb crafted by the host.
+    private ItemDrop.ItemData Use(ItemDrop.ItemData orb, Character target)
+    {
+        TamingOrbSystem.RegisterNetworkRpcs();
+        Assert.True(target ? TamingOrbSystem.TryHandleTameableUseItem(target.GetComponent<Tameable>(), _game.Host.Player, orb)
+                           : TamingOrbSystem.TryHandlePlayerUseItem(_game.Host.Player, orb));
+        _game.Host.Step(60, 0.1f);
+        return orb;
+    }
+
+    [Fact]
+    public void AnOrbCapturesATameCreatureOverRpcAndReleasesItBesideThePlayer()
+    {
+        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
+        SetRecipe("Raspberry:2");
+        ItemDrop.ItemData orb = _game.Host.CraftOrb();
+        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        boar.SetTamed(true);
+        boar.SetLevel(2);
+        GameObject released = null;
+        try
+        {
+            Use(orb, boar);
+            Assert.False(boar);
+            Assert.True(orb.m_customData.ContainsKey("flg.tame.payload"));
+            Assert.False(orb.m_customData.ContainsKey("flg.tame.pending"));
+
+            Use(orb, null);
+            Assert.False(orb.m_customData.ContainsKey("flg.tame.payload"));
+            released = Character.GetAllCharacters().LastOrDefault(c => c && c.name.StartsWith("Boar"))?.gameObject;
+            Assert.True(released.GetComponent<Character>().IsTamed());
+            Assert.Equal(2, released.GetComponent<Character>().GetLevel());
+            Assert.True(Vector3.Distance(released.transform.position, _game.Host.Player.transform.position) <= 5f);
+        }
+        finally
+        {
+            if (boar) Object.Destroy(boar.gameObject);
+            if (released) Object.Destroy(released);
+            _game.Host.Player.GetInventory().RemoveItem(orb, 1);
+            SetRecipe(old);
+        }
+    }
+
+    [Fact]
+    public void AWildCreatureIsRefusedWithItsMessageAndStaysInTheWorld()
+    {
+        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
+        SetRecipe("Raspberry:2");
+        ItemDrop.ItemData orb = _game.Host.CraftOrb();
+        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        try
+        {
+            Use(orb, boar);
+            Assert.True(boar);
+            Assert.Equal(FeedLocalization.Text("$flg_taming_orb_only_tamed"), _game.Host.Player.LastMessage);
+            Assert.False(orb.m_customData.ContainsKey("flg.tame.payload"));
+        }
+        finally
+        {
+            Object.Destroy(boar.gameObject);
+            _game.Host.Player.GetInventory().RemoveItem(orb, 1);
+            SetRecipe(old);
+        }
+    }
 }
