@@ -119,4 +119,72 @@ public class OrbTests
             SetRecipe(old);
         }
     }
+
+    private static string _dropped;
+    private static bool Drop(string methodName) => methodName != _dropped;
+
+    // Uses the orb while the given reply is lost on the way, then restarts the plug-in and uses it again.
+    private void UseCutOffThenRestartAndUseAgain(ItemDrop.ItemData orb, Character target, string lostReply)
+    {
+        var harmony = new HarmonyLib.Harmony("test.OrbReplyLost");
+        _dropped = lostReply;
+        harmony.Patch(HarmonyLib.AccessTools.Method(typeof(ZRoutedRpc), nameof(ZRoutedRpc.InvokeRoutedRPC), new[] { typeof(long), typeof(string), typeof(object[]) }),
+            prefix: new HarmonyLib.HarmonyMethod(typeof(OrbTests), nameof(Drop)));
+        try { Use(orb, target); }
+        finally { harmony.UnpatchAll(harmony.Id); }
+        Assert.True(orb.m_customData.ContainsKey("flg.tame.pending"));
+        _game.Host.Stop();
+        _game.Host.StartPlugin();
+        Use(orb, null);
+    }
+
+    private static Character[] TameBoars() => Character.GetAllCharacters().Where(c => c && c.name.StartsWith("Boar") && c.IsTamed()).ToArray();
+
+    [Fact]
+    public void AReleaseCutOffBeforeItsResultIsRecoveredAfterARestartWithOneCreature()
+    {
+        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
+        SetRecipe("Raspberry:2");
+        ItemDrop.ItemData orb = _game.Host.CraftOrb();
+        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        boar.SetTamed(true);
+        try
+        {
+            Use(orb, boar);
+            UseCutOffThenRestartAndUseAgain(orb, null, "FLG_OrbReleaseResultClient_v3");
+            Assert.Equal(FeedLocalization.Text("$flg_taming_orb_recovered"), _game.Host.Player.LastMessage);
+            Assert.False(orb.m_customData.ContainsKey("flg.tame.pending"));
+            Assert.False(orb.m_customData.ContainsKey("flg.tame.payload"));
+            Assert.Single(TameBoars());
+        }
+        finally
+        {
+            foreach (Character tame in TameBoars()) Object.Destroy(tame.gameObject);
+            _game.Host.Player.GetInventory().RemoveItem(orb, 1);
+            SetRecipe(old);
+        }
+    }
+
+    // A capture finished on the server in an earlier session can't be confirmed, so the orb stays blocked rather than hold a second copy.
+    [Fact]
+    public void ACaptureCutOffBeforeItsResultStaysBlockedAfterARestartAndTheCreatureIsNotDuplicated()
+    {
+        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
+        SetRecipe("Raspberry:2");
+        ItemDrop.ItemData orb = _game.Host.CraftOrb();
+        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        boar.SetTamed(true);
+        try
+        {
+            UseCutOffThenRestartAndUseAgain(orb, boar, "FLG_OrbCaptureResultClient_v3");
+            Assert.Equal(FeedLocalization.Text("$flg_taming_orb_recovery_blocked"), _game.Host.Player.LastMessage);
+            Assert.True(orb.m_customData.ContainsKey("flg.tame.pending"));
+            Assert.Empty(TameBoars());
+        }
+        finally
+        {
+            _game.Host.Player.GetInventory().RemoveItem(orb, 1);
+            SetRecipe(old);
+        }
+    }
 }
