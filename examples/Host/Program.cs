@@ -30,7 +30,7 @@ public static class Program
 
 public sealed class GameHost
 {
-    public const string Help = "Host commands: spawn <prefab> [x z], step [frames], orb_craft (crafts a taming orb by its recipe into the player's inventory), quit; anything else goes to the game console.";
+    public const string Help = "Host commands: spawn <prefab> [x z], step [frames], orb_craft (crafts a taming orb by its recipe into the player's inventory), restart (stops and starts the plug-in), quit; anything else goes to the game console.";
     public readonly string Folder;
     public GameObject PrefabHolder { get; private set; }
     public Player Player { get; private set; }
@@ -180,6 +180,10 @@ public sealed class GameHost
             case "step":
                 Step(words.Length > 1 ? int.Parse(words[1]) : 1);
                 return "Time " + Time.time.ToString("F2");
+            case "restart":
+                Stop();
+                StartPlugin();
+                return "Plug-in restarted.";
             case "orb_craft":
                 return CraftOrb() is ItemDrop.ItemData orb ? "Crafted " + orb.m_shared.m_name + "." : "No taming orb recipe.";
             default:
