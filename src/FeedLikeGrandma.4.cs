@@ -14,8 +14,9 @@ namespace FeedLikeGrandma
         private static void Postfix(Tameable __instance)
         {
             // Runs after the original Awake; the first tameable animal that spawns registers the
-            // routed feed RPCs, once per routed RPC instance.
+            // routed feed and orb RPCs, once per routed RPC instance.
             FeedSystem.RegisterManualFeedNetworkRpcs();
+            TamingOrbSystem.RegisterNetworkRpcs();
         }
     }
 
@@ -26,6 +27,7 @@ namespace FeedLikeGrandma
         {
             // Growing young creatures register the same RPCs, after Start.
             FeedSystem.RegisterManualFeedNetworkRpcs();
+            TamingOrbSystem.RegisterNetworkRpcs();
         }
     }
 }
@@ -37,9 +39,10 @@ namespace FeedLikeGrandma
     {
         private static bool Prefix(Tameable __instance, Humanoid user, ItemDrop.ItemData item, ref bool __result)
         {
-            // A food the creature's rule lists goes through the mod's feed exchange instead of the
-            // game's own use of the item.
-            if (!FeedSystem.TryHandleTameableUseItem(__instance, user, item))
+            // A taming orb, or a food the creature's rule lists, goes through the mod's capture or
+            // feed exchange instead of the game's own use of the item.
+            if (!TamingOrbSystem.TryHandleTameableUseItem(__instance, user, item)
+                && !FeedSystem.TryHandleTameableUseItem(__instance, user, item))
                 return true;
             __result = true;
             return false;
@@ -51,8 +54,11 @@ namespace FeedLikeGrandma
     {
         private static bool Prefix(Humanoid __instance, ItemDrop.ItemData item)
         {
-            // Young creatures without a Tameable are fed from the hovered object the same way.
-            return !(__instance is Player player && FeedSystem.TryHandleGrowupUseItem(player, player.GetHoverObject(), item));
+            // A taming orb is used on the hovered creature or released; young creatures without a
+            // Tameable are fed from the hovered object the same way as tame ones.
+            return !(__instance is Player player
+                && (TamingOrbSystem.TryHandlePlayerUseItem(player, item)
+                    || FeedSystem.TryHandleGrowupUseItem(player, player.GetHoverObject(), item)));
         }
     }
 }

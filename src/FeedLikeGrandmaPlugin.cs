@@ -257,6 +257,7 @@ namespace FeedLikeGrandma
             FeedBarrelDropProtection.Initialize();
             FeedAzuAutoStoreCompatibility.Initialize();
             RegisterPersistentPrefabsNow();
+            RegisterConfiguredContentNow();
             // Only the presence of the standalone plugins is checked. They remain active alongside
             // the built-in diagnostics, hence the warning.
             _legacyOrbServerDiagnostics = Chainloader.PluginInfos.ContainsKey("zenritor.FeedLikeGrandma.OrbServerDiagnostics");

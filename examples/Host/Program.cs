@@ -31,7 +31,7 @@ public static class Program
 
 public sealed class GameHost
 {
-    public const string Help = "Host commands: spawn <prefab> [x z], give <item> [count], feed <item>, state, place <piece> [x z], fill <item> [count] (the last placed container), look (what it holds, items and creatures near it), mount <prefab>, ride [frames] [run|jump|<held key>], biome <name>, dismount, step [frames], quit; anything else goes to the game console.";
+    public const string Help = "Host commands: spawn <prefab> [x z], give <item> [count], feed|use <item> (on the nearest creature), tame (the nearest creature, as the game's tame command), state, place <piece> [x z], fill <item> [count] (the last placed container), look (what it holds, items and creatures near it), mount <prefab>, ride [frames] [run|jump|<held key>], biome <name>, dismount, orb_craft (crafts a taming orb by its recipe into the player's inventory), restart (stops and starts the plug-in), step [frames], quit; anything else goes to the game console.";
     public readonly string Folder;
     public GameObject PrefabHolder { get; private set; }
     public Player Player { get; private set; }
@@ -51,6 +51,7 @@ public sealed class GameHost
         Paths.ConfigPath = Path.Combine(Folder, "config");
         Paths.PluginPath = Path.Combine(Folder, "plugins");
         Directory.CreateDirectory(Paths.ConfigPath);
+        Utils.SaveDataRoot = Path.Combine(Folder, "save");
 
         new ZDOMan(1L);
         new ZRoutedRpc(1L, 1L);
@@ -71,6 +72,7 @@ public sealed class GameHost
         Player = playerObject.GetComponent<Player>();
         Player.m_localPlayer = Player;
         Player.SetPlayerID(1L, "Host");
+        RegisterOrbArt();
 
         LoadPlugins();
         StartPlugin();
@@ -95,6 +97,25 @@ public sealed class GameHost
             BaseUnityPlugin plugin = (BaseUnityPlugin)new GameObject(type.Name).AddComponent(type);
             BepInEx.Bootstrap.Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
         }
+    }
+
+    // In place of the mod's built art bundles: the taming orb's body and 128x128 icon, and its capture and release bursts.
+    private void RegisterOrbArt()
+    {
+        foreach (string item in new[] { "AncientSeed", "SurtlingCore", "Chitin" }) AddItem(item, "$item_" + item.ToLowerInvariant(), 50);
+        ObjectDB.instance.UpdateRegisters();
+        AssetBundle.Register("ChitinOrb", "body", Prefab("orb_body", typeof(Rigidbody), typeof(SphereCollider)));
+        Texture2D icon = new Texture2D(128, 128);
+        AssetBundle.Register("ChitinOrb", "icon", Sprite.Create(icon, new Rect(0f, 0f, 128f, 128f), Vector2.one * 0.5f));
+        foreach (string effect in new[] { "capture", "release" }) AssetBundle.Register("OrbEffects", effect, Prefab("orb_" + effect, typeof(AudioSource)));
+    }
+
+    // The crafting menu's part for the taming orb: the item its recipe makes goes into the player's inventory.
+    public ItemDrop.ItemData CraftOrb()
+    {
+        Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r && r.name == "Recipe_FLG_TamingOrb");
+        if (recipe == null) return null;
+        return Player.GetInventory().AddItem(recipe.m_item.m_itemData.Clone()) ? Player.GetInventory().GetAllItems().Last() : null;
     }
 
     public GameObject AddItem(string name, string token, int maxStack)
@@ -211,11 +232,15 @@ public sealed class GameHost
                 return Spawn(words.Length > 1 ? words[1] : string.Empty, at) is GameObject spawned ? "Spawned " + spawned.name + " at " + at : "No such prefab.";
             case "give":
                 return Give(words.Length > 1 ? words[1] : string.Empty, words.Length > 2 ? int.Parse(words[2]) : 1) ? "Gave " + line.Substring(5) : "No such item.";
+            case "tame":
+                Nearest()?.SetTamed(true);
+                return State();
             case "feed":
+            case "use":
                 ItemDrop.ItemData food = Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == (words.Length > 1 ? words[1] : string.Empty));
                 Character target = Nearest();
-                if (food == null || target == null) return "Nothing to feed, or nobody near.";
-                Hover(target.gameObject);
+                if (food == null) return "No such item in the inventory.";
+                Hover(target ? target.gameObject : null);
                 Player.UseItem(Player.GetInventory(), food, false);
                 return State();
             case "state":
@@ -249,6 +274,12 @@ public sealed class GameHost
             case "dismount":
                 Player.StopDoodadControl();
                 return RideState();
+            case "restart":
+                Stop();
+                StartPlugin();
+                return "Plug-in restarted.";
+            case "orb_craft":
+                return CraftOrb() is ItemDrop.ItemData orb ? "Crafted " + orb.m_shared.m_name + "." : "No taming orb recipe.";
             default:
                 int before = Terminal.m_chatBuffer.Count;
                 if (!Terminal.TryRunCommand(line)) return "Unknown command. " + Help;

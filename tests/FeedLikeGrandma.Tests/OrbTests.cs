@@ -1,0 +1,188 @@
+using System.Linq;
+using FeedLikeGrandma;
+using UnityEngine;
+using Xunit;
+
+[Collection("Game")]
+public class OrbTests
+{
+    private readonly GameFixture _game;
+    public OrbTests(GameFixture game) => _game = game;
+
+    private Recipe OrbRecipe => ObjectDB.instance.m_recipes.FirstOrDefault(r => r && r.name == "Recipe_FLG_TamingOrb");
+
+    private void SetRecipe(string text)
+    {
+        FeedLikeGrandmaPlugin.TamingOrbRecipe.Value = text;
+        _game.Host.Step(3);
+    }
+
+    [Fact]
+    public void ASetRecipeInstallsTheOrbItemAndItsRecipeAndTheHostCraftsOne()
+    {
+        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
+        try
+        {
+            SetRecipe("Raspberry:2");
+            GameObject prefab = ObjectDB.instance.GetItemPrefab("FLG_TamingOrb");
+            Assert.NotNull(prefab);
+            Assert.Same(prefab, ZNetScene.instance.GetPrefab("FLG_TamingOrb"));
+            Assert.Equal("$flg_taming_orb", prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+            Assert.Equal("$flg_taming_orb_description", prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_description);
+            Assert.Equal("Raspberry", OrbRecipe.m_resources.Single().m_resItem.name);
+            Assert.Equal(2, OrbRecipe.m_resources.Single().m_amount);
+
+            Assert.Equal("Crafted $flg_taming_orb.", _game.Host.Run("orb_craft"));
+            ItemDrop.ItemData orb = _game.Host.Player.GetInventory().GetAllItems().Last();
+            _game.Host.Player.GetInventory().RemoveItem(orb, 1);
+        }
+        finally { SetRecipe(old); }
+    }
+
+    [Fact]
+    public void ABlankRecipeRemovesTheRecipeButKeepsTheItemForOrbsAlreadyMade()
+    {
+        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
+        try
+        {
+            SetRecipe("Raspberry:2");
+            Assert.NotNull(OrbRecipe);
+            SetRecipe(" ");
+            Assert.Null(OrbRecipe);
+            Assert.NotNull(ObjectDB.instance.GetItemPrefab("FLG_TamingOrb"));
+        }
+        finally { SetRecipe(old); }
+    }
+
+    // The player uses the orb as the game does: on the hovered creature, or with nothing hovered.
+    private ItemDrop.ItemData Use(ItemDrop.ItemData orb, Character target)
+    {
+        _game.Host.Hover(target ? target.gameObject : null);
+        _game.Host.Player.UseItem(_game.Host.Player.GetInventory(), orb, false);
+        _game.Host.Step(60, 0.1f);
+        return orb;
+    }
+
+    [Fact]
+    public void AnOrbCapturesATameCreatureOverRpcAndReleasesItBesideThePlayer()
+    {
+        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
+        SetRecipe("Raspberry:2");
+        ItemDrop.ItemData orb = _game.Host.CraftOrb();
+        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        boar.SetTamed(true);
+        boar.SetLevel(2);
+        GameObject released = null;
+        try
+        {
+            Use(orb, boar);
+            Assert.False(boar);
+            Assert.True(orb.m_customData.ContainsKey("flg.tame.payload"));
+            Assert.False(orb.m_customData.ContainsKey("flg.tame.pending"));
+
+            Use(orb, null);
+            Assert.False(orb.m_customData.ContainsKey("flg.tame.payload"));
+            released = Character.GetAllCharacters().LastOrDefault(c => c && c.name.StartsWith("Boar"))?.gameObject;
+            Assert.True(released.GetComponent<Character>().IsTamed());
+            Assert.Equal(2, released.GetComponent<Character>().GetLevel());
+            Assert.True(Vector3.Distance(released.transform.position, _game.Host.Player.transform.position) <= 5f);
+        }
+        finally
+        {
+            if (boar) Object.Destroy(boar.gameObject);
+            if (released) Object.Destroy(released);
+            _game.Host.Player.GetInventory().RemoveItem(orb, 1);
+            SetRecipe(old);
+        }
+    }
+
+    [Fact]
+    public void AWildCreatureIsRefusedWithItsMessageAndStaysInTheWorld()
+    {
+        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
+        SetRecipe("Raspberry:2");
+        ItemDrop.ItemData orb = _game.Host.CraftOrb();
+        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        try
+        {
+            Use(orb, boar);
+            Assert.True(boar);
+            Assert.Equal(FeedLocalization.Text("$flg_taming_orb_only_tamed"), _game.Host.Player.LastMessage);
+            Assert.False(orb.m_customData.ContainsKey("flg.tame.payload"));
+        }
+        finally
+        {
+            Object.Destroy(boar.gameObject);
+            _game.Host.Player.GetInventory().RemoveItem(orb, 1);
+            SetRecipe(old);
+        }
+    }
+
+    private static string _dropped;
+    private static bool Drop(string methodName) => methodName != _dropped;
+
+    // Uses the orb while the given reply is lost on the way, then restarts the plug-in and uses it again.
+    private void UseCutOffThenRestartAndUseAgain(ItemDrop.ItemData orb, Character target, string lostReply)
+    {
+        var harmony = new HarmonyLib.Harmony("test.OrbReplyLost");
+        _dropped = lostReply;
+        harmony.Patch(HarmonyLib.AccessTools.Method(typeof(ZRoutedRpc), nameof(ZRoutedRpc.InvokeRoutedRPC), new[] { typeof(long), typeof(string), typeof(object[]) }),
+            prefix: new HarmonyLib.HarmonyMethod(typeof(OrbTests), nameof(Drop)));
+        try { Use(orb, target); }
+        finally { harmony.UnpatchAll(harmony.Id); }
+        Assert.True(orb.m_customData.ContainsKey("flg.tame.pending"));
+        _game.Host.Stop();
+        _game.Host.StartPlugin();
+        Use(orb, null);
+    }
+
+    private static Character[] TameBoars() => Character.GetAllCharacters().Where(c => c && c.name.StartsWith("Boar") && c.IsTamed()).ToArray();
+
+    [Fact]
+    public void AReleaseCutOffBeforeItsResultIsRecoveredAfterARestartWithOneCreature()
+    {
+        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
+        SetRecipe("Raspberry:2");
+        ItemDrop.ItemData orb = _game.Host.CraftOrb();
+        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        boar.SetTamed(true);
+        try
+        {
+            Use(orb, boar);
+            UseCutOffThenRestartAndUseAgain(orb, null, "FLG_OrbReleaseResultClient_v3");
+            Assert.Equal(FeedLocalization.Text("$flg_taming_orb_recovered"), _game.Host.Player.LastMessage);
+            Assert.False(orb.m_customData.ContainsKey("flg.tame.pending"));
+            Assert.False(orb.m_customData.ContainsKey("flg.tame.payload"));
+            Assert.Single(TameBoars());
+        }
+        finally
+        {
+            foreach (Character tame in TameBoars()) Object.Destroy(tame.gameObject);
+            _game.Host.Player.GetInventory().RemoveItem(orb, 1);
+            SetRecipe(old);
+        }
+    }
+
+    // A capture finished on the server in an earlier session can't be confirmed, so the orb stays blocked rather than hold a second copy.
+    [Fact]
+    public void ACaptureCutOffBeforeItsResultStaysBlockedAfterARestartAndTheCreatureIsNotDuplicated()
+    {
+        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
+        SetRecipe("Raspberry:2");
+        ItemDrop.ItemData orb = _game.Host.CraftOrb();
+        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        boar.SetTamed(true);
+        try
+        {
+            UseCutOffThenRestartAndUseAgain(orb, boar, "FLG_OrbCaptureResultClient_v3");
+            Assert.Equal(FeedLocalization.Text("$flg_taming_orb_recovery_blocked"), _game.Host.Player.LastMessage);
+            Assert.True(orb.m_customData.ContainsKey("flg.tame.pending"));
+            Assert.Empty(TameBoars());
+        }
+        finally
+        {
+            _game.Host.Player.GetInventory().RemoveItem(orb, 1);
+            SetRecipe(old);
+        }
+    }
+}
