@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -704,6 +705,26 @@ namespace FeedLikeGrandma
                     ? Mathf.RoundToInt(value).ToString(CultureInfo.InvariantCulture)
                     : value.ToString("0.#", CultureInfo.InvariantCulture);
             }
+        }
+    }
+
+    [HarmonyPatch(typeof(Character), nameof(Character.GetHoverText))]
+    internal static class CharacterGetHoverTextPatch
+    {
+        private static void Postfix(Character __instance, ref string __result)
+        {
+            // The creature's taming, fed, growth and level progress go under the game's hover text.
+            __result = FeedSystem.AugmentHoverText(__instance, __result);
+        }
+    }
+
+    [HarmonyPatch(typeof(Hud), "UpdateCrosshair")]
+    internal static class HudUpdateCrosshairPatch
+    {
+        private static void Postfix(Player player)
+        {
+            // After the game sets the hover text, the hovered creature's foods follow as icon rows.
+            FeedSystem.UpdateHoverIcons(player);
         }
     }
 }

@@ -41,6 +41,9 @@ public class Character : MonoBehaviour
     public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();
     public string GetHoverName() => m_name;
+    // A creature's hover text is its Tameable's, as in the game.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => GetComponent<Tameable>() is Tameable tameable ? tameable.GetHoverText() : string.Empty;
     public int GetLevel() => m_level;
     public void SetLevel(int level) => m_level = Math.Max(1, level);
     public bool IsTamed() => m_tamed;

@@ -1,5 +1,6 @@
 // Stand-in for the game's HUD classes (Hud, MessageHud, EnemyHud, DamageText), which can't be had here.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 
@@ -9,6 +10,16 @@ public class Hud : MonoBehaviour
     public GameObject m_rootObject;
     public TMP_Text m_hoverName;
     private void Awake() => instance = this;
+    private void Update() => UpdateCrosshair(Player.m_localPlayer, 0f);
+
+    // The hover text of the creature under the crosshair, or none.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateCrosshair(Player player, float bowDrawPercentage)
+    {
+        GameObject hover = player != null ? player.GetHoverObject() : null;
+        Character character = hover != null ? hover.GetComponentInParent<Character>() : null;
+        m_hoverName.text = character != null ? character.GetHoverText() : string.Empty;
+    }
 }
 
 public class MessageHud : MonoBehaviour

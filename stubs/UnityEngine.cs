@@ -131,8 +131,9 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            AddComponent<Transform>();
-            foreach (Type type in components) AddComponent(type);
+            // A RectTransform takes the Transform's place, as in the engine.
+            AddComponent(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
+            foreach (Type type in components) if (type != typeof(RectTransform)) AddComponent(type);
         }
         public Transform transform => (Transform)_components[0];
         public GameObject gameObject => this;

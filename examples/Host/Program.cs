@@ -31,7 +31,7 @@ public static class Program
 
 public sealed class GameHost
 {
-    public const string Help = "Host commands: spawn <prefab> [x z], give <item> [count], feed <item>, state, place <piece> [x z], fill <item> [count] (the last placed container), look (what it holds, items and creatures near it), mount <prefab>, ride [frames] [run|jump|<held key>], biome <name>, dismount, step [frames], quit; anything else goes to the game console.";
+    public const string Help = "Host commands: spawn <prefab> [x z], give <item> [count], feed <item>, state, place <piece> [x z], fill <item> [count] (the last placed container), look (what it holds, items and creatures near it), hover [crouch] (the nearest creature: its hover text and food icon rows), mount <prefab>, ride [frames] [run|jump|<held key>], biome <name>, dismount, step [frames], quit; anything else goes to the game console.";
     public readonly string Folder;
     public GameObject PrefabHolder { get; private set; }
     public Player Player { get; private set; }
@@ -71,6 +71,7 @@ public sealed class GameHost
         Player = playerObject.GetComponent<Player>();
         Player.m_localPlayer = Player;
         Player.SetPlayerID(1L, "Host");
+        AddHud();
 
         LoadPlugins();
         StartPlugin();
@@ -105,6 +106,8 @@ public sealed class GameHost
         drop.m_itemData.m_shared.m_maxStackSize = maxStack;
         drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
         drop.m_itemData.m_dropPrefab = prefab;
+        drop.m_itemData.m_shared.m_icons = new[] { Sprite.Create(null, default, default) };
+        drop.m_itemData.m_shared.m_icons[0].name = name;
         ObjectDB.instance.m_items.Add(prefab);
         ZNetScene.instance.AddPrefab(prefab);
         return prefab;
@@ -239,6 +242,12 @@ public sealed class GameHost
             case "step":
                 Step(words.Length > 1 ? int.Parse(words[1]) : 1);
                 return "Time " + Time.time.ToString("F2");
+            case "hover":
+                if (Nearest() is not Character near) return "No creature near.";
+                Hover(near.gameObject);
+                Player.SetControls(Vector3.zero, false, false, false, false, false, false, false, words.Length > 1 && words[1] == "crouch", false, false, false);
+                Step(1);
+                return HoverHud();
             case "mount":
                 return Mount(words.Length > 1 ? words[1] : "Boar") != null ? RideState() : "No such prefab.";
             case "ride":
@@ -271,6 +280,29 @@ public sealed class GameHost
         .OrderBy(c => Vector3.Distance(c.transform.position, Player.transform.position)).FirstOrDefault();
 
     public void Hover(GameObject target) => typeof(Player).GetField("m_hovering", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(Player, target);
+
+    // The game's HUD: a root holding the hover text, which its crosshair update fills each frame.
+    public Hud AddHud()
+    {
+        GameObject root = new GameObject("HudRoot", typeof(RectTransform));
+        GameObject hoverName = new GameObject("HoverName", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI));
+        hoverName.transform.SetParent(root.transform, false);
+        Hud hud = new GameObject("Hud").AddComponent<Hud>();
+        hud.m_rootObject = root;
+        hud.m_hoverName = hoverName.GetComponent<TMPro.TextMeshProUGUI>();
+        return hud;
+    }
+
+    // What the HUD shows: the hover text, then each shown row of food icons (icon, quality and value badges) under the root.
+    public string HoverHud()
+    {
+        IEnumerable<Transform> Shown(Transform parent) => parent.Cast<Transform>().Where(t => t.gameObject.activeSelf);
+        IEnumerable<string> rows = Shown(Hud.instance.m_rootObject.transform).Where(t => t.name == "FeedLikeGrandmaHoverIcons").SelectMany(Shown)
+            .Select(row => row.name + ": " + string.Join(", ", Shown(row).Select(icon => icon.GetComponent<UnityEngine.UI.Image>() is UnityEngine.UI.Image image
+                ? image.sprite?.name + " " + string.Join(" ", icon.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text))
+                : icon.GetComponent<TMPro.TMP_Text>().text)));
+        return string.Join(Environment.NewLine, rows.Prepend(Hud.instance.m_hoverName.text));
+    }
 
     public string State()
     {
