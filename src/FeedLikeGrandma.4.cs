@@ -49,6 +49,14 @@ namespace FeedLikeGrandma
         }
     }
 
+    [HarmonyPatch(typeof(Growup), "GrowUpdate")]
+    internal static class GrowupGrowUpdatePatch
+    {
+        // The mod advances growth by the rules and spawns the grown form itself, so the game's own
+        // update never runs.
+        private static bool Prefix(Growup __instance) => FeedSystem.HandleGrowUpdate(__instance);
+    }
+
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.UseItem))]
     internal static class HumanoidUseItemPatch
     {

@@ -177,11 +177,12 @@ public class BaseAI : MonoBehaviour
     private Tameable m_tamable;
     private ZSyncAnimation m_animator;
     private bool m_alerted;
-    private readonly DateTime m_spawnTime = DateTime.UtcNow;
+    private readonly DateTime m_spawnTime = Now();
+    private static DateTime Now() => ZNet.instance != null ? ZNet.instance.GetTime() : DateTime.UtcNow;
     protected void Awake() => m_tamable = GetComponent<Tameable>();
     public bool IsAlerted() => m_alerted;
     public void SetAlerted(bool alert) => m_alerted = alert;
-    public TimeSpan GetTimeSinceSpawned() => DateTime.UtcNow - m_spawnTime;
+    public TimeSpan GetTimeSinceSpawned() => Now() - m_spawnTime;
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool HavePath(Vector3 target) => true;
 }
@@ -326,7 +327,20 @@ public class Growup : MonoBehaviour
     // Public because the mod also reads it directly in a patch.
     public ZNetView m_nview;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Start() => m_nview = GetComponent<ZNetView>();
+    private void Start()
+    {
+        m_nview = GetComponent<ZNetView>();
+        InvokeRepeating(nameof(GrowUpdate), 10f, 10f);
+    }
+    // On the owner, once the grow time has passed since spawning, the grown form takes this one's place.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void GrowUpdate()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || GetComponent<BaseAI>()?.GetTimeSinceSpawned().TotalSeconds <= m_growTime) return;
+        Character grown = Instantiate(GetPrefab(), transform.position, transform.rotation).GetComponent<Character>();
+        if (m_inheritTame && grown != null) grown.SetTamed(GetComponent<Character>()?.IsTamed() == true);
+        ZNetScene.instance.Destroy(gameObject);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private GameObject GetPrefab()
     {

@@ -246,8 +246,9 @@ public class ZNet : MonoBehaviour
     public World GetWorld() => m_world;
     public long GetWorldUID() => m_world?.m_uid ?? 0L;
     public long GetUID() => ZDOMan.GetSessionID();
-    public DateTime GetTime() => DateTime.UtcNow;
-    public double GetTimeSeconds() => (DateTime.UtcNow - m_startTime).TotalSeconds;
+    // The game's clock runs with the engine's, which a host steps.
+    public DateTime GetTime() => m_startTime.AddSeconds(Time.timeAsDouble);
+    public double GetTimeSeconds() => Time.timeAsDouble;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
 }

@@ -129,4 +129,25 @@ public class FeedingTests
             ZNetScene.instance.Destroy(boar);
         }
     }
+
+    [Fact]
+    public void ATameYoungCreatureGrowsUpByItsRulesGrowTimeAndAWildOneDoesNot()
+    {
+        if (ZNetScene.instance.GetPrefab("Boar_piggy") == null)
+            _game.Host.AddCreature("Boar_piggy", "$enemy_boarpiggy").AddComponent<Growup>().m_grownPrefab = ZNetScene.instance.GetPrefab("Boar");
+        _game.Rewrite(_game.Rules, Rules + "Boar_piggy:\n  consumeItems:\n    - Raspberry\n  grow: [5]\n");
+        Vector3 here = new Vector3(100f, 0f, 100f);
+        GameObject tame = _game.Host.Spawn("Boar_piggy", here);
+        GameObject wild = _game.Host.Spawn("Boar_piggy", here + Vector3.right * 5f);
+        tame.GetComponent<Character>().SetTamed(true);
+
+        _game.Host.Step(250, 0.1f);
+
+        Assert.False(tame);
+        Assert.True(wild);
+        Character grown = Character.GetAllCharacters().Single(c => c && c.name.StartsWith("Boar(") && Vector3.Distance(c.transform.position, here) < 0.1f);
+        Assert.True(grown.IsTamed());
+        ZNetScene.instance.Destroy(grown.gameObject);
+        ZNetScene.instance.Destroy(wild);
+    }
 }
