@@ -45,6 +45,7 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => GetComponent<Tameable>() is Tameable tameable ? tameable.GetHoverText() : string.Empty;
     public int GetLevel() => m_level;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetLevel(int level) => m_level = Math.Max(1, level);
     public bool IsTamed() => m_tamed;
     public void SetTamed(bool tamed) { m_tamed = tamed; m_nview?.GetZDO()?.Set(ZDOVars.s_tamed, tamed); }

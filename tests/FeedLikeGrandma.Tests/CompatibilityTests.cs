@@ -206,6 +206,36 @@ public class CompatibilityTests
             Restart();
         }
     }
+
+    [Fact]
+    public void CreatureLevelControlTraitsStayWhenFeedingRaisesTheLevel()
+    {
+        GameHost host = _game.Host;
+        _game.Rewrite(_game.Rules, "Boar:\n  consumeItems:\n    - Raspberry\n  levelUpItems:\n    1:\n      - RawMeat, 5000\n");
+        GameObject cllc = new GameObject("CreatureLevelControl");
+        cllc.AddComponent<CreatureLevelControl.CreatureLevelControlPlugin>();
+        host.Player.transform.position = new Vector3(110f, 0f, 110f);
+        GameObject boar = host.Spawn("Boar", new Vector3(110f, 0f, 111f));
+        try
+        {
+            Restart();
+            Character character = boar.GetComponent<Character>();
+            character.SetTamed(true);
+            CreatureLevelControl.API.SetInfusionCreature(character, CreatureLevelControl.CreatureInfusion.Fire);
+            host.Give("RawMeat", 1);
+            host.Run("feed RawMeat");
+
+            Assert.Equal(2, character.GetLevel());
+            Assert.Equal(CreatureLevelControl.CreatureInfusion.Fire, CreatureLevelControl.API.GetInfusionCreature(character));
+        }
+        finally
+        {
+            Object.Destroy(cllc);
+            ZNetScene.instance.Destroy(boar);
+            host.Player.transform.position = Vector3.zero;
+            host.Player.GetInventory().GetAllItems().Clear();
+        }
+    }
 }
 
 // Stand-in for the cooking plug-in: its milking settings, and its own milking key and hover postfixes.
