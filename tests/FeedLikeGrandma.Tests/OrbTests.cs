@@ -185,4 +185,33 @@ public class OrbTests
             SetRecipe(old);
         }
     }
+
+    [Fact]
+    public void WithOrbDiagnosticsOnACaptureWritesItsTraceToTheReport()
+    {
+        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
+        string reports = System.IO.Path.Combine(_game.Host.Folder, "config", "FeedLikeGrandma", "diagnostics");
+        SetRecipe("Raspberry:2");
+        ItemDrop.ItemData orb = _game.Host.CraftOrb();
+        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        boar.SetTamed(true);
+        try
+        {
+            FeedLikeGrandmaPlugin.OrbDiagnostics.Value = FeedLikeGrandmaPlugin.Toggle.On;
+            _game.Host.Step(3);
+            Use(orb, boar);
+            FeedLikeGrandmaPlugin.OrbDiagnostics.Value = FeedLikeGrandmaPlugin.Toggle.Off;
+            _game.Host.Step(3);
+
+            string report = System.IO.Directory.GetFiles(reports, "*.txt").Select(System.IO.File.ReadAllText).Last();
+            Assert.Contains("TamingOrbSystem.TryCapture enter", report);
+        }
+        finally
+        {
+            FeedLikeGrandmaPlugin.OrbDiagnostics.Value = FeedLikeGrandmaPlugin.Toggle.Off;
+            if (boar) Object.Destroy(boar.gameObject);
+            _game.Host.Player.GetInventory().RemoveItem(orb, 1);
+            SetRecipe(old);
+        }
+    }
 }
