@@ -228,19 +228,23 @@ public sealed class GameHost
     {
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return string.Empty;
+        string Arg(int index) => words.Length > index ? words[index] : string.Empty;
+        int Count() => words.Length > 2 ? int.Parse(words[2]) : 1;
+        // The point given after the name, or just in front of the player.
+        Vector3 Spot() => words.Length >= 4 ? new Vector3(float.Parse(words[2]), 0f, float.Parse(words[3])) : Player.transform.position + Vector3.forward * 2f;
         switch (words[0])
         {
             case "spawn":
-                Vector3 at = words.Length >= 4 ? new Vector3(float.Parse(words[2]), 0f, float.Parse(words[3])) : Player.transform.position + Vector3.forward * 2f;
-                return Spawn(words.Length > 1 ? words[1] : string.Empty, at) is GameObject spawned ? "Spawned " + spawned.name + " at " + at : "No such prefab.";
+                Vector3 at = Spot();
+                return Spawn(Arg(1), at) is GameObject spawned ? "Spawned " + spawned.name + " at " + at : "No such prefab.";
             case "give":
-                return Give(words.Length > 1 ? words[1] : string.Empty, words.Length > 2 ? int.Parse(words[2]) : 1) ? "Gave " + line.Substring(5) : "No such item.";
+                return Give(Arg(1), Count()) ? "Gave " + line.Substring(5) : "No such item.";
             case "tame":
                 Nearest()?.SetTamed(true);
                 return State();
             case "feed":
             case "use":
-                ItemDrop.ItemData food = Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == (words.Length > 1 ? words[1] : string.Empty));
+                ItemDrop.ItemData food = Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == Arg(1));
                 Character target = Nearest();
                 if (food == null) return "No such item in the inventory.";
                 Hover(target ? target.gameObject : null);
@@ -249,13 +253,11 @@ public sealed class GameHost
             case "state":
                 return State();
             case "place":
-                Vector3 spot = words.Length >= 4 ? new Vector3(float.Parse(words[2]), 0f, float.Parse(words[3])) : Player.transform.position + Vector3.forward * 2f;
-                return (Placed = Place(words.Length > 1 ? words[1] : string.Empty, spot)) ? "Placed " + Placed.name + " at " + spot : "No such prefab.";
+                Vector3 spot = Spot();
+                return (Placed = Place(Arg(1), spot)) ? "Placed " + Placed.name + " at " + spot : "No such prefab.";
             case "fill":
-                GameObject item = words.Length > 1 ? ObjectDB.instance.GetItemPrefab(words[1]) : null;
-                if (!item || !Placed || !Placed.GetComponent<Container>()) return "Usage: place a container, then fill <item> [count].";
-                ItemDrop.ItemData stack = item.GetComponent<ItemDrop>().m_itemData.Clone();
-                stack.m_stack = words.Length > 2 ? int.Parse(words[2]) : 1;
+                ItemDrop.ItemData stack = Stack(Arg(1), Count());
+                if (stack == null || !Placed || !Placed.GetComponent<Container>()) return "Usage: place a container, then fill <item> [count].";
                 Placed.GetComponent<Container>().GetInventory().AddItem(stack);
                 return Placed.name + " holds " + Placed.GetComponent<Container>().GetInventory().NrOfItems() + " stacks.";
             case "look":
@@ -296,14 +298,16 @@ public sealed class GameHost
         }
     }
 
-    public bool Give(string itemName, int count)
+    public bool Give(string itemName, int count) => Stack(itemName, count) is ItemDrop.ItemData item && Player.GetInventory().AddItem(item);
+
+    // A new stack of the item, as a pick-up of its prefab gives it (the prefab's data names the prefab).
+    private static ItemDrop.ItemData Stack(string itemName, int count)
     {
         GameObject prefab = ObjectDB.instance.GetItemPrefab(itemName);
-        if (prefab == null) return false;
+        if (prefab == null) return null;
         ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_stack = count;
-        item.m_dropPrefab = prefab;
-        return Player.GetInventory().AddItem(item);
+        return item;
     }
 
     // The creature nearest the player, which the game would show under the crosshair.

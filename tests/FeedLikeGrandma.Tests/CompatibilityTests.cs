@@ -66,7 +66,7 @@ public class CompatibilityTests
             ZDO loxZdo = lox.GetComponent<ZNetView>().GetZDO();
             loxZdo.Set("LoxBirthCount", 1);
             Equip(player, bucket);
-            Traverse.Create(player).Field("m_hovering").SetValue(lox);
+            host.Hover(lox);
 
             PressMilkingKey(host);
             Assert.Equal(5, player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == "$VC_LoxMilk").Sum(i => i.m_stack));
@@ -82,7 +82,7 @@ public class CompatibilityTests
         finally
         {
             player.GetInventory().GetAllItems().RemoveAll(i => i.m_shared.m_name == "$VC_LoxMilk");
-            Traverse.Create(player).Field("m_hovering").SetValue(null);
+            host.Hover(null);
             Equip(player, null);
             ZNetScene.instance.Destroy(lox);
             host.Stop();

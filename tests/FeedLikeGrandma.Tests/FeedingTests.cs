@@ -19,6 +19,14 @@ public class FeedingTests
         return _game.Host.Spawn(prefab, new Vector3(at, 0f, at + 1f));
     }
 
+    // Takes the creature away and puts the player back, with nothing in hand.
+    private void Leave(GameObject creature)
+    {
+        ZNetScene.instance.Destroy(creature);
+        _game.Host.Player.transform.position = Vector3.zero;
+        _game.Host.Player.GetInventory().GetAllItems().Clear();
+    }
+
     [Fact]
     public void FeedingByHandTakesTheFoodOnceFeedsTheCreatureAndAdvancesItsTaming()
     {
@@ -35,8 +43,7 @@ public class FeedingTests
         }
         finally
         {
-            ZNetScene.instance.Destroy(boar);
-            _game.Host.Player.transform.position = Vector3.zero;
+            Leave(boar);
         }
     }
 
@@ -61,9 +68,7 @@ public class FeedingTests
         }
         finally
         {
-            ZNetScene.instance.Destroy(boar);
-            _game.Host.Player.transform.position = Vector3.zero;
-            _game.Host.Player.GetInventory().GetAllItems().Clear();
+            Leave(boar);
         }
     }
 
@@ -107,9 +112,7 @@ public class FeedingTests
         {
             FeedLikeGrandmaPlugin.LevelUpLimitMode.Value = FeedLikeGrandmaPlugin.LevelUpLimit.Vanilla;
             FeedLikeGrandmaPlugin.LevelUpMaxLevel.Value = 3;
-            ZNetScene.instance.Destroy(boar);
-            _game.Host.Player.transform.position = Vector3.zero;
-            _game.Host.Player.GetInventory().GetAllItems().Clear();
+            Leave(boar);
         }
     }
 

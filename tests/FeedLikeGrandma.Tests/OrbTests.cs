@@ -55,6 +55,15 @@ public class OrbTests
     }
 
     // The player uses the orb as the game does: on the hovered creature, or with nothing hovered.
+    // An orb crafted by a recipe the test sets, and a boar in front of the player.
+    private Character OrbAndBoar(out string oldRecipe, out ItemDrop.ItemData orb)
+    {
+        oldRecipe = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
+        SetRecipe("Raspberry:2");
+        orb = _game.Host.CraftOrb();
+        return _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+    }
+
     private ItemDrop.ItemData Use(ItemDrop.ItemData orb, Character target)
     {
         _game.Host.Hover(target ? target.gameObject : null);
@@ -66,10 +75,7 @@ public class OrbTests
     [Fact]
     public void AnOrbCapturesATameCreatureOverRpcAndReleasesItBesideThePlayer()
     {
-        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
-        SetRecipe("Raspberry:2");
-        ItemDrop.ItemData orb = _game.Host.CraftOrb();
-        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        Character boar = OrbAndBoar(out string old, out ItemDrop.ItemData orb);
         boar.SetTamed(true);
         boar.SetLevel(2);
         GameObject released = null;
@@ -99,10 +105,7 @@ public class OrbTests
     [Fact]
     public void AWildCreatureIsRefusedWithItsMessageAndStaysInTheWorld()
     {
-        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
-        SetRecipe("Raspberry:2");
-        ItemDrop.ItemData orb = _game.Host.CraftOrb();
-        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        Character boar = OrbAndBoar(out string old, out ItemDrop.ItemData orb);
         try
         {
             Use(orb, boar);
@@ -141,10 +144,7 @@ public class OrbTests
     [Fact]
     public void AReleaseCutOffBeforeItsResultIsRecoveredAfterARestartWithOneCreature()
     {
-        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
-        SetRecipe("Raspberry:2");
-        ItemDrop.ItemData orb = _game.Host.CraftOrb();
-        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        Character boar = OrbAndBoar(out string old, out ItemDrop.ItemData orb);
         boar.SetTamed(true);
         try
         {
@@ -167,10 +167,7 @@ public class OrbTests
     [Fact]
     public void ACaptureCutOffBeforeItsResultStaysBlockedAfterARestartAndTheCreatureIsNotDuplicated()
     {
-        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
-        SetRecipe("Raspberry:2");
-        ItemDrop.ItemData orb = _game.Host.CraftOrb();
-        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        Character boar = OrbAndBoar(out string old, out ItemDrop.ItemData orb);
         boar.SetTamed(true);
         try
         {
@@ -189,11 +186,8 @@ public class OrbTests
     [Fact]
     public void WithOrbDiagnosticsOnACaptureWritesItsTraceToTheReport()
     {
-        string old = FeedLikeGrandmaPlugin.TamingOrbRecipe.Value;
         string reports = System.IO.Path.Combine(_game.Host.Folder, "config", "FeedLikeGrandma", "diagnostics");
-        SetRecipe("Raspberry:2");
-        ItemDrop.ItemData orb = _game.Host.CraftOrb();
-        Character boar = _game.Host.Spawn("Boar", _game.Host.Player.transform.position + Vector3.forward * 2f).GetComponent<Character>();
+        Character boar = OrbAndBoar(out string old, out ItemDrop.ItemData orb);
         boar.SetTamed(true);
         try
         {
