@@ -57,6 +57,13 @@ namespace FeedLikeGrandma
         private static bool Prefix(Growup __instance) => FeedSystem.HandleGrowUpdate(__instance);
     }
 
+    [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetIcon))]
+    internal static class ItemDataGetIconPatch
+    {
+        // A filled taming orb shows the icon of the creature it holds.
+        private static bool Prefix(ItemDrop.ItemData __instance, ref Sprite __result) => !TamingOrbSystem.TryGetIcon(__instance, out __result);
+    }
+
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.UseItem))]
     internal static class HumanoidUseItemPatch
     {

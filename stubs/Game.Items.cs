@@ -64,6 +64,7 @@ public class ItemDrop : MonoBehaviour
             return copy;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public Sprite GetIcon() =>
             m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
     }
@@ -71,10 +72,10 @@ public class ItemDrop : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
-        GameObject go = new GameObject(item.m_dropPrefab ? item.m_dropPrefab.name : "item");
+        // A copy of the item's prefab, as the game drops it, or a bare drop for an item without one.
+        GameObject go = item.m_dropPrefab ? Instantiate(item.m_dropPrefab, position, rotation) : new GameObject("item", typeof(ZNetView), typeof(ItemDrop));
         go.transform.SetPositionAndRotation(position, rotation);
-        go.AddComponent<ZNetView>();
-        ItemDrop drop = go.AddComponent<ItemDrop>();
+        ItemDrop drop = go.GetComponent<ItemDrop>();
         drop.m_itemData = item.Clone();
         drop.m_itemData.m_stack = amount;
         drop.Save();
@@ -87,30 +88,31 @@ public class ItemDrop : MonoBehaviour
         if (zdo != null) SaveToZDO(m_itemData, zdo);
     }
 
+    // The item's numbers and its data, in one package the drop's ZDO holds.
     public static void SaveToZDO(ItemData item, ZDO zdo)
     {
-        zdo.Set(ZDOVars.s_stack, item.m_stack);
-        zdo.Set(ZDOVars.s_quality, item.m_quality);
-        zdo.Set(ZDOVars.s_variant, item.m_variant);
-        zdo.Set(ZDOVars.s_worldLevel, item.m_worldLevel);
-        zdo.Set(ZDOVars.s_dataCount, item.m_customData.Count);
-        int i = 0;
+        ZPackage pkg = new ZPackage();
+        foreach (int number in new[] { item.m_stack, item.m_quality, item.m_variant, item.m_worldLevel, item.m_customData.Count }) pkg.Write(number);
         foreach (KeyValuePair<string, string> pair in item.m_customData)
         {
-            zdo.Set("data_" + i, pair.Key);
-            zdo.Set("data__" + i++, pair.Value);
+            pkg.Write(pair.Key);
+            pkg.Write(pair.Value);
         }
+        zdo.Set(ZDOVars.s_itemData, pkg.GetArray());
     }
 
     public static void LoadFromZDO(ItemData item, ZDO zdo)
     {
-        item.m_stack = zdo.GetInt(ZDOVars.s_stack, item.m_stack);
-        item.m_quality = zdo.GetInt(ZDOVars.s_quality, item.m_quality);
-        item.m_variant = zdo.GetInt(ZDOVars.s_variant, item.m_variant);
-        item.m_worldLevel = zdo.GetInt(ZDOVars.s_worldLevel, item.m_worldLevel);
-        int count = zdo.GetInt(ZDOVars.s_dataCount, 0);
+        byte[] data = zdo.GetByteArray(ZDOVars.s_itemData, null);
+        if (data == null) return;
+        ZPackage pkg = new ZPackage(data);
+        item.m_stack = pkg.ReadInt();
+        item.m_quality = pkg.ReadInt();
+        item.m_variant = pkg.ReadInt();
+        item.m_worldLevel = pkg.ReadInt();
+        int count = pkg.ReadInt();
         item.m_customData.Clear();
-        for (int i = 0; i < count; i++) item.m_customData[zdo.GetString("data_" + i)] = zdo.GetString("data__" + i);
+        for (int i = 0; i < count; i++) item.m_customData[pkg.ReadString()] = pkg.ReadString();
     }
 
     // Merges this drop into another drop of the same item nearby.

@@ -297,7 +297,8 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        // None, as in batch mode, unless a host that stands in for a client with a screen sets one.
+        public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Null;
     }
 
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }

@@ -26,6 +26,7 @@ namespace UnityEngine
             deltaTime = seconds;
             _offset += seconds;
             frameCount++;
+            Object.DestroyDue();
         }
     }
 

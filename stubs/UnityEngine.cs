@@ -32,7 +32,17 @@ namespace UnityEngine
             else if (obj is Component c && c.gameObject is GameObject owner) { MonoBehaviour.OnRemoved(c); owner.RemoveComponent(c); }
             obj.destroyed = true;
         }
-        public static void Destroy(Object obj, float delay) => Destroy(obj);
+        // Destroyed at the end of the first frame that ends after the delay.
+        public static void Destroy(Object obj, float delay)
+        {
+            if (delay <= 0f) Destroy(obj);
+            else Doomed.Add((obj, Time.timeAsDouble + delay));
+        }
+        private static readonly List<(Object obj, double at)> Doomed = new List<(Object, double)>();
+        internal static void DestroyDue()
+        {
+            foreach ((Object obj, double at) due in Doomed.Where(d => d.at <= Time.timeAsDouble).ToArray()) { Doomed.Remove(due); Destroy(due.obj); }
+        }
         public static void DestroyImmediate(Object obj) => Destroy(obj);
         public static void DontDestroyOnLoad(Object obj) { }
 
@@ -131,6 +141,7 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
+            lock (Existing) Existing.Add(this);
             // A RectTransform takes the Transform's place, as in the engine.
             AddComponent(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
             foreach (Type type in components) if (type != typeof(RectTransform)) AddComponent(type);
@@ -161,6 +172,7 @@ namespace UnityEngine
             foreach (Component c in _components.ToArray()) { MonoBehaviour.OnRemoved(c); c.destroyed = true; }
             foreach (Transform child in transform.Children.ToArray()) Destroy(child.gameObject);
             transform.SetParent(null);
+            lock (Existing) Existing.Remove(this);
         }
         public T GetComponent<T>() => _components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => _components.FirstOrDefault(type.IsInstanceOfType);
@@ -209,7 +221,12 @@ namespace UnityEngine
             }
             return default;
         }
-        public static GameObject Find(string name) => null;
+        private static readonly List<GameObject> Existing = new List<GameObject>();
+        // The first active object of the name.
+        public static GameObject Find(string name)
+        {
+            lock (Existing) return Existing.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
+        }
     }
 
     public class Transform : Component, IEnumerable
@@ -246,7 +263,8 @@ namespace UnityEngine
             _parent?.Children.Add(this);
             if (worldPositionStays) position = world;
         }
-        public Transform Find(string name) => Children.FirstOrDefault(c => c.gameObject.name == name);
+        // A child by name, or a descendant by a path of names split by '/'.
+        public Transform Find(string name) => name.Split('/').Aggregate(this, (t, part) => t?.Children.FirstOrDefault(c => c.gameObject.name == part));
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
     }

@@ -16,7 +16,7 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        GameHost host = new GameHost(args.Length > 0 ? args[0] : null);
+        GameHost host = new GameHost(args.Length > 0 ? args[0] : null, args.Length > 1 && args[1] == "graphics");
         host.Start();
         Console.WriteLine("Host ready in " + host.Folder + ". " + GameHost.Help);
         for (string line; (line = Console.ReadLine()) != null;)
@@ -31,17 +31,20 @@ public static class Program
 
 public sealed class GameHost
 {
-    public const string Help = "Host commands: spawn <prefab> [x z], give <item> [count], feed|use <item> (on the nearest creature), tame (the nearest creature, as the game's tame command), state, hover [crouch] (the nearest creature; shows the hover text and food rows), place <piece> [x z], fill <item> [count] (the last placed container), look (what it holds, items and creatures near it), mount <prefab>, ride [frames] [run|jump|<held key>], biome <name>, dismount, orb_craft (crafts a taming orb by its recipe into the player's inventory), restart (stops and starts the plug-in), step [frames], quit; anything else goes to the game console.";
+    public const string Help = "Host commands: spawn <prefab> [x z], give <item> [count], feed|use <item> (on the nearest creature), tame (the nearest creature, as the game's tame command), state, drop <item> (in front of the player), hover [crouch] (the nearest creature; shows the hover text and food rows), place <piece> [x z], fill <item> [count] (the last placed container), look (what it holds, its material and display, orb effects playing, items and creatures near it), mount <prefab>, ride [frames] [run|jump|<held key>], biome <name>, dismount, orb_craft (crafts a taming orb by its recipe into the player's inventory), restart (stops and starts the plug-in), step [frames], quit; anything else goes to the game console.";
     public readonly string Folder;
+    // A client with a screen: the barrel's display, the orb's icon and drop visual, and the orb effects run.
+    public readonly bool Graphics;
     public GameObject PrefabHolder { get; private set; }
     public Player Player { get; private set; }
     public Terminal Terminal { get; private set; }
     public GameObject PluginObject { get; private set; }
     public GameObject Placed { get; private set; }
 
-    public GameHost(string folder)
+    public GameHost(string folder, bool graphics = false)
     {
         Folder = Path.GetFullPath(folder ?? Path.Combine(Path.GetTempPath(), "flg-host-" + Guid.NewGuid().ToString("N")));
+        Graphics = graphics;
     }
 
     // The loader's paths, the world, then the plug-in, as the game starts a server with a local player.
@@ -52,6 +55,7 @@ public sealed class GameHost
         Paths.PluginPath = Path.Combine(Folder, "plugins");
         Directory.CreateDirectory(Paths.ConfigPath);
         Utils.SaveDataRoot = Path.Combine(Folder, "save");
+        if (Graphics) SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Direct3D11;
 
         new ZDOMan(1L);
         new ZRoutedRpc(1L, 1L);
@@ -108,8 +112,44 @@ public sealed class GameHost
         AssetBundle.Register("ChitinOrb", "body", Prefab("orb_body", typeof(Rigidbody), typeof(SphereCollider)));
         Texture2D icon = new Texture2D(128, 128);
         AssetBundle.Register("ChitinOrb", "icon", Sprite.Create(icon, new Rect(0f, 0f, 128f, 128f), Vector2.one * 0.5f));
-        foreach (string effect in new[] { "capture", "release" }) AssetBundle.Register("OrbEffects", effect, Prefab("orb_" + effect, typeof(AudioSource)));
+        // The client's orb: a physics body, and a model whose core can hold a creature's miniature, with its glass and portrait materials.
+        GameObject orb = Prefab("orb", typeof(Rigidbody));
+        Part(orb.transform, "Physics", typeof(SphereCollider));
+        Transform model = Part(Part(orb.transform, "attach").transform, "model").transform;
+        Part(model, "InnerRing");
+        Part(model, "OuterRing");
+        Model(model, "Core", Vector3.one * 0.5f);
+        Model(model, "Contents", Vector3.one).GetComponent<MeshRenderer>().enabled = false;
+        AssetBundle.Register("ChitinOrb", "orb", orb);
+        foreach (string material in new[] { "filled", "spirit" }) AssetBundle.Register("ChitinOrb", material, Paint("orb_" + material));
+        foreach (string effect in new[] { "capture", "release" })
+        {
+            AssetBundle.Register("OrbEffects", effect, Prefab("orb_" + effect, typeof(AudioSource)));
+            for (int take = 0; take < 3; take++) AssetBundle.Register("OrbEffects", effect + take, new AudioClip { name = effect + take });
+        }
     }
+
+    // A part under a parent, with its components; under an inactive parent, its scripts stay asleep.
+    private static GameObject Part(Transform parent, string name, params Type[] components)
+    {
+        GameObject part = new GameObject(name);
+        part.transform.SetParent(parent, false);
+        foreach (Type type in components) part.AddComponent(type);
+        return part;
+    }
+
+    // What the renderer draws of a prefab: a box of the size in a plain material.
+    private static GameObject Model(Transform parent, string name, Vector3 size)
+    {
+        GameObject model = Part(parent, name, typeof(MeshFilter), typeof(MeshRenderer));
+        Mesh mesh = new Mesh { name = name, vertices = Enumerable.Range(0, 8).Select(i => Vector3.Scale(size * 0.5f, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))).ToArray() };
+        mesh.RecalculateBounds();
+        model.GetComponent<MeshFilter>().sharedMesh = mesh;
+        model.GetComponent<MeshRenderer>().sharedMaterial = Paint(name);
+        return model;
+    }
+
+    private static Material Paint(string name) => new Material(new Shader()) { name = name };
 
     // The crafting menu's part for the taming orb: the item its recipe makes goes into the player's inventory.
     public ItemDrop.ItemData CraftOrb()
@@ -129,6 +169,7 @@ public sealed class GameHost
         drop.m_itemData.m_dropPrefab = prefab;
         drop.m_itemData.m_shared.m_icons = new[] { Sprite.Create(null, default, default) };
         drop.m_itemData.m_shared.m_icons[0].name = name;
+        Model(prefab.transform, "model", new Vector3(0.3f, 0.1f, 0.2f));
         ObjectDB.instance.m_items.Add(prefab);
         ZNetScene.instance.AddPrefab(prefab);
         return prefab;
@@ -138,6 +179,7 @@ public sealed class GameHost
     {
         GameObject prefab = Prefab(name, typeof(ZNetView), typeof(CapsuleCollider), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation));
         prefab.GetComponent<Character>().m_name = token;
+        Model(prefab.transform, "model", new Vector3(0.8f, 1f, 1.4f));
         ZNetScene.instance.AddPrefab(prefab);
         return prefab;
     }
@@ -150,8 +192,10 @@ public sealed class GameHost
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
         ZNetScene.instance.AddPrefab(Prefab("piece_workbench", typeof(ZNetView), typeof(CraftingStation)));
         GameObject barrel = Prefab("FLG_FeedBarrel", typeof(ZNetView), typeof(Piece), typeof(Container), typeof(WearNTear));
-        GameObject body = new GameObject("new", typeof(BoxCollider), typeof(MeshFilter), typeof(MeshRenderer));
-        body.transform.SetParent(barrel.transform, false);
+        GameObject body = Model(barrel.transform, "new", Vector3.one);
+        body.AddComponent<BoxCollider>();
+        body.GetComponent<MeshRenderer>().sharedMaterial = Paint("spirit");
+        AssetBundle.Register("FeedLikeGrandma.ElderBarrel", "wood", Paint("wood"));
         barrel.GetComponent<WearNTear>().m_new = body;
         barrel.GetComponent<Piece>().m_icon = Sprite.Create(null, default, default);
         Sprite plain = Sprite.Create(null, default, default);
@@ -176,13 +220,7 @@ public sealed class GameHost
         Running().OfType<T>().Where(t => Vector3.Distance(t.transform.position, at) <= range);
 
     // A prefab lies under the inactive holder, so its scripts stay asleep until it is instantiated.
-    private GameObject Prefab(string name, params Type[] components)
-    {
-        GameObject prefab = new GameObject(name);
-        prefab.transform.SetParent(PrefabHolder.transform, false);
-        foreach (Type type in components) prefab.AddComponent(type);
-        return prefab;
-    }
+    private GameObject Prefab(string name, params Type[] components) => Part(PrefabHolder.transform, name, components);
 
     public GameObject Spawn(string prefabName, Vector3 position)
     {
@@ -230,6 +268,7 @@ public sealed class GameHost
         if (words.Length == 0) return string.Empty;
         string Arg(int index) => words.Length > index ? words[index] : string.Empty;
         int Count() => words.Length > 2 ? int.Parse(words[2]) : 1;
+        ItemDrop.ItemData Carried() => Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == Arg(1));
         // The point given after the name, or just in front of the player.
         Vector3 Spot() => words.Length >= 4 ? new Vector3(float.Parse(words[2]), 0f, float.Parse(words[3])) : Player.transform.position + Vector3.forward * 2f;
         switch (words[0])
@@ -244,13 +283,18 @@ public sealed class GameHost
                 return State();
             case "feed":
             case "use":
-                ItemDrop.ItemData food = Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == Arg(1));
+                ItemDrop.ItemData food = Carried();
                 Character target = Nearest();
                 if (food == null) return "No such item in the inventory.";
                 Hover(target ? target.gameObject : null);
                 Player.UseItem(Player.GetInventory(), food, false);
                 return State();
             case "state":
+                return State();
+            case "drop":
+                if (Carried() is not ItemDrop.ItemData carried) return "No such item in the inventory.";
+                ItemDrop.DropItem(carried, carried.m_stack, Player.transform.position + Vector3.forward + Vector3.up, Quaternion.identity);
+                Player.GetInventory().RemoveItem(carried);
                 return State();
             case "place":
                 Vector3 spot = Spot();
@@ -263,8 +307,14 @@ public sealed class GameHost
             case "look":
                 Vector3 here = Placed ? Placed.transform.position : Player.transform.position;
                 IEnumerable<ItemDrop.ItemData> held = Placed && Placed.GetComponent<Container>() is Container box ? box.GetInventory().GetAllItems() : Enumerable.Empty<ItemDrop.ItemData>();
+                Transform display = Placed ? Placed.transform.Find("FeedDisplay") : null;
+                Transform effects = GameObject.Find("FLG Orb Effects")?.transform;
                 return string.Join(Environment.NewLine, held.Select(i => "holds " + i.m_shared.m_name + " x" + i.m_stack)
-                    .Concat(Around<ItemDrop>(here, 10f).Select(d => "item " + d.name + " x" + d.m_itemData.m_stack))
+                    .Concat(Placed && Placed.GetComponent<WearNTear>() is WearNTear wear ? new[] { "made of " + wear.m_new.GetComponent<MeshRenderer>().sharedMaterial?.name } : [])
+                    .Concat(display && display.gameObject.activeSelf ? new[] { "shows " + string.Join(", ", display.Cast<Transform>().Select(m => m.name)) } : [])
+                    .Concat(effects ? effects.Cast<Transform>().Select(e => "effect " + e.name + " plays " + e.GetComponent<AudioSource>()?.clip?.name) : [])
+                    .Concat(Around<ItemDrop>(here, 10f).Select(d => "item " + d.name + " x" + d.m_itemData.m_stack
+                        + (d.transform.Find("attach/model/Contents")?.GetComponent<MeshRenderer>() is MeshRenderer inside && inside.enabled ? " holding " + inside.GetComponent<MeshFilter>().sharedMesh?.name : "")))
                     .Concat(Around<Tameable>(here, 10f).Select(t => "creature " + t.name + (t.IsHungry() ? " hungry" : " fed"))));
             case "step":
                 Step(words.Length > 1 ? int.Parse(words[1]) : 1);
@@ -344,7 +394,7 @@ public sealed class GameHost
         Character target = Nearest();
         Tameable tameable = target ? target.GetComponent<Tameable>() : null;
         string creature = tameable == null ? "No creature near." : $"{target.name}: tamed {target.IsTamed()}, hungry {tameable.IsHungry()}, taming time left {target.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, tameable.m_tamingTime):F0}, fedDuration {tameable.m_fedDuration}, tamingTime {tameable.m_tamingTime}, level {target.GetLevel()}.";
-        string items = string.Join(", ", Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab?.name + " x" + i.m_stack));
+        string items = string.Join(", ", Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab?.name + " x" + i.m_stack + (string.IsNullOrEmpty(i.GetIcon()?.texture?.name) ? "" : " icon " + i.GetIcon().texture.name)));
         return creature + " Inventory: " + items + ". Last message: " + Player.LastMessage;
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -21,6 +22,26 @@ public sealed class GameFixture
             System.Threading.Thread.Sleep(10);
             Host.Step(1, 0.05f);
         }
+    }
+
+    // The host example in a process of its own, on the folder, in the mode ("graphics": a client with a screen),
+    // typed the lines; what it printed.
+    public static string RunHost(string folder, string mode, params string[] lines)
+    {
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
+        start.ArgumentList.Add(folder);
+        start.ArgumentList.Add(mode);
+        using Process host = Process.Start(start);
+        foreach (string line in lines) host.StandardInput.WriteLine(line);
+        host.StandardInput.Close();
+        string output = host.StandardOutput.ReadToEnd();
+        host.WaitForExit();
+        return output;
     }
 
     public static bool Logged(string text) => BepInEx.Logging.Logger.Lines.Any(line => line.Contains(text));

@@ -1,4 +1,8 @@
+using Guid = System.Guid;
+using DateTime = System.DateTime;
+using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using FeedLikeGrandma;
 using UnityEngine;
 using Xunit;
@@ -207,5 +211,47 @@ public class OrbTests
             _game.Host.Player.GetInventory().RemoveItem(orb, 1);
             SetRecipe(old);
         }
+    }
+
+    // Clients with a screen, each in a host process of its own on the folder: capture, release, and capture again, then drop the orb.
+    private static string Capture(string folder, params string[] more) =>
+        GameFixture.RunHost(folder, "graphics", new[] { "spawn Boar 2 0", "tame", "orb_craft", "use FLG_TamingOrb", "step 60", "state", "look" }.Concat(more).ToArray());
+
+    [Fact]
+    public void OnAClientAFilledOrbShowsItsCreatureAndCaptureAndReleasePlayTheirEffects()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "flg-orb-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            string[] replies = Capture(folder, "use FLG_TamingOrb", "step 60", "look", "use FLG_TamingOrb", "step 60", "drop FLG_TamingOrb", "step 30", "look").Split('\n');
+            Assert.Contains("FLG_TamingOrb x1 icon FLG_TamingOrb_Creature_Icon", replies.First(r => r.Contains("$flg_taming_orb_captured")));
+            Assert.Contains("effect orb_capture(Clone) plays capture0", replies);
+            Assert.Contains("effect orb_release(Clone) plays release0", replies);
+            Assert.Contains("item FLG_TamingOrb(Clone) x1 holding FLG Miniature Boar", replies);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void ACreaturesIconIsRenderedOnceThenTakenFromTheIconCache()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "flg-icon-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            Capture(folder);
+            string icon = Assert.Single(Directory.GetFiles(Path.Combine(folder, "save", "FeedLikeGrandma", "cache", "v1", "icons")));
+            // The stored portrait becomes opaque white, with its checksum; a new render would write blank pixels over it.
+            byte[] file = File.ReadAllBytes(icon);
+            byte[] pixels = Enumerable.Repeat((byte)255, 128 * 128 * 4).ToArray();
+            SHA256.HashData(pixels).CopyTo(file, file.Length - pixels.Length - 32);
+            pixels.CopyTo(file, file.Length - pixels.Length);
+            File.WriteAllBytes(icon, file);
+            File.SetLastWriteTimeUtc(icon, DateTime.UtcNow.AddDays(-30));
+
+            Assert.Contains("icon FLG_TamingOrb_Creature_Icon", Capture(folder));
+            Assert.Equal(file, File.ReadAllBytes(icon));
+            Assert.True(File.GetLastWriteTimeUtc(icon) > DateTime.UtcNow.AddDays(-1));
+        }
+        finally { Directory.Delete(folder, true); }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using FeedLikeGrandma;
 using HarmonyLib;
@@ -113,21 +112,9 @@ public class RidingTests
         Directory.CreateDirectory(Path.Combine(folder, "config", "FeedLikeGrandma"));
         File.Copy(Path.Combine(AppContext.BaseDirectory, "BetterRiding.dll"), Path.Combine(folder, "plugins", "BetterRiding.dll"));
         File.WriteAllText(Path.Combine(folder, "config", "FeedLikeGrandma", "feed.yml"), rules);
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-        };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
-        start.ArgumentList.Add(folder);
         try
         {
-            using Process host = Process.Start(start);
-            foreach (string line in lines) host.StandardInput.WriteLine(line);
-            host.StandardInput.Close();
-            string output = host.StandardOutput.ReadToEnd();
-            host.WaitForExit();
-            return output;
+            return GameFixture.RunHost(folder, string.Empty, lines);
         }
         finally
         {
