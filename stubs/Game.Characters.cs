@@ -260,10 +260,9 @@ public class Tameable : MonoBehaviour
     public Sadle m_saddle;
     public ZNetView m_nview;
     private Character m_character;
-    // Fed and taming state live in the creature's ZDO, as the game keeps them.
+    // Fed and taming state and the name live in the creature's ZDO, as the game keeps them.
     private ZDO Zdo => m_nview != null ? m_nview.GetZDO() : null;
     private bool m_haveSaddle;
-    private string m_name = string.Empty;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -280,13 +279,13 @@ public class Tameable : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public string GetHoverText() => (m_character != null ? m_character.GetHoverName() : m_name) + (IsTamed() ? " (tame)" : string.Empty);
+    public string GetHoverText() => (m_character != null ? m_character.GetHoverName() : Zdo?.GetString(ZDOVars.s_tamedName, string.Empty)) + (IsTamed() ? " (tame)" : string.Empty);
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool HaveSaddle() => m_haveSaddle && m_saddle != null;
     [MethodImpl(MethodImplOptions.NoInlining)]
     private float GetRemainingTime() => Zdo == null ? m_tamingTime : Zdo.GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void RPC_SetName(long sender, string name, string authorId) => m_name = name;
+    private void RPC_SetName(long sender, string name, string authorId) => Zdo?.Set(ZDOVars.s_tamedName, name);
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetSaddle(bool enabled) => m_haveSaddle = enabled;
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -35,6 +35,7 @@ public class OrbTests
             Assert.Equal("$flg_taming_orb_description", prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_description);
             Assert.Equal("Raspberry", OrbRecipe.m_resources.Single().m_resItem.name);
             Assert.Equal(2, OrbRecipe.m_resources.Single().m_amount);
+            Assert.Equal(("piece_workbench", 1), (OrbRecipe.m_craftingStation.name, OrbRecipe.m_minStationLevel));
 
             Assert.Equal("Crafted $flg_taming_orb.", _game.Host.Run("orb_craft"));
             ItemDrop.ItemData orb = _game.Host.Player.GetInventory().GetAllItems().Last();
@@ -82,6 +83,9 @@ public class OrbTests
         Character boar = OrbAndBoar(out string old, out ItemDrop.ItemData orb);
         boar.SetTamed(true);
         boar.SetLevel(2);
+        // A name and a carried inventory, as the game keeps them in the creature's ZDO.
+        boar.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tamedName, "Grunt");
+        boar.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_items, new byte[] { 1, 2, 3 });
         GameObject released = null;
         try
         {
@@ -95,6 +99,9 @@ public class OrbTests
             released = Character.GetAllCharacters().LastOrDefault(c => c && c.name.StartsWith("Boar"))?.gameObject;
             Assert.True(released.GetComponent<Character>().IsTamed());
             Assert.Equal(2, released.GetComponent<Character>().GetLevel());
+            ZDO zdo = released.GetComponent<ZNetView>().GetZDO();
+            Assert.Equal("Grunt", zdo.GetString(ZDOVars.s_tamedName));
+            Assert.Equal(new byte[] { 1, 2, 3 }, zdo.GetByteArray(ZDOVars.s_items));
             Assert.True(Vector3.Distance(released.transform.position, _game.Host.Player.transform.position) <= 5f);
         }
         finally
@@ -107,21 +114,31 @@ public class OrbTests
     }
 
     [Fact]
-    public void AWildCreatureIsRefusedWithItsMessageAndStaysInTheWorld()
+    public void AWildADeadAndAPlayerSpawnedCreatureAreRefusedWithTheirMessagesAndStayInTheWorld()
     {
-        Character boar = OrbAndBoar(out string old, out ItemDrop.ItemData orb);
-        try
+        var cases = new (System.Action<Character> make, string message)[]
         {
-            Use(orb, boar);
-            Assert.True(boar);
-            Assert.Equal(FeedLocalization.Text("$flg_taming_orb_only_tamed"), _game.Host.Player.LastMessage);
-            Assert.False(orb.m_customData.ContainsKey("flg.tame.payload"));
-        }
-        finally
+            (boar => { }, "$flg_taming_orb_only_tamed"),
+            (boar => { boar.SetTamed(true); boar.SetHealth(0f); }, "$flg_taming_orb_dead"),
+            (boar => { boar.SetTamed(true); boar.m_faction = Character.Faction.PlayerSpawned; }, "$flg_taming_orb_player_spawned"),
+        };
+        foreach (var (make, message) in cases)
         {
-            Object.Destroy(boar.gameObject);
-            _game.Host.Player.GetInventory().RemoveItem(orb, 1);
-            SetRecipe(old);
+            Character boar = OrbAndBoar(out string old, out ItemDrop.ItemData orb);
+            make(boar);
+            try
+            {
+                Use(orb, boar);
+                Assert.True(boar);
+                Assert.Equal(FeedLocalization.Text(message), _game.Host.Player.LastMessage);
+                Assert.False(orb.m_customData.ContainsKey("flg.tame.payload"));
+            }
+            finally
+            {
+                Object.Destroy(boar.gameObject);
+                _game.Host.Player.GetInventory().RemoveItem(orb, 1);
+                SetRecipe(old);
+            }
         }
     }
 
