@@ -718,6 +718,13 @@ namespace FeedLikeGrandma
         }
     }
 
+    [HarmonyPatch(typeof(EggGrow), nameof(EggGrow.GetHoverText))]
+    internal static class EggGrowGetHoverTextPatch
+    {
+        // A single egg shows how long it has left to hatch, or that it needs more cover.
+        private static void Postfix(EggGrow __instance, ref string __result) => __result = FeedSystem.AugmentEggGrowHoverText(__instance, __result);
+    }
+
     [HarmonyPatch(typeof(Hud), "UpdateCrosshair")]
     internal static class HudUpdateCrosshairPatch
     {

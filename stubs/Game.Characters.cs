@@ -364,6 +364,16 @@ public class EggGrow : MonoBehaviour
     public float m_requireCoverPercentige = 0.7f;
     private ZNetView m_nview;
     private ItemDrop m_item;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_item = GetComponent<ItemDrop>();
+    }
+
+    // The egg's hover text: its item's name.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => m_item != null ? m_item.m_itemData.m_shared.m_name : string.Empty;
 }
 
 public class Sadle : MonoBehaviour, IDoodadController

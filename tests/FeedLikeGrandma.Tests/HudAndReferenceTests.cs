@@ -77,6 +77,24 @@ public class HudAndReferenceTests
     }
 
     [Fact]
+    public void ASingleEggShowsThatItNeedsCoverOrItsTimeToHatchAndAStackShowsNeither()
+    {
+        GameObject egg = new GameObject("ChickenEgg", typeof(ZNetView), typeof(ItemDrop), typeof(EggGrow));
+        egg.transform.position = new Vector3(300f, 0f, 300f);
+        egg.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_chicken_egg";
+        EggGrow grow = egg.GetComponent<EggGrow>();
+        try
+        {
+            Assert.Equal("$item_chicken_egg\n<color=orange>" + FeedLocalization.Text("$flg_hover_needs_more_cover") + "</color>", grow.GetHoverText());
+            egg.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_growStart, (float)ZNet.instance.GetTimeSeconds() - 10f);
+            Assert.EndsWith(FeedLocalization.Format("$flg_hover_hatching", "0:50") + "</color>", grow.GetHoverText());
+            egg.GetComponent<ItemDrop>().m_itemData.m_stack = 2;
+            Assert.Equal("$item_chicken_egg", grow.GetHoverText());
+        }
+        finally { Object.Destroy(egg); }
+    }
+
+    [Fact]
     public void TheReferenceGroupsCreaturesByOwnerAndIsRewrittenOnlyWhenTheGameDataChanged()
     {
         string rules = File.ReadAllText(_game.Rules);
