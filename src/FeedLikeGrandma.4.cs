@@ -17,6 +17,42 @@ namespace FeedLikeGrandma
             // routed feed and orb RPCs, once per routed RPC instance.
             FeedSystem.RegisterManualFeedNetworkRpcs();
             TamingOrbSystem.RegisterNetworkRpcs();
+            FeedSystem.ApplyConfiguredTamingMultiplier(__instance);
+        }
+    }
+
+    [HarmonyPatch(typeof(Tameable), nameof(Tameable.IsHungry))]
+    internal static class TameableIsHungryPatch
+    {
+        // A creature with a rule is hungry once the fed time the rules gave it has run out.
+        private static bool Prefix(Tameable __instance, ref bool __result) => !FeedSystem.TryGetHungryState(__instance, out __result);
+    }
+
+    [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.CanConsume))]
+    internal static class MonsterAICanConsumePatch
+    {
+        // A creature with a rule eats from the ground only the foods its rule lists.
+        private static bool Prefix(MonsterAI __instance, ItemDrop.ItemData item, ref bool __result) => !FeedSystem.TryCanAutoConsume(__instance, item, out __result);
+    }
+
+    [HarmonyPatch(typeof(Tameable), nameof(Tameable.OnConsumedItem))]
+    internal static class TameableOnConsumedItemPatch
+    {
+        // A food the rule lists, eaten by the creature itself, feeds by the rule in place of the
+        // game's own feeding.
+        private static bool Prefix(Tameable __instance, ItemDrop item, out float? __state)
+        {
+            __state = FeedSystem.TryHandleAutomaticConsumedItem(__instance, item, out float targetHealth) ? targetHealth : null;
+            return __state == null;
+        }
+
+        // Runs after other plug-ins' postfixes, such as a full heal on feeding, and puts back the
+        // health the rule gave when the setting asks for it.
+        [HarmonyPriority(Priority.Last)]
+        private static void Postfix(Tameable __instance, float? __state)
+        {
+            if (__state.HasValue && FeedLikeGrandmaPlugin.BetterRidingFeedHealPriority.Value.IsOn())
+                __instance.GetComponent<Character>().SetHealth(__state.Value);
         }
     }
 

@@ -244,6 +244,7 @@ public class MonsterAI : BaseAI
         return closest;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanConsume(ItemDrop.ItemData item) =>
         m_consumeItems.Exists(food => food != null && food.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
@@ -270,11 +271,14 @@ public class Tameable : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         m_character = GetComponent<Character>();
         if (m_startsTamed && m_character != null) m_character.SetTamed(true);
-        if (TryGetComponent(out MonsterAI monsterAI)) monsterAI.m_onConsumedItem += _ => OnConsumedItem();
+        if (TryGetComponent(out MonsterAI monsterAI)) monsterAI.m_onConsumedItem += OnConsumedItem;
     }
     public bool IsTamed() => m_character != null && m_character.IsTamed();
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsHungry() => Zdo == null || (ZNet.instance.GetTime() - new DateTime(Zdo.GetLong(ZDOVars.s_tameLastFeeding, 0L))).TotalSeconds > m_fedDuration;
-    public void OnConsumedItem() => Zdo?.Set(ZDOVars.s_tameLastFeeding, ZNet.instance.GetTime().Ticks);
+    // The game's own feeding: a creature that ate is fed from now.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnConsumedItem(ItemDrop item) => Zdo?.Set(ZDOVars.s_tameLastFeeding, ZNet.instance.GetTime().Ticks);
     // The game's own use of an item on a creature (putting on a saddle) is not part of this stand-in.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;

@@ -48,6 +48,30 @@ public class FeedingTests
     }
 
     [Fact]
+    public void AFoodACreatureEatsFromTheGroundTamesHealsAndFeedsItByTheRule()
+    {
+        _game.Rewrite(_game.Rules, "Boar:\n  consumeItems:\n    - Raspberry\n  tame: [45, 900, false, true]\n  feed: [20, 15, 30, 25, 120]\n");
+        GameObject boar = Beside("Boar", 90f);
+        Character character = boar.GetComponent<Character>();
+        character.SetHealth(5f);
+        ItemDrop raspberry = ItemDrop.DropItem(ObjectDB.instance.GetItemPrefab("Raspberry").GetComponent<ItemDrop>().m_itemData, 1, boar.transform.position + Vector3.right * 2f, Quaternion.identity);
+        try
+        {
+            _game.Host.Step(30, 0.5f);
+            Assert.False(raspberry);
+            Assert.False(boar.GetComponent<Tameable>().IsHungry());
+            // Raspberry's food number 1 times the rule's taming 15 and heal 25 (percent of 10).
+            Assert.Equal(885f, boar.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, 900f), 1);
+            Assert.Equal(7.5f, character.GetHealth(), 1);
+        }
+        finally
+        {
+            if (raspberry) ZNetScene.instance.Destroy(raspberry.gameObject);
+            Leave(boar);
+        }
+    }
+
+    [Fact]
     public void AFoodTheRuleDoesNotListAndASecondFeedWithinTheCooldownAreRefused()
     {
         _game.Rewrite(_game.Rules, Rules);
@@ -113,6 +137,23 @@ public class FeedingTests
             FeedLikeGrandmaPlugin.LevelUpLimitMode.Value = FeedLikeGrandmaPlugin.LevelUpLimit.Vanilla;
             FeedLikeGrandmaPlugin.LevelUpMaxLevel.Value = 3;
             Leave(boar);
+        }
+    }
+
+    [Fact]
+    public void ANewCreatureTakesThePassiveTameMultiplierSetting()
+    {
+        _game.Rewrite(_game.Rules, Rules);
+        FeedLikeGrandmaPlugin.MeadTamerTameMultiplier.Value = 3f;
+        GameObject boar = _game.Host.Spawn("Boar", new Vector3(95f, 0f, 95f));
+        try
+        {
+            Assert.Equal(3f, boar.GetComponent<Tameable>().m_tamingBoostMultiplier);
+        }
+        finally
+        {
+            FeedLikeGrandmaPlugin.MeadTamerTameMultiplier.Value = 2f;
+            ZNetScene.instance.Destroy(boar);
         }
     }
 

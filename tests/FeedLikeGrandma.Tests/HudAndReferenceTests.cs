@@ -27,7 +27,7 @@ public class HudAndReferenceTests
         try
         {
             boar.GetComponent<Character>().SetTamed(tamed);
-            boar.GetComponent<Tameable>().OnConsumedItem();
+            boar.GetComponent<Tameable>().OnConsumedItem(null);
             return _game.Host.Run(crouch ? "hover crouch" : "hover");
         }
         finally
