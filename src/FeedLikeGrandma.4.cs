@@ -100,6 +100,20 @@ namespace FeedLikeGrandma
         private static bool Prefix(ItemDrop.ItemData __instance, ref Sprite __result) => !TamingOrbSystem.TryGetIcon(__instance, out __result);
     }
 
+    [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetTooltip), typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int))]
+    internal static class ItemDataGetTooltipPatch
+    {
+        // A taming orb's tooltip tells what it holds and how to use it.
+        private static void Postfix(ItemDrop.ItemData item, bool crafting, ref string __result) => TamingOrbSystem.AppendTooltip(item, crafting, ref __result);
+    }
+
+    [HarmonyPatch(typeof(ItemDrop), nameof(ItemDrop.GetHoverText))]
+    internal static class ItemDropGetHoverTextPatch
+    {
+        // A dropped taming orb names the creature it holds.
+        private static void Postfix(ItemDrop __instance, ref string __result) => __result = TamingOrbSystem.AugmentDroppedItemHoverText(__instance, __result);
+    }
+
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.UseItem))]
     internal static class HumanoidUseItemPatch
     {

@@ -64,10 +64,18 @@ public class ItemDrop : MonoBehaviour
             return copy;
         }
 
+        // The item's tooltip: its description.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1) => item.m_shared.m_description;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Sprite GetIcon() =>
             m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
     }
+
+    // The drop's hover text: its item's name.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() => m_itemData.m_shared.m_name;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)

@@ -89,10 +89,15 @@ public class OrbTests
         GameObject released = null;
         try
         {
+            Assert.Contains(FeedLocalization.Text("$flg_taming_orb_tooltip_empty"), ItemDrop.ItemData.GetTooltip(orb, 1, false, 0f));
             Use(orb, boar);
             Assert.False(boar);
             Assert.True(orb.m_customData.ContainsKey("flg.tame.payload"));
             Assert.False(orb.m_customData.ContainsKey("flg.tame.pending"));
+            Assert.Contains(FeedLocalization.Format("$flg_taming_orb_tooltip_captured", "Grunt"), ItemDrop.ItemData.GetTooltip(orb, 1, false, 0f));
+            ItemDrop dropped = ItemDrop.DropItem(orb, 1, Vector3.one * 50f, Quaternion.identity);
+            Assert.Equal("$flg_taming_orb (Grunt)", dropped.GetHoverText());
+            Object.Destroy(dropped.gameObject);
 
             Use(orb, null);
             Assert.False(orb.m_customData.ContainsKey("flg.tame.payload"));
