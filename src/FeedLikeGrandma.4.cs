@@ -114,6 +114,27 @@ namespace FeedLikeGrandma
         private static void Postfix(ItemDrop __instance, ref string __result) => __result = TamingOrbSystem.AugmentDroppedItemHoverText(__instance, __result);
     }
 
+    [HarmonyPatch(typeof(Procreation), "Procreate")]
+    internal static class ProcreationProcreatePatch
+    {
+        // With the horizontal limit on, breeding stops once the creature's kind and young within
+        // range of it, counted across the ground, reach its most.
+        private static bool Prefix(Procreation __instance) => FeedProcreationSystem.ShouldRunProcreation(__instance);
+    }
+
+    [HarmonyPatch(typeof(ZNetView), "Awake")]
+    internal static class ZNetViewAwakePatch
+    {
+        // Network objects that spawn join the counts that breeding has asked for.
+        private static void Postfix(ZNetView __instance) => FeedProcreationSystem.RegisterSpawnedInstance(__instance);
+    }
+
+    [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.Destroy))]
+    internal static class ZNetSceneDestroyPatch
+    {
+        private static void Prefix(GameObject go) => FeedProcreationSystem.DeregisterSpawnedInstance(go ? go.GetComponent<ZNetView>() : null);
+    }
+
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.UseItem))]
     internal static class HumanoidUseItemPatch
     {

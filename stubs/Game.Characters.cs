@@ -3,6 +3,7 @@
 // Private fields keep the game's names, since the mod reads them by reflection.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -302,6 +303,7 @@ public class Tameable : MonoBehaviour
 
 public class Procreation : MonoBehaviour
 {
+    public float m_updateInterval = 10f;
     public float m_totalCheckRange = 10f;
     public int m_maxCreatures = 4;
     public GameObject m_offspring;
@@ -310,8 +312,28 @@ public class Procreation : MonoBehaviour
     private GameObject m_offspringPrefab;
     private Tameable m_tameable;
     private bool m_pregnant;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_tameable = GetComponent<Tameable>();
+        InvokeRepeating(nameof(Procreate), m_updateInterval, m_updateInterval);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool IsPregnant() => m_pregnant;
+
+    // Now and then a tame creature becomes pregnant, while fewer of its kind and its young than the
+    // most are within range of it (measured in all three directions).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Procreate()
+    {
+        if (!m_nview.IsOwner() || !m_tameable.IsTamed() || IsPregnant() || m_offspring == null) return;
+        m_myPrefab ??= ZNetScene.instance.GetPrefab(m_nview.GetZDO().GetPrefab());
+        m_offspringPrefab ??= ZNetScene.instance.GetPrefab(Utils.GetPrefabName(m_offspring));
+        int near = new[] { m_myPrefab, m_offspringPrefab }.Distinct().Sum(prefab => ZNetScene.instance.CountInstances(prefab, transform.position, m_totalCheckRange));
+        if (near < m_maxCreatures) m_pregnant = true;
+    }
 }
 
 public class Growup : MonoBehaviour

@@ -260,6 +260,7 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent;
     private ZDO m_zdo;
     private IDictionary m_functions = new Dictionary<int, Action<long, object[]>>();
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
@@ -302,6 +303,9 @@ public class ZNetScene : MonoBehaviour
         return zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view ? view.gameObject : null;
     }
     public ZNetView FindInstance(ZDO zdo) => zdo != null ? m_instances.GetValueOrDefault(zdo) : null;
+    internal int CountInstances(GameObject prefab, Vector3 center, float range) =>
+        m_instances.Count(pair => pair.Value && pair.Key.GetPrefab() == Utils.GetPrefabName(prefab).GetStableHashCode() && Vector3.Distance(pair.Value.transform.position, center) <= range);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(GameObject go)
     {
         ZNetView view = go.GetComponent<ZNetView>();

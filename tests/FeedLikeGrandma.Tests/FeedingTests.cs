@@ -174,11 +174,52 @@ public class FeedingTests
         }
     }
 
-    [Fact]
-    public void ATameYoungCreatureGrowsUpByItsRulesGrowTimeAndAWildOneDoesNot()
+    // The boar's young, which grows into a boar.
+    private GameObject Piggy()
     {
         if (ZNetScene.instance.GetPrefab("Boar_piggy") == null)
             _game.Host.AddCreature("Boar_piggy", "$enemy_boarpiggy").AddComponent<Growup>().m_grownPrefab = ZNetScene.instance.GetPrefab("Boar");
+        return ZNetScene.instance.GetPrefab("Boar_piggy");
+    }
+
+    // A tame boar that breeds into piggies, at the point.
+    private Procreation Breeder(Vector3 at)
+    {
+        GameObject boar = _game.Host.Spawn("Boar", at);
+        boar.GetComponent<Character>().SetTamed(true);
+        boar.GetComponent<Procreation>().m_offspring = Piggy();
+        return boar.GetComponent<Procreation>();
+    }
+
+    [Fact]
+    public void BreedersStackedAboveEachOtherCountTowardTheLimitOnlyWithTheHorizontalLimitOn()
+    {
+        _game.Rewrite(_game.Rules, Rules.Replace("  tame: [45, 900, false, true]\n", "  tame: [45, 900, false, true]\n  procreation: [2, 10]\n"));
+        Procreation first = Breeder(new Vector3(140f, 0f, 140f));
+        _game.Host.Step(25, 0.5f);
+        // Spawned after the first count: one breeder and another thirty metres above it.
+        Procreation below = Breeder(new Vector3(160f, 0f, 160f)), above = Breeder(new Vector3(160f, 30f, 160f));
+        try
+        {
+            _game.Host.Step(25, 0.5f);
+            Assert.True(GameAccess.IsPregnant(first));
+            Assert.False(GameAccess.IsPregnant(below));
+
+            FeedLikeGrandmaPlugin.HorizontalProcreationLimit.Value = FeedLikeGrandmaPlugin.Toggle.Off;
+            _game.Host.Step(25, 0.5f);
+            Assert.True(GameAccess.IsPregnant(below));
+        }
+        finally
+        {
+            FeedLikeGrandmaPlugin.HorizontalProcreationLimit.Value = FeedLikeGrandmaPlugin.Toggle.On;
+            foreach (Procreation breeder in new[] { first, below, above }) ZNetScene.instance.Destroy(breeder.gameObject);
+        }
+    }
+
+    [Fact]
+    public void ATameYoungCreatureGrowsUpByItsRulesGrowTimeAndAWildOneDoesNot()
+    {
+        Piggy();
         _game.Rewrite(_game.Rules, Rules + "Boar_piggy:\n  consumeItems:\n    - Raspberry\n  grow: [5]\n");
         Vector3 here = new Vector3(100f, 0f, 100f);
         GameObject tame = _game.Host.Spawn("Boar_piggy", here);
