@@ -191,11 +191,6 @@ public static class ZDOVars
     public static readonly int s_rightItem = "RightItem".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_itemData = "itemData".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_quality = "quality".GetStableHashCode();
-    public static readonly int s_variant = "variant".GetStableHashCode();
-    public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();
-    public static readonly int s_dataCount = "dataCount".GetStableHashCode();
 }
 
 public class ZDOMan
@@ -303,8 +298,11 @@ public class ZNetScene : MonoBehaviour
         return zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view ? view.gameObject : null;
     }
     public ZNetView FindInstance(ZDO zdo) => zdo != null ? m_instances.GetValueOrDefault(zdo) : null;
-    internal int CountInstances(GameObject prefab, Vector3 center, float range) =>
-        m_instances.Count(pair => pair.Value && pair.Key.GetPrefab() == Utils.GetPrefabName(prefab).GetStableHashCode() && Vector3.Distance(pair.Value.transform.position, center) <= range);
+    internal int CountInstances(GameObject prefab, Vector3 center, float range)
+    {
+        int hash = Utils.GetPrefabName(prefab).GetStableHashCode();
+        return m_instances.Count(pair => pair.Value && pair.Key.GetPrefab() == hash && Vector3.Distance(pair.Value.transform.position, center) <= range);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(GameObject go)
     {

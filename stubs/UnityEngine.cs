@@ -221,7 +221,7 @@ namespace UnityEngine
             }
             return default;
         }
-        private static readonly List<GameObject> Existing = new List<GameObject>();
+        private static readonly HashSet<GameObject> Existing = new HashSet<GameObject>(ReferenceEqualityComparer.Instance);
         // The first active object of the name.
         public static GameObject Find(string name)
         {
