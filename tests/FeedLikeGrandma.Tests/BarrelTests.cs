@@ -203,16 +203,14 @@ public class BarrelTests
     [Fact]
     public void OnAClientTheBarrelShowsWhatItHoldsInTheMaterialTheSettingsGive()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "flg-display-" + System.Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(folder, "config"));
-        File.WriteAllText(Path.Combine(folder, "config", "zenritor.FeedLikeGrandma.cfg"), "[01 - General]\nFeed Barrel Material = Default\n");
-        try
+        GameFixture.InNewFolder(folder =>
         {
+            Directory.CreateDirectory(Path.Combine(folder, "config"));
+            File.WriteAllText(Path.Combine(folder, "config", "zenritor.FeedLikeGrandma.cfg"), "[01 - General]\nFeed Barrel Material = Default\n");
             string output = GameFixture.RunHost(folder, "graphics", "place FLG_FeedBarrel 3 3", "fill Raspberry 5", "fill RawMeat 2", "step 5", "look");
             Assert.Contains("made of wood", output);
             Assert.Contains("shows Raspberry(Clone), RawMeat(Clone)", output);
-        }
-        finally { Directory.Delete(folder, true); }
+        });
     }
 
     private GameObject Barrel(Vector3 at, string food, int count)

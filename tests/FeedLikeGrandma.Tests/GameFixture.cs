@@ -24,6 +24,15 @@ public sealed class GameFixture
         }
     }
 
+    // A new folder for a host's process, removed once used.
+    public static void InNewFolder(Action<string> use)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "flg-host-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        try { use(folder); }
+        finally { Directory.Delete(folder, true); }
+    }
+
     // The host example in a process of its own, on the folder, in the mode ("graphics": a client with a screen),
     // typed the lines; what it printed.
     public static string RunHost(string folder, string mode, params string[] lines)

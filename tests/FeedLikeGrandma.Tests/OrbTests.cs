@@ -1,4 +1,3 @@
-using Guid = System.Guid;
 using DateTime = System.DateTime;
 using System.IO;
 using System.Linq;
@@ -242,23 +241,20 @@ public class OrbTests
     [Fact]
     public void OnAClientAFilledOrbShowsItsCreatureAndCaptureAndReleasePlayTheirEffects()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "flg-orb-" + Guid.NewGuid().ToString("N"));
-        try
+        GameFixture.InNewFolder(folder =>
         {
             string[] replies = Capture(folder, "use FLG_TamingOrb", "step 60", "look", "use FLG_TamingOrb", "step 60", "drop FLG_TamingOrb", "step 30", "look").Split('\n');
             Assert.Contains("FLG_TamingOrb x1 icon FLG_TamingOrb_Creature_Icon", replies.First(r => r.Contains("$flg_taming_orb_captured")));
             Assert.Contains("effect orb_capture(Clone) plays capture0", replies);
             Assert.Contains("effect orb_release(Clone) plays release0", replies);
             Assert.Contains("item FLG_TamingOrb(Clone) x1 holding FLG Miniature Boar", replies);
-        }
-        finally { Directory.Delete(folder, true); }
+        });
     }
 
     [Fact]
     public void ACreaturesIconIsRenderedOnceThenTakenFromTheIconCache()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "flg-icon-" + Guid.NewGuid().ToString("N"));
-        try
+        GameFixture.InNewFolder(folder =>
         {
             Capture(folder);
             string icon = Assert.Single(Directory.GetFiles(Path.Combine(folder, "save", "FeedLikeGrandma", "cache", "v1", "icons")));
@@ -273,7 +269,6 @@ public class OrbTests
             Assert.Contains("icon FLG_TamingOrb_Creature_Icon", Capture(folder));
             Assert.Equal(file, File.ReadAllBytes(icon));
             Assert.True(File.GetLastWriteTimeUtc(icon) > DateTime.UtcNow.AddDays(-1));
-        }
-        finally { Directory.Delete(folder, true); }
+        });
     }
 }

@@ -107,19 +107,16 @@ public class RidingTests
     // with the BetterRiding stand-in in its plug-in folder, and type its commands.
     private static string RunHostWithBetterRiding(string rules, params string[] lines)
     {
-        string folder = Path.Combine(Path.GetTempPath(), "flg-riding-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(folder, "plugins"));
-        Directory.CreateDirectory(Path.Combine(folder, "config", "FeedLikeGrandma"));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "BetterRiding.dll"), Path.Combine(folder, "plugins", "BetterRiding.dll"));
-        File.WriteAllText(Path.Combine(folder, "config", "FeedLikeGrandma", "feed.yml"), rules);
-        try
+        string output = null;
+        GameFixture.InNewFolder(folder =>
         {
-            return GameFixture.RunHost(folder, string.Empty, lines);
-        }
-        finally
-        {
-            Directory.Delete(folder, true);
-        }
+            Directory.CreateDirectory(Path.Combine(folder, "plugins"));
+            Directory.CreateDirectory(Path.Combine(folder, "config", "FeedLikeGrandma"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "BetterRiding.dll"), Path.Combine(folder, "plugins", "BetterRiding.dll"));
+            File.WriteAllText(Path.Combine(folder, "config", "FeedLikeGrandma", "feed.yml"), rules);
+            output = GameFixture.RunHost(folder, string.Empty, lines);
+        });
+        return output;
     }
 
     [Fact]
