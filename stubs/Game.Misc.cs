@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -62,14 +63,33 @@ public class Localization
     }
 }
 
-// Stand-in for a localization helper library: it would load translation files shipped with the mod,
-// which don't exist here, so Load finds nothing to add.
+// Stand-in for a localization helper library: Load reads the calling plug-in's embedded translations
+// ("<anything>.translations.<Language>.yml", "key: text" lines) for the game's selected language, English
+// when there are none for it, and adds each word to the game's localization as the game adds its own.
 namespace LocalizationManager
 {
     public static class Localizer
     {
+        private static readonly Action<Localization, string, string> AddWord =
+            HarmonyLib.AccessTools.MethodDelegate<Action<Localization, string, string>>(HarmonyLib.AccessTools.DeclaredMethod(typeof(Localization), "AddWord"));
+
         public static bool Loaded { get; private set; }
-        public static void Load() => Loaded = true;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Load()
+        {
+            System.Reflection.Assembly plugin = System.Reflection.Assembly.GetCallingAssembly();
+            string[] names = plugin.GetManifestResourceNames();
+            string name = names.FirstOrDefault(n => n.EndsWith(".translations." + Localization.instance.GetSelectedLanguage() + ".yml", StringComparison.Ordinal))
+                ?? names.FirstOrDefault(n => n.EndsWith(".translations.English.yml", StringComparison.Ordinal));
+            if (name != null)
+            {
+                using StreamReader reader = new StreamReader(plugin.GetManifestResourceStream(name));
+                foreach (KeyValuePair<string, string> word in new YamlDotNet.Serialization.Deserializer().Deserialize<Dictionary<string, string>>(reader))
+                    AddWord(Localization.instance, word.Key, word.Value);
+            }
+            Loaded = true;
+        }
     }
 }
 

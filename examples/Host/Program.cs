@@ -340,7 +340,7 @@ public sealed class GameHost
                 StartPlugin();
                 return "Plug-in restarted.";
             case "orb_craft":
-                return CraftOrb() is ItemDrop.ItemData orb ? "Crafted " + orb.m_shared.m_name + "." : "No taming orb recipe.";
+                return CraftOrb() is ItemDrop.ItemData orb ? "Crafted " + Localization.instance.Localize(orb.m_shared.m_name) + "." : "No taming orb recipe.";
             default:
                 int before = Terminal.m_chatBuffer.Count;
                 if (!Terminal.TryRunCommand(line)) return "Unknown command. " + Help;

@@ -88,7 +88,7 @@ public class FeedingTests
             _game.Host.Give("Raspberry", 1);
             _game.Host.Run("feed Raspberry");
             Assert.Equal(1, Count("Raspberry"));
-            Assert.Equal("$flg_feed_cooldown", _game.Host.Player.LastMessage);
+            Assert.Equal("Wait 3 s before feeding again.", _game.Host.Player.LastMessage);
         }
         finally
         {

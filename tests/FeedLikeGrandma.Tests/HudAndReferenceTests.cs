@@ -61,9 +61,9 @@ public class HudAndReferenceTests
         string hud = HoverBoar(90f, tamed: true, crouch: true);
 
         Assert.StartsWith("$enemy_boar (tame)", hud);
-        Assert.Contains("$flg_hover_fed_progress", hud);
-        Assert.DoesNotContain("$flg_hover_tame_progress", hud);
-        Assert.Contains("FeedLikeGrandmaLevelUpFoodRow: RawMeat 2 300, $flg_food_icon_level_label", hud);
+        Assert.Contains("Fed: 0:45 / 0:45", hud);
+        Assert.DoesNotContain("Taming:", hud);
+        Assert.Contains("FeedLikeGrandmaLevelUpFoodRow: RawMeat 2 300, Level 1 > 2", hud);
         Assert.Contains("FeedLikeGrandmaDailyFoodRow: Raspberry 1", hud);
     }
 
@@ -72,7 +72,7 @@ public class HudAndReferenceTests
     {
         string hud = HoverBoar(95f, tamed: false, crouch: false);
 
-        Assert.Contains("$flg_hover_tame_progress", hud);
+        Assert.Contains("Taming: 0 / 900 s", hud);
         Assert.DoesNotContain("FoodRow", hud);
     }
 

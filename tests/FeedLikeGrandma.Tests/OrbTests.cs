@@ -36,7 +36,7 @@ public class OrbTests
             Assert.Equal(2, OrbRecipe.m_resources.Single().m_amount);
             Assert.Equal(("piece_workbench", 1), (OrbRecipe.m_craftingStation.name, OrbRecipe.m_minStationLevel));
 
-            Assert.Equal("Crafted $flg_taming_orb.", _game.Host.Run("orb_craft"));
+            Assert.Equal("Crafted Taming Orb.", _game.Host.Run("orb_craft"));
             ItemDrop.ItemData orb = _game.Host.Player.GetInventory().GetAllItems().Last();
             _game.Host.Player.GetInventory().RemoveItem(orb, 1);
         }
@@ -244,7 +244,7 @@ public class OrbTests
         GameFixture.InNewFolder(folder =>
         {
             string[] replies = Capture(folder, "use FLG_TamingOrb", "step 60", "look", "use FLG_TamingOrb", "step 60", "drop FLG_TamingOrb", "step 30", "look").Split('\n');
-            Assert.Contains("FLG_TamingOrb x1 icon FLG_TamingOrb_Creature_Icon", replies.First(r => r.Contains("$flg_taming_orb_captured")));
+            Assert.Contains("FLG_TamingOrb x1 icon FLG_TamingOrb_Creature_Icon", replies.First(r => r.Contains("$enemy_boar captured.")));
             Assert.Contains("effect orb_capture(Clone) plays capture0", replies);
             Assert.Contains("effect orb_release(Clone) plays release0", replies);
             Assert.Contains("item FLG_TamingOrb(Clone) x1 holding FLG Miniature Boar", replies);

@@ -136,7 +136,7 @@ public class RidingTests
             "mount Dragon", "ride 1 F", "biome AshLands", "ride 1 F", "dismount", "biome Meadows", "mount Dragon", "ride 1 F");
         string[] replies = output.Substring(output.IndexOf("Host ready")).Split('\n');
         Assert.Contains("flying True", replies[2]);
-        Assert.Equal("Biome AshLands. Riding Dragon: stamina 100.0/100, flying False. $flg_dragon_flight_restricted", replies[3].TrimEnd());
+        Assert.Equal("Biome AshLands. Riding Dragon: stamina 100.0/100, flying False. Flying is not allowed here.", replies[3].TrimEnd());
         Assert.Contains("flying False", replies[4]);
         Assert.StartsWith("Not riding", replies[5]);
         Assert.Contains("flying True", replies[8]);
