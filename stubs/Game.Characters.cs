@@ -388,6 +388,7 @@ public class EggGrow : MonoBehaviour
     public float m_growTime = 60f;
     public bool m_requireUnderRoof = true;
     public float m_requireCoverPercentige = 0.7f;
+    public GameObject m_grownPrefab;
     private ZNetView m_nview;
     private ItemDrop m_item;
 

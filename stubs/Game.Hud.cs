@@ -12,13 +12,14 @@ public class Hud : MonoBehaviour
     private void Awake() => instance = this;
     private void Update() => UpdateCrosshair(Player.m_localPlayer, 0f);
 
-    // The hover text of the creature under the crosshair, or none.
+    // The hover text of the creature or egg under the crosshair, or none.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateCrosshair(Player player, float bowDrawPercentage)
     {
         GameObject hover = player != null ? player.GetHoverObject() : null;
         Character character = hover != null ? hover.GetComponentInParent<Character>() : null;
-        m_hoverName.text = character != null ? character.GetHoverText() : string.Empty;
+        EggGrow egg = hover != null ? hover.GetComponent<EggGrow>() : null;
+        m_hoverName.text = character != null ? character.GetHoverText() : egg != null ? egg.GetHoverText() : string.Empty;
     }
 }
 

@@ -31,7 +31,7 @@ public static class Program
 
 public sealed class GameHost
 {
-    public const string Help = "Host commands: spawn <prefab> [x z], give <item> [count], feed|use <item> (on the nearest creature), tame (the nearest creature, as the game's tame command), state, drop <item> (in front of the player), hover [crouch] (the nearest creature; shows the hover text and food rows), place <piece> [x z], fill <item> [count] (the last placed container), look (what it holds, its material and display, orb effects playing, items and creatures near it), mount <prefab>, ride [frames] [run|jump|<held key>], biome <name>, dismount, orb_craft (crafts a taming orb by its recipe into the player's inventory), restart (stops and starts the plug-in), step [frames], quit; anything else goes to the game console.";
+    public const string Help = "Host commands: spawn <prefab> [x z [height]], give <item> [count], feed|use <item> (on the nearest creature), tame (the nearest creature, as the game's tame command), state, drop <item> (in front of the player), hover [crouch] (the nearest creature, or egg on the ground; shows the hover text and food rows), place <piece> [x z], fill <item> [count] (the last placed container), look (what it holds, its material and display, orb effects playing, items and creatures near it), mount <prefab>, ride [frames] [run|jump|<held key>], biome <name>, dismount, orb_craft (crafts a taming orb by its recipe into the player's inventory), restart (stops and starts the plug-in), step [frames], quit; anything else goes to the game console.";
     public readonly string Folder;
     // A client with a screen: the barrel's display, the orb's icon and drop visual, and the orb effects run.
     public readonly bool Graphics;
@@ -66,7 +66,11 @@ public sealed class GameHost
         PrefabHolder.SetActive(false);
         AddItem("Raspberry", "$item_raspberries", 50);
         AddItem("RawMeat", "$item_meat_raw", 50);
-        AddCreature("Boar", "$enemy_boar");
+        // The boar's young, which grows up into a boar; the chicken egg, whose hatchling is a chicken.
+        GameObject boar = AddCreature("Boar", "$enemy_boar");
+        boar.GetComponent<Procreation>().m_offspring = AddCreature("Boar_piggy", "$enemy_boarpiggy");
+        boar.GetComponent<Procreation>().m_offspring.AddComponent<Growup>().m_grownPrefab = boar;
+        AddItem("ChickenEgg", "$item_chicken_egg", 20).AddComponent<EggGrow>().m_grownPrefab = AddCreature("Chicken", "$enemy_chicken");
         AddCreature("Wolf", "$enemy_wolf");
         AddCreature("Dragon", "$enemy_dragon");
         AddBarrelParts();
@@ -269,8 +273,8 @@ public sealed class GameHost
         string Arg(int index) => words.Length > index ? words[index] : string.Empty;
         int Count() => words.Length > 2 ? int.Parse(words[2]) : 1;
         ItemDrop.ItemData Carried() => Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == Arg(1));
-        // The point given after the name, or just in front of the player.
-        Vector3 Spot() => words.Length >= 4 ? new Vector3(float.Parse(words[2]), 0f, float.Parse(words[3])) : Player.transform.position + Vector3.forward * 2f;
+        // The point given after the name (x z, and a height), or just in front of the player.
+        Vector3 Spot() => words.Length >= 4 ? new Vector3(float.Parse(words[2]), words.Length > 4 ? float.Parse(words[4]) : 0f, float.Parse(words[3])) : Player.transform.position + Vector3.forward * 2f;
         switch (words[0])
         {
             case "spawn":
@@ -320,8 +324,11 @@ public sealed class GameHost
                 Step(words.Length > 1 ? int.Parse(words[1]) : 1);
                 return "Time " + Time.time.ToString("F2");
             case "hover":
-                if (Nearest() is not Character near) return "No creature near.";
-                Hover(near.gameObject);
+                Character creature = Nearest();
+                EggGrow egg = Around<EggGrow>(Player.transform.position, 10f).OrderBy(Away).FirstOrDefault();
+                GameObject near = egg && (!creature || Away(egg) < Away(creature)) ? egg.gameObject : creature?.gameObject;
+                if (!near) return "No creature near.";
+                Hover(near);
                 Player.SetControls(Vector3.zero, false, false, false, false, false, false, false, words.Length > 1 && words[1] == "crouch", false, false, false);
                 Step(1);
                 return HoverHud();
@@ -364,6 +371,8 @@ public sealed class GameHost
     public Character Nearest() => Character.GetAllCharacters().Where(c => c && c != Player && c.gameObject.activeInHierarchy)
         .OrderBy(c => Vector3.Distance(c.transform.position, Player.transform.position)).FirstOrDefault();
 
+    private float Away(Component thing) => Vector3.Distance(thing.transform.position, Player.transform.position);
+
     public void Hover(GameObject target) => typeof(Player).GetField("m_hovering", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(Player, target);
 
     // The game's HUD: a root holding the hover text, which its crosshair update fills each frame.
@@ -393,10 +402,14 @@ public sealed class GameHost
     {
         Character target = Nearest();
         Tameable tameable = target ? target.GetComponent<Tameable>() : null;
-        string creature = tameable == null ? "No creature near." : $"{target.name}: tamed {target.IsTamed()}, hungry {tameable.IsHungry()}, taming time left {target.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, tameable.m_tamingTime):F0}, fedDuration {tameable.m_fedDuration}, tamingTime {tameable.m_tamingTime}, level {target.GetLevel()}.";
+        string creature = tameable == null ? "No creature near." : $"{target.name}: tamed {target.IsTamed()}, hungry {tameable.IsHungry()}, taming time left {target.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, tameable.m_tamingTime):F0}, fedDuration {tameable.m_fedDuration}, tamingTime {tameable.m_tamingTime}, level {target.GetLevel()}{Pregnant(target)}.";
         string items = string.Join(", ", Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab?.name + " x" + i.m_stack + (string.IsNullOrEmpty(i.GetIcon()?.texture?.name) ? "" : " icon " + i.GetIcon().texture.name)));
         return creature + " Inventory: " + items + ". Last message: " + Player.LastMessage;
     }
+
+    // Whether the creature carries young, as its breeding keeps it.
+    private static string Pregnant(Character target) => target.GetComponent<Procreation>() is Procreation procreation
+        ? ", pregnant " + typeof(Procreation).GetMethod("IsPregnant", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(procreation, null) : "";
 
     // A tame creature of the prefab with a saddle on, which the local player mounts.
     public Sadle Mount(string prefabName)

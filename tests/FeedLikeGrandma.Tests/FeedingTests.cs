@@ -174,20 +174,11 @@ public class FeedingTests
         }
     }
 
-    // The boar's young, which grows into a boar.
-    private GameObject Piggy()
-    {
-        if (ZNetScene.instance.GetPrefab("Boar_piggy") == null)
-            _game.Host.AddCreature("Boar_piggy", "$enemy_boarpiggy").AddComponent<Growup>().m_grownPrefab = ZNetScene.instance.GetPrefab("Boar");
-        return ZNetScene.instance.GetPrefab("Boar_piggy");
-    }
-
-    // A tame boar that breeds into piggies, at the point.
+    // A tame boar, which breeds into the host's piggies, at the point.
     private Procreation Breeder(Vector3 at)
     {
         GameObject boar = _game.Host.Spawn("Boar", at);
         boar.GetComponent<Character>().SetTamed(true);
-        boar.GetComponent<Procreation>().m_offspring = Piggy();
         return boar.GetComponent<Procreation>();
     }
 
@@ -219,7 +210,6 @@ public class FeedingTests
     [Fact]
     public void ATameYoungCreatureGrowsUpByItsRulesGrowTimeAndAWildOneDoesNot()
     {
-        Piggy();
         _game.Rewrite(_game.Rules, Rules + "Boar_piggy:\n  consumeItems:\n    - Raspberry\n  grow: [5]\n");
         Vector3 here = new Vector3(100f, 0f, 100f);
         GameObject tame = _game.Host.Spawn("Boar_piggy", here);

@@ -79,9 +79,7 @@ public class HudAndReferenceTests
     [Fact]
     public void ASingleEggShowsThatItNeedsCoverOrItsTimeToHatchAndAStackShowsNeither()
     {
-        GameObject egg = new GameObject("ChickenEgg", typeof(ZNetView), typeof(ItemDrop), typeof(EggGrow));
-        egg.transform.position = new Vector3(300f, 0f, 300f);
-        egg.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_chicken_egg";
+        GameObject egg = _game.Host.Spawn("ChickenEgg", new Vector3(300f, 0f, 300f));
         EggGrow grow = egg.GetComponent<EggGrow>();
         try
         {
