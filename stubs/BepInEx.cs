@@ -350,5 +350,5 @@ namespace BepInEx.Configuration
 // Placeholders for other groups' types, to be removed when they land
 namespace UnityEngine
 {
-    public enum KeyCode { None = 0, F = 102 }
+    public enum KeyCode { None = 0, E = 101, F = 102 }
 }

@@ -18,6 +18,7 @@ public class ItemDrop : MonoBehaviour
     internal static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() => s_instances.Add(this);
     // A drop that has landed merges nearby drops of its item into itself.
     private void Start() => AutoStackItems();

@@ -31,7 +31,7 @@ public static class Program
 
 public sealed class GameHost
 {
-    public const string Help = "Host commands: spawn <prefab> [x z], give <item> [count], feed|use <item> (on the nearest creature), tame (the nearest creature, as the game's tame command), state, drop <item> (in front of the player), hover [crouch] (the nearest creature; shows the hover text and food rows), place <piece> [x z], fill <item> [count] (the last placed container), look (what it holds, its material and display, orb effects playing, items and creatures near it), mount <prefab>, ride [frames] [run|jump|<held key>], biome <name>, dismount, orb_craft (crafts a taming orb by its recipe into the player's inventory), restart (stops and starts the plug-in), step [frames], quit; anything else goes to the game console.";
+    public const string Help = "Host commands: spawn <prefab> [x z], give <item> [count], feed|use <item> (on the nearest creature), tame (the nearest creature, as the game's tame command), state, drop <item> (in front of the player), hover [crouch] (the nearest creature; shows the hover text and food rows), equip <item> (in the player's hand), press <key> (for a frame), place <piece> [x z], fill <item> [count] (the last placed container), look (what it holds, its material and display, orb effects playing, items and creatures near it), mount <prefab>, ride [frames] [run|jump|<held key>], biome <name>, dismount, orb_craft (crafts a taming orb by its recipe into the player's inventory), restart (stops and starts the plug-in), step [frames], quit; anything else goes to the game console.";
     public readonly string Folder;
     // A client with a screen: the barrel's display, the orb's icon and drop visual, and the orb effects run.
     public readonly bool Graphics;
@@ -70,6 +70,11 @@ public sealed class GameHost
         AddCreature("Wolf", "$enemy_wolf");
         AddCreature("Dragon", "$enemy_dragon");
         AddBarrelParts();
+        // What other plug-ins' stand-ins need: Cuisine's Lox and milk items, a plain chest to store into.
+        AddCreature("Lox", "$enemy_lox");
+        AddItem("VC_MilkinBucket", "$item_vc_milkinbucket", 1);
+        AddItem("VC_LoxMilk", "$item_vc_loxmilk", 10);
+        ZNetScene.instance.AddPrefab(Prefab("piece_chest_wood", typeof(ZNetView), typeof(Piece), typeof(Container)));
         world.GetComponent<ObjectDB>().UpdateRegisters();
 
         GameObject playerObject = new GameObject("Player", typeof(ZNetView), typeof(Player));
@@ -98,10 +103,15 @@ public sealed class GameHost
         if (!Directory.Exists(Paths.PluginPath)) return;
         foreach (string path in Directory.GetFiles(Paths.PluginPath, "*.dll"))
         foreach (Type type in Assembly.LoadFrom(path).GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract))
-        {
-            BaseUnityPlugin plugin = (BaseUnityPlugin)new GameObject(type.Name).AddComponent(type);
-            BepInEx.Bootstrap.Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
-        }
+            LoadPlugin(type);
+    }
+
+    // One plug-in type on its own object, awake and listed; the tests load the stand-in plug-ins so too.
+    public static GameObject LoadPlugin(Type type)
+    {
+        BaseUnityPlugin plugin = (BaseUnityPlugin)new GameObject(type.Name).AddComponent(type);
+        BepInEx.Bootstrap.Chainloader.PluginInfos[plugin.Info.Metadata.GUID] = plugin.Info;
+        return plugin.gameObject;
     }
 
     // In place of the mod's built art bundles: the taming orb's body and 128x128 icon, and its capture and release bursts.
@@ -291,6 +301,15 @@ public sealed class GameHost
                 return State();
             case "state":
                 return State();
+            case "equip":
+                if (Carried() is not ItemDrop.ItemData tool) return "No such item in the inventory.";
+                Equip(tool);
+                return State();
+            case "press":
+                ZInput.SetButton(Arg(1), true);
+                Step(1);
+                ZInput.SetButton(Arg(1), false);
+                return State();
             case "drop":
                 if (Carried() is not ItemDrop.ItemData carried) return "No such item in the inventory.";
                 ItemDrop.DropItem(carried, carried.m_stack, Player.transform.position + Vector3.forward + Vector3.up, Quaternion.identity);
@@ -363,6 +382,15 @@ public sealed class GameHost
     // The creature nearest the player, which the game would show under the crosshair.
     public Character Nearest() => Character.GetAllCharacters().Where(c => c && c != Player && c.gameObject.activeInHierarchy)
         .OrderBy(c => Vector3.Distance(c.transform.position, Player.transform.position)).FirstOrDefault();
+
+    // What the game's equip does: the item in the player's hand and in the player's ZDO, which also holds where the player is.
+    public void Equip(ItemDrop.ItemData item)
+    {
+        typeof(Humanoid).GetField("m_rightItem", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Player, item);
+        ZDO zdo = Player.GetComponent<ZNetView>().GetZDO();
+        zdo.Set(ZDOVars.s_rightItem, item == null ? 0 : item.m_dropPrefab.name.GetStableHashCode());
+        zdo.SetPosition(Player.transform.position);
+    }
 
     public void Hover(GameObject target) => typeof(Player).GetField("m_hovering", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(Player, target);
 

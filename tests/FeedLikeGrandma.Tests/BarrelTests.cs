@@ -1,11 +1,8 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using AzuAutoStore;
 using AzuAutoStore.Managers;
 using AzuAutoStore.Util;
-using BepInEx;
-using BepInEx.Bootstrap;
 using FeedLikeGrandma;
 using HarmonyLib;
 using UnityEngine;
@@ -123,17 +120,14 @@ public class BarrelTests
     [Fact]
     public void AzuAutoStoreStoresLooseDropsButNeverBarrelDrops()
     {
-        Vector3 at = new Vector3(3f, 0f, -3f);
+        Vector3 at = new Vector3(2f, 0f, -2f);
         GameObject azu = StartAzuAutoStore();
-        GameObject chest = new GameObject("chest", typeof(ZNetView), typeof(Container));
-        chest.transform.position = at + Vector3.right * 2f;
+        GameObject chest = _game.Host.Place("piece_chest_wood", at + Vector3.right * 2f);
         chest.GetComponent<Container>().GetInventory().AddItem(Item("Raspberry", 1));
-        Boxes.Containers.Add(chest.GetComponent<Container>());
         GameObject barrel = Barrel(at, "Raspberry", 5);
         barrel.GetComponent<WearNTear>().Destroy();
         ItemDrop dropped = _game.Host.Around<ItemDrop>(at, 3f).Single();
-        ItemDrop loose = ItemDrop.DropItem(Item("Raspberry", 1), 1, at - Vector3.right * 5f, Quaternion.identity);
-        AzuAutoStoreItemDropManager.DropBuffer.AddRange(new[] { dropped, loose });
+        ItemDrop loose = ItemDrop.DropItem(Item("Raspberry", 1), 1, at + Vector3.forward * 2f, Quaternion.identity);
         try
         {
             _game.Host.Step(60);
@@ -144,8 +138,6 @@ public class BarrelTests
         }
         finally
         {
-            AzuAutoStoreItemDropManager.DropBuffer.Clear();
-            Boxes.Containers.Clear();
             foreach (GameObject left in new[] { chest, dropped.gameObject }) ZNetScene.instance.Destroy(left);
             StopAzuAutoStore(azu);
         }
@@ -183,8 +175,7 @@ public class BarrelTests
     // The loader lists AzuAutoStore before this plug-in starts, so the plug-in is started again.
     private GameObject StartAzuAutoStore()
     {
-        GameObject azu = new GameObject("AzuAutoStore", typeof(AzuAutoStorePlugin));
-        Chainloader.PluginInfos[AzuAutoStorePlugin.Guid] = azu.GetComponent<AzuAutoStorePlugin>().Info;
+        GameObject azu = GameHost.LoadPlugin(typeof(AzuAutoStorePlugin));
         _game.Host.Stop();
         _game.Host.StartPlugin();
         return azu;
@@ -192,9 +183,10 @@ public class BarrelTests
 
     private void StopAzuAutoStore(GameObject azu)
     {
-        Chainloader.PluginInfos.Remove(AzuAutoStorePlugin.Guid);
         foreach (AzuAutoStoreItemDropManager manager in _game.Host.Around<AzuAutoStoreItemDropManager>(Vector3.zero, 1f)) Object.Destroy(manager.gameObject);
-        Object.Destroy(azu);
+        AzuAutoStoreItemDropManager.DropBuffer.Clear();
+        Boxes.Containers.Clear();
+        GameFixture.Unload(azu);
         _game.Host.Stop();
         _game.Host.StartPlugin();
     }
@@ -225,109 +217,5 @@ public class BarrelTests
         ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_stack = count;
         return item;
-    }
-}
-
-// Stand-in for the AzuAutoStore plug-in, which can't be had here: its manager collects the listed
-// drops on the local player's side into nearby containers that already hold their item, through the
-// route the bridge inspects. The containers and drops it tracks are listed by a host.
-namespace AzuAutoStore
-{
-    [BepInPlugin(Guid, "AzuAutoStore", "1.0.0")]
-    public class AzuAutoStorePlugin : BaseUnityPlugin
-    {
-        public const string Guid = "Azumatt.AzuAutoStore";
-        private void Awake() => Managers.GameStartPatch.Postfix();
-    }
-}
-
-namespace AzuAutoStore.Managers
-{
-    public static class GameStartPatch
-    {
-        public static void Postfix() => new GameObject("AzuAutoStore items").AddComponent<AzuAutoStoreItemDropManager>();
-    }
-
-    public class AzuAutoStoreItemDropManager : MonoBehaviour
-    {
-        public static readonly List<ItemDrop> DropBuffer = new List<ItemDrop>();
-
-        private void Awake()
-        {
-            InvokeRepeating(nameof(ProcessItemDrops), 1f, 1f);
-            InvokeRepeating(nameof(ProcessAskedFor), 1f, 1f);
-        }
-
-        private void ProcessItemDrops()
-        {
-            if (ShouldPause()) return;
-            Functions.BuildNearbyContainers();
-            foreach (ItemDrop drop in DropBuffer.ToArray())
-                if (drop) Functions.CheckItemDropInstanceAndStore(drop);
-            Functions.ClearNearbyContainers();
-        }
-
-        private void ProcessAskedFor()
-        {
-            if (ShouldPause()) return;
-            Functions.BuildNearbyContainers();
-            foreach (ItemDrop drop in Functions.AskedFor.ToArray())
-                if (drop) Functions.CheckItemDropInstanceAndStore(drop);
-            Functions.ClearNearbyContainers();
-        }
-
-        public static bool ShouldPause() => Player.m_localPlayer == null || Player.m_localPlayer.IsDead();
-    }
-}
-
-namespace AzuAutoStore.Util
-{
-    public static class Boxes
-    {
-        public static readonly List<Container> Containers = new List<Container>();
-        public static void PruneDestroyed() => Containers.RemoveAll(container => !container);
-    }
-
-    public static class Functions
-    {
-        public static readonly List<ItemDrop> AskedFor = new List<ItemDrop>();
-        private static readonly List<Container> Nearby = new List<Container>();
-
-        public static float GetContainerRange(Container container) => 10f;
-
-        public static void BuildNearbyContainers()
-        {
-            Boxes.PruneDestroyed();
-            foreach (Container container in Boxes.Containers)
-                if (Vector3.Distance(container.transform.position, Player.m_localPlayer.transform.position) <= GetContainerRange(container)) Nearby.Add(container);
-        }
-
-        public static void ClearNearbyContainers() => Nearby.Clear();
-
-        // A drop another peer owns is asked for once it has lain long enough; an owned one goes into a
-        // container that wants it, and leaves the world once all of it is stored.
-        public static void CheckItemDropInstanceAndStore(ItemDrop item)
-        {
-            ZNetView view = item.GetComponent<ZNetView>();
-            if (!view.IsOwner())
-            {
-                if (SatLongEnoughToAskFor(item) && !AskedFor.Contains(item)) { AskedFor.Add(item); view.InvokeRPC("RPC_RequestOwn"); }
-                return;
-            }
-            AskedFor.Remove(item);
-            if (!AnyContainerWants(item)) return;
-            ItemDrop.ItemData data = item.m_itemData;
-            foreach (Container container in Nearby)
-                if (TryStore(container, ref data, false, false)) break;
-            if (data.m_stack > 0) item.Save();
-            else ZNetScene.instance.Destroy(item.gameObject);
-        }
-
-        public static bool SatLongEnoughToAskFor(ItemDrop item) => item.GetComponent<ZNetView>().IsValid();
-
-        public static bool AnyContainerWants(ItemDrop item) =>
-            Nearby.Exists(container => container.GetInventory().GetAllItems().Exists(held => held.m_shared == item.m_itemData.m_shared));
-
-        public static bool TryStore(Container container, ref ItemDrop.ItemData item, bool fromPlayer, bool isAsked) => container.GetInventory().AddItem(item);
     }
 }

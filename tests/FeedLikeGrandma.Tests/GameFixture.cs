@@ -53,6 +53,28 @@ public sealed class GameFixture
         return output;
     }
 
+    // The loader's part undone: the plug-in, started by GameHost.LoadPlugin, off the loaded list and gone.
+    public static void Unload(GameObject plugin)
+    {
+        BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(plugin.GetComponent<BepInEx.BaseUnityPlugin>().Info.Metadata.GUID);
+        UnityEngine.Object.Destroy(plugin);
+    }
+
+    // The host example in a process of its own, with the plug-in's DLL in its plug-in folder and the rules, typed the lines.
+    public static string RunHostWithPlugin(string plugin, string rules, params string[] lines)
+    {
+        string output = null;
+        InNewFolder(folder =>
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "plugins"));
+            Directory.CreateDirectory(Path.Combine(folder, "config", "FeedLikeGrandma"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, plugin + ".dll"), Path.Combine(folder, "plugins", plugin + ".dll"));
+            File.WriteAllText(Path.Combine(folder, "config", "FeedLikeGrandma", "feed.yml"), rules);
+            output = RunHost(folder, string.Empty, lines);
+        });
+        return output;
+    }
+
     public static bool Logged(string text) => BepInEx.Logging.Logger.Lines.Any(line => line.Contains(text));
 }
 

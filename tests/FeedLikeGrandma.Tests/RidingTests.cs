@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using FeedLikeGrandma;
 using HarmonyLib;
 using UnityEngine;
@@ -105,19 +104,7 @@ public class RidingTests
 
     // BetterRiding's types, once loaded, stay in a process: these runs start the host example in one of their own,
     // with the BetterRiding stand-in in its plug-in folder, and type its commands.
-    private static string RunHostWithBetterRiding(string rules, params string[] lines)
-    {
-        string output = null;
-        GameFixture.InNewFolder(folder =>
-        {
-            Directory.CreateDirectory(Path.Combine(folder, "plugins"));
-            Directory.CreateDirectory(Path.Combine(folder, "config", "FeedLikeGrandma"));
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "BetterRiding.dll"), Path.Combine(folder, "plugins", "BetterRiding.dll"));
-            File.WriteAllText(Path.Combine(folder, "config", "FeedLikeGrandma", "feed.yml"), rules);
-            output = GameFixture.RunHost(folder, string.Empty, lines);
-        });
-        return output;
-    }
+    private static string RunHostWithBetterRiding(string rules, params string[] lines) => GameFixture.RunHostWithPlugin("BetterRiding", rules, lines);
 
     [Fact]
     public void BetterRidingJumpsCostTheRulesMountStaminaAndAreRefusedWithoutIt()
