@@ -234,6 +234,8 @@ namespace FeedLikeGrandma
                 dropPosition,
                 container.transform.rotation);
 
+            // The food is the animal's: marked as a barrel drop, so no stacking or storing takes it.
+            if (droppedItem != null) FeedBarrelDropProtection.Protect(droppedItem);
             return droppedItem != null;
         }
 

@@ -9,7 +9,7 @@ using UnityEngine;
 namespace FeedLikeGrandma
 {
     /// <summary>
-    /// Items dropped out of a feed barrel (when it is destroyed) carry a mark in their ZDO. Marked
+    /// Items dropped out of a feed barrel (when it is destroyed, or as food it hands out) carry a mark in their ZDO. Marked
     /// drops are never stacked onto or merged by ItemDrop.AutoStackItems, and the AzuAutoStore bridge
     /// refuses to store them. With EpicLoot replacing AutoStackItems, the same filter is handed to
     /// FeedEpicLootStackCompatibility.
@@ -81,8 +81,10 @@ namespace FeedLikeGrandma
 
         private static void MarkDrop(ItemDrop __result)
         {
-            if (_barrelDropDepth > 0 && __result) __result.GetComponent<ZNetView>()?.GetZDO()?.Set(ProtectedKey, true);
+            if (_barrelDropDepth > 0 && __result) Protect(__result);
         }
+
+        internal static void Protect(ItemDrop drop) => drop.GetComponent<ZNetView>()?.GetZDO()?.Set(ProtectedKey, true);
 
         /// <summary>
         /// Puts the filter right after the GetComponent&lt;ItemDrop&gt; candidate lookup, with

@@ -191,6 +191,19 @@ public class BarrelTests
         _game.Host.StartPlugin();
     }
 
+    // AzuAutoStore in a host's plug-in folder: the Raspberry the player drops goes into the chest near it, while the
+    // food the barrel hands out, which lies in the chest's range too, stays on the ground until the Boar has eaten it.
+    [Fact]
+    public void WithAzuAutoStoreTheBarrelsFoodStaysForTheBoarWhileADroppedItemIsStored()
+    {
+        string output = GameFixture.RunHostWithPlugin("AzuAutoStore", "Boar:\n  consumeItems: [Raspberry]\n",
+            "place FLG_FeedBarrel 6 0", "fill Raspberry 5", "spawn Boar 6 -4", "tame", "place piece_chest_wood 3 0", "fill Raspberry 1",
+            "give Raspberry 1", "drop Raspberry", "step 700", "look");
+        string look = output.Substring(output.LastIndexOf("Time "));
+        Assert.Contains("holds $item_raspberries x2", look);
+        Assert.Contains("creature Boar fed", look);
+    }
+
     // A client with a screen, in a host process of its own.
     [Fact]
     public void OnAClientTheBarrelShowsWhatItHoldsInTheMaterialTheSettingsGive()
