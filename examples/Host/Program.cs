@@ -348,7 +348,7 @@ public sealed class GameHost
                 GameObject near = egg && (!creature || Away(egg) < Away(creature)) ? egg.gameObject : creature?.gameObject;
                 if (!near) return "No creature near.";
                 Hover(near);
-                Player.SetControls(Vector3.zero, false, false, false, false, false, false, false, words.Length > 1 && words[1] == "crouch", false, false, false);
+                Player.SetControls(Vector3.zero, false, false, false, false, false, false, false, Arg(1) == "crouch", false, false, false);
                 Step(1);
                 return HoverHud();
             case "mount":
@@ -387,8 +387,7 @@ public sealed class GameHost
     }
 
     // The creature nearest the player, which the game would show under the crosshair.
-    public Character Nearest() => Character.GetAllCharacters().Where(c => c && c != Player && c.gameObject.activeInHierarchy)
-        .OrderBy(c => Vector3.Distance(c.transform.position, Player.transform.position)).FirstOrDefault();
+    public Character Nearest() => Character.GetAllCharacters().Where(c => c && c != Player && c.gameObject.activeInHierarchy).OrderBy(Away).FirstOrDefault();
 
     private float Away(Component thing) => Vector3.Distance(thing.transform.position, Player.transform.position);
 
