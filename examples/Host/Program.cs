@@ -67,11 +67,11 @@ public sealed class GameHost
         AddItem("Raspberry", "$item_raspberries", 50);
         AddItem("RawMeat", "$item_meat_raw", 50);
         // The boar's young, which grows up into a boar; the chicken egg, whose hatchling is a chicken.
-        GameObject boar = AddCreature("Boar", "$enemy_boar");
+        GameObject boar = AddCreature("Boar", "$enemy_boar", "Raspberry");
         boar.GetComponent<Procreation>().m_offspring = AddCreature("Boar_piggy", "$enemy_boarpiggy");
         boar.GetComponent<Procreation>().m_offspring.AddComponent<Growup>().m_grownPrefab = boar;
         AddItem("ChickenEgg", "$item_chicken_egg", 20).AddComponent<EggGrow>().m_grownPrefab = AddCreature("Chicken", "$enemy_chicken");
-        AddCreature("Wolf", "$enemy_wolf");
+        AddCreature("Wolf", "$enemy_wolf", "RawMeat");
         AddCreature("Dragon", "$enemy_dragon");
         AddBarrelParts();
         // What other plug-ins' stand-ins need: Cuisine's Lox and milk items, a plain chest to store into.
@@ -189,10 +189,12 @@ public sealed class GameHost
         return prefab;
     }
 
-    public GameObject AddCreature(string name, string token)
+    // A creature prefab and the game foods it eats, from the items already added.
+    public GameObject AddCreature(string name, string token, params string[] foods)
     {
         GameObject prefab = Prefab(name, typeof(ZNetView), typeof(CapsuleCollider), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation));
         prefab.GetComponent<Character>().m_name = token;
+        prefab.GetComponent<MonsterAI>().m_consumeItems.AddRange(foods.Select(food => ZNetScene.instance.GetPrefab(food).GetComponent<ItemDrop>()));
         Model(prefab.transform, "model", new Vector3(0.8f, 1f, 1.4f));
         ZNetScene.instance.AddPrefab(prefab);
         return prefab;

@@ -196,7 +196,7 @@ public class BarrelTests
     [Fact]
     public void WithAzuAutoStoreTheBarrelsFoodStaysForTheBoarWhileADroppedItemIsStored()
     {
-        string output = GameFixture.RunHostWithPlugin("AzuAutoStore", "Boar:\n  consumeItems: [Raspberry]\n",
+        string output = GameFixture.RunHostWithPlugin("AzuAutoStore", null,
             "place FLG_FeedBarrel 6 0", "fill Raspberry 5", "spawn Boar 6 -4", "tame", "place piece_chest_wood 3 0", "fill Raspberry 1",
             "give Raspberry 1", "drop Raspberry", "step 700", "look");
         string look = output.Substring(output.LastIndexOf("Time "));

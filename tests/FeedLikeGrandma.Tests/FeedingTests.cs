@@ -48,6 +48,27 @@ public class FeedingTests
     }
 
     [Fact]
+    public void WithTheDefaultRulesABoarAndItsPiggyTakeTheGamesFoodByHandAndTheirTamingAdvances()
+    {
+        _game.Rewrite(_game.Rules, FeedReferenceWriter.BuildDefaultOverrideYaml());
+        foreach (string prefab in new[] { "Boar", "Boar_piggy" })
+        {
+            GameObject creature = Beside(prefab, 65f);
+            try
+            {
+                _game.Host.Give("Raspberry", 1);
+                _game.Host.Run("feed Raspberry");
+                Assert.Equal(0, Count("Raspberry"));
+                Assert.True(creature.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, 1800f) < 1800f);
+            }
+            finally
+            {
+                Leave(creature);
+            }
+        }
+    }
+
+    [Fact]
     public void AFoodACreatureEatsFromTheGroundTamesHealsAndFeedsItByTheRule()
     {
         _game.Rewrite(_game.Rules, "Boar:\n  consumeItems:\n    - Raspberry\n  tame: [45, 900, false, true]\n  feed: [20, 15, 30, 25, 120]\n");
@@ -210,7 +231,7 @@ public class FeedingTests
     [Fact]
     public void ATameYoungCreatureGrowsUpByItsRulesGrowTimeAndAWildOneDoesNot()
     {
-        _game.Rewrite(_game.Rules, Rules + "Boar_piggy:\n  consumeItems:\n    - Raspberry\n  grow: [5]\n");
+        _game.Rewrite(_game.Rules, Rules + "Boar_piggy:\n  grow: [5]\n");
         Vector3 here = new Vector3(100f, 0f, 100f);
         GameObject tame = _game.Host.Spawn("Boar_piggy", here);
         GameObject wild = _game.Host.Spawn("Boar_piggy", here + Vector3.right * 5f);

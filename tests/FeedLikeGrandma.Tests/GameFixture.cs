@@ -60,7 +60,7 @@ public sealed class GameFixture
         UnityEngine.Object.Destroy(plugin);
     }
 
-    // The host example in a process of its own, with the plug-in's DLL in its plug-in folder and the rules, typed the lines.
+    // The host example in a process of its own, with the plug-in's DLL in its plug-in folder and the rules (or the default ones), typed the lines.
     public static string RunHostWithPlugin(string plugin, string rules, params string[] lines)
     {
         string output = null;
@@ -69,7 +69,7 @@ public sealed class GameFixture
             Directory.CreateDirectory(Path.Combine(folder, "plugins"));
             Directory.CreateDirectory(Path.Combine(folder, "config", "FeedLikeGrandma"));
             File.Copy(Path.Combine(AppContext.BaseDirectory, plugin + ".dll"), Path.Combine(folder, "plugins", plugin + ".dll"));
-            File.WriteAllText(Path.Combine(folder, "config", "FeedLikeGrandma", "feed.yml"), rules);
+            if (rules != null) File.WriteAllText(Path.Combine(folder, "config", "FeedLikeGrandma", "feed.yml"), rules);
             output = RunHost(folder, string.Empty, lines);
         });
         return output;
