@@ -2,6 +2,7 @@
 // PrivateArea, Cover, Floating), which can't be had here.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class Heightmap : MonoBehaviour
@@ -68,25 +69,23 @@ public class CraftingStation : MonoBehaviour { }
 
 public class PrivateArea : MonoBehaviour
 {
-    private static readonly List<PrivateArea> s_allAreas = new List<PrivateArea>();
+    public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
     public float m_radius = 10f;
     public bool m_enabled = true;
     private readonly HashSet<long> m_permitted = new HashSet<long>();
 
-    private void Awake() { if (!s_allAreas.Contains(this)) s_allAreas.Add(this); }
+    private void Awake() { if (!m_allAreas.Contains(this)) m_allAreas.Add(this); }
+    private void OnDestroy() => m_allAreas.Remove(this);
     public void AddPermitted(long playerID) => m_permitted.Add(playerID);
+    public bool IsEnabled() => m_enabled;
+    public bool IsPermitted(long playerID) => m_permitted.Contains(playerID);
+    public bool IsInside(Vector3 point, float radius) => Vector3.Distance(transform.position, point) <= m_radius + radius;
 
     // False when an enabled ward covers the point and the local player is not permitted in it.
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
     {
         long playerID = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
-        foreach (PrivateArea area in s_allAreas)
-        {
-            if (area == null || !area.m_enabled) continue;
-            if (Vector3.Distance(area.transform.position, point) > area.m_radius + radius) continue;
-            if (!area.m_permitted.Contains(playerID)) return false;
-        }
-        return true;
+        return !m_allAreas.Any(area => area != null && area.IsEnabled() && area.IsInside(point, radius) && !area.IsPermitted(playerID));
     }
 }
 

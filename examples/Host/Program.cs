@@ -79,6 +79,8 @@ public sealed class GameHost
         AddItem("VC_MilkinBucket", "$item_vc_milkinbucket", 1);
         AddItem("VC_LoxMilk", "$item_vc_loxmilk", 10);
         ZNetScene.instance.AddPrefab(Prefab("piece_chest_wood", typeof(ZNetView), typeof(Piece), typeof(Container)));
+        // A ward, which permits no one until a player is added to it.
+        ZNetScene.instance.AddPrefab(Prefab("guard_stone", typeof(ZNetView), typeof(Piece), typeof(PrivateArea)));
         world.GetComponent<ObjectDB>().UpdateRegisters();
 
         GameObject playerObject = new GameObject("Player", typeof(ZNetView), typeof(Player));

@@ -146,6 +146,30 @@ public class OrbTests
         }
     }
 
+    [Fact]
+    public void WithSTUWardLoadedACaptureInsideAWardThatDoesNotPermitThePlayerIsRefusedAndTheCreatureStays()
+    {
+        GameObject stuWard = GameHost.LoadPlugin(typeof(STUWard.STUWardPlugin));
+        GameObject ward = _game.Host.Spawn("guard_stone", _game.Host.Player.transform.position + Vector3.forward * 5f);
+        Character boar = OrbAndBoar(out string old, out ItemDrop.ItemData orb);
+        boar.SetTamed(true);
+        try
+        {
+            Use(orb, boar);
+            Assert.True(boar);
+            Assert.Equal(FeedLocalization.Text(FeedWardCompatibility.DeniedToken), _game.Host.Player.LastMessage);
+            Assert.False(orb.m_customData.ContainsKey("flg.tame.payload"));
+        }
+        finally
+        {
+            GameFixture.Unload(stuWard);
+            ZNetScene.instance.Destroy(ward);
+            Object.Destroy(boar.gameObject);
+            _game.Host.Player.GetInventory().RemoveItem(orb, 1);
+            SetRecipe(old);
+        }
+    }
+
     private static string _dropped;
     private static bool Drop(string methodName) => methodName != _dropped;
 
