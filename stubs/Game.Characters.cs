@@ -31,6 +31,7 @@ public class Character : MonoBehaviour
     private int m_level = 1;
     private bool m_tamed;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();

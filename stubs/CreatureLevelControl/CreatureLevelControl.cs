@@ -1,7 +1,10 @@
 // Stand-in for the CreatureLevelControl plug-in (creature infusions and extra effects, and the API that reads
-// and sets them), which can't be had here. It keeps a creature's traits in its ZDO and rolls them anew, to
-// none, whenever the creature's level is set, as the plug-in does on a level change.
+// and sets them), which can't be had here. It keeps a creature's traits in its ZDO, rolls them when the creature
+// spawns and anew whenever its level is set, each by a chance in its settings, and shows them in its hover text.
+using System;
+using System.Linq;
 using BepInEx;
+using BepInEx.Configuration;
 using HarmonyLib;
 
 namespace CreatureLevelControl
@@ -21,18 +24,56 @@ namespace CreatureLevelControl
     [BepInPlugin("org.bepinex.plugins.creaturelevelcontrol", "Creature Level and Loot Control", "1.0.0")]
     public class CreatureLevelControlPlugin : BaseUnityPlugin
     {
+        private static readonly Random Dice = new Random();
+        private static ConfigEntry<float> InfusionChance;
+        private static ConfigEntry<float> ExtraEffectChance;
         private readonly Harmony _harmony = new Harmony("org.bepinex.plugins.creaturelevelcontrol");
-        private void Awake() => _harmony.PatchAll(typeof(CreatureLevelControlPlugin).Assembly);
+
+        private void Awake()
+        {
+            InfusionChance = Config.Bind("Creatures", "Infusion Chance", 10f, "Percent chance that a creature has an infusion.");
+            ExtraEffectChance = Config.Bind("Creatures", "Extra Effect Chance", 10f, "Percent chance that a creature has an extra effect.");
+            _harmony.PatchAll(typeof(CreatureLevelControlPlugin).Assembly);
+        }
+
         private void OnDestroy() => _harmony.UnpatchSelf();
+
+        // Each trait by its chance, one of its kinds other than none.
+        internal static void RollTraits(Character character)
+        {
+            API.SetInfusionCreature(character, Roll<CreatureInfusion>(InfusionChance.Value));
+            API.SetExtraEffectCreature(character, Roll<CreatureExtraEffect>(ExtraEffectChance.Value));
+        }
+
+        private static T Roll<T>(float chance) where T : struct, Enum
+        {
+            T[] kinds = Enum.GetValues<T>().Skip(1).ToArray();
+            return Dice.NextDouble() * 100 < chance ? kinds[Dice.Next(kinds.Length)] : default;
+        }
+    }
+
+    [HarmonyPatch(typeof(Character), "Awake")]
+    internal static class RollTraitsOnSpawn
+    {
+        private static void Postfix(Character __instance)
+        {
+            if (__instance is not Player) CreatureLevelControlPlugin.RollTraits(__instance);
+        }
     }
 
     [HarmonyPatch(typeof(Character), nameof(Character.SetLevel))]
     internal static class RollTraitsOnLevel
     {
-        private static void Postfix(Character __instance)
+        private static void Postfix(Character __instance) => CreatureLevelControlPlugin.RollTraits(__instance);
+    }
+
+    [HarmonyPatch(typeof(Character), nameof(Character.GetHoverText))]
+    internal static class ShowTraits
+    {
+        private static void Postfix(Character __instance, ref string __result)
         {
-            API.SetInfusionCreature(__instance, CreatureInfusion.None);
-            API.SetExtraEffectCreature(__instance, CreatureExtraEffect.None);
+            if (API.GetInfusionCreature(__instance) is var infusion && infusion != CreatureInfusion.None) __result += "\nInfusion: " + infusion;
+            if (API.GetExtraEffectCreature(__instance) is var effect && effect != CreatureExtraEffect.None) __result += "\nExtra effect: " + effect;
         }
     }
 }

@@ -170,6 +170,34 @@ public class OrbTests
         }
     }
 
+    // Two modifiers, where a creature's spawn gives it one, so only the orb carries them to the released creature.
+    [Fact]
+    public void CreatureManagersModifiersGoWithTheCreatureThroughTheOrbsCaptureAndRelease()
+    {
+        GameObject creatureManager = GameHost.LoadPlugin(typeof(CreatureManager.CreatureManagerPlugin));
+        _game.Host.Stop();
+        _game.Host.StartPlugin();
+        Character boar = OrbAndBoar(out string old, out ItemDrop.ItemData orb);
+        boar.SetTamed(true);
+        Character released = null;
+        try
+        {
+            Assert.True(CreatureManager.CreatureManagerModifierApi.RestoreModifierState(boar, "modifiers:Swift,Giant"));
+            Use(orb, boar);
+            Use(orb, null);
+            released = Character.GetAllCharacters().LastOrDefault(c => c && c.name.StartsWith("Boar"));
+            Assert.Equal("modifiers:Swift,Giant", CreatureManager.CreatureManagerModifierApi.CaptureModifierState(released));
+        }
+        finally
+        {
+            GameFixture.Unload(creatureManager);
+            if (boar) Object.Destroy(boar.gameObject);
+            if (released) Object.Destroy(released.gameObject);
+            _game.Host.Player.GetInventory().RemoveItem(orb, 1);
+            SetRecipe(old);
+        }
+    }
+
     private static string _dropped;
     private static bool Drop(string methodName) => methodName != _dropped;
 
