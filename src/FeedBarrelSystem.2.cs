@@ -200,7 +200,13 @@ internal static class FeedBarrelSystem
         }
 
         // The live inventory is resized too, because changing only the container fields would not
-        // affect an inventory that has already been created.
+        // affect an inventory that has already been created. It never shrinks below occupied cells.
+        foreach (ItemDrop.ItemData item in inventory.GetAllItems())
+        {
+            columns = Mathf.Max(columns, item.m_gridPos.x + 1);
+            rows = Mathf.Max(rows, item.m_gridPos.y + 1);
+        }
+
         GameAccess.InventoryWidth(inventory) = columns;
         GameAccess.InventoryHeight(inventory) = rows;
     }

@@ -347,6 +347,12 @@ namespace FeedLikeGrandma
             container.m_height = rows;
             Inventory inventory = container.GetInventory();
             if (inventory is null) return;
+            // The live inventory never shrinks below its occupied cells.
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems())
+            {
+                columns = Mathf.Max(columns, item.m_gridPos.x + 1);
+                rows = Mathf.Max(rows, item.m_gridPos.y + 1);
+            }
             GameAccess.InventoryWidth(inventory) = columns;
             GameAccess.InventoryHeight(inventory) = rows;
         }

@@ -41,7 +41,13 @@ public class BarrelTests
             _game.Host.Step(3);
             Assert.Equal("plainIcon", prefab.GetComponent<Piece>().m_icon.name);
             Assert.Equal(3, prefab.GetComponent<Container>().m_height);
-            Assert.Equal(3, barrel.GetComponent<Container>().GetInventory().GetHeight());
+            Inventory inventory = barrel.GetComponent<Container>().GetInventory();
+            Assert.Equal(3, inventory.GetHeight());
+            // Fewer rows keep a row that still holds food, so nothing in it is hidden.
+            inventory.AddItem(Item("Raspberry", 1), 1, 0, 2, false);
+            FeedLikeGrandmaPlugin.FeedBarrelContainerRows.Value = 2;
+            _game.Host.Step(3);
+            Assert.Equal(3, inventory.GetHeight());
         }
         finally
         {
