@@ -836,13 +836,18 @@ namespace FeedLikeGrandma
             float started = Time.realtimeSinceStartup;
             WaitForSecondsRealtime wait = new WaitForSecondsRealtime(0.25f);
             // Observation stops after 30 seconds or when the connection changes. After a timeout
-            // the lock stays until a later check sees the write or a failure reply completes it.
+            // the request fails if the animal's owner has changed; otherwise the lock stays until
+            // a later check sees the write or a failure reply completes it.
             while (!request.Complete && _milkRpcInstance == request.Rpc &&
                    Time.realtimeSinceStartup - started < MilkRequestTimeout)
             {
                 TryObserveMilkWrite(request);
                 if (!request.Complete) yield return wait;
             }
+            if (request.Complete || _milkRpcInstance != request.Rpc || TryObserveMilkWrite(request)) yield break;
+            ZDO live = ZDOMan.instance?.GetZDO(request.TargetId);
+            if (live == null || live.GetOwner() != request.Owner)
+                CompleteMilkRequest(request, false, "$flg_cuisine_milk_unavailable");
         }
 
         private static void ReceiveMilkApplyOnOwner(long sender, ZPackage pkg)
