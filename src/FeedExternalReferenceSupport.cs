@@ -125,7 +125,7 @@ namespace FeedLikeGrandma
             }
 
             ExternalFeedProjection projection;
-            if (!GetSnapshot().ByPrefabName.TryGetValue(prefab.name, out projection))
+            if (!GetSnapshot().ByPrefabName.TryGetValue(NormalizePrefabName(prefab.name), out projection))
             {
                 return new List<string>();
             }
@@ -170,7 +170,7 @@ namespace FeedLikeGrandma
             }
 
             ExternalFeedProjection projection;
-            if (!GetSnapshot().ByPrefabName.TryGetValue(prefabName, out projection))
+            if (!GetSnapshot().ByPrefabName.TryGetValue(NormalizePrefabName(prefabName), out projection))
             {
                 return false;
             }

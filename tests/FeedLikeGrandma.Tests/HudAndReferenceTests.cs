@@ -128,6 +128,10 @@ public class HudAndReferenceTests
         {
             Assert.Contains(Reference, _game.Host.Run("flg_writereference"));
             Assert.Contains("# ===== External Creatures =====\nTusker:\n  consumeItems:\n    - Raspberry\n    - RawMeat\n  tame: [30, 1800, false, false]\n", File.ReadAllText(Reference));
+            // A prefab the plug-in made by copying another carries the clone suffix, and keeps its foods.
+            CreatureManager.Creature.registeredCreatures[0].Prefab.name = "Tusker(Clone)";
+            _game.Host.Run("flg_writereference");
+            Assert.Contains("'Tusker(Clone)':\n  consumeItems:\n    - Raspberry\n    - RawMeat\n", File.ReadAllText(Reference));
         }
         finally
         {
