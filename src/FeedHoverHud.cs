@@ -511,6 +511,7 @@ namespace FeedLikeGrandma
                 if (string.Equals(_lastText, text, StringComparison.Ordinal) &&
                     Approximately(_lastIconSize, iconSize))
                 {
+                    _rectTransform.SetAsLastSibling();
                     return;
                 }
 
