@@ -148,7 +148,7 @@ namespace FeedLikeGrandma
                         return true;
                     }
                 }
-                catch (Exception ex) when (ex is FormatException || ex is IOException || ex is ArgumentException)
+                catch (Exception ex) when (ex is FormatException || ex is IOException || ex is ArgumentException || ex is InvalidDataException)
                 {
                     return false;
                 }
