@@ -54,7 +54,7 @@ public sealed class FeedLikeGrandmaPlugin : BaseUnityPlugin
     private bool _harmonyPatched;
     private bool _shutdownCompleted;
 
-    internal static readonly ManualLogSource Log = Logger.CreateLogSource(ModName);
+    internal static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource(ModName);
 
     internal static readonly ConfigSync ConfigSync = new(ModGuid)
     {
