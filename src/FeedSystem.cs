@@ -1038,6 +1038,7 @@ internal static class FeedSystem
   {
     long nowTicks = GetNetworkTimeTicks();
     List<string>? expired = null;
+    List<ServerManualFeedTransaction>? stalledCommits = null;
     foreach (KeyValuePair<string, ServerManualFeedTransaction> pair in ServerManualFeedTransactions)
     {
       ServerManualFeedTransaction transaction = pair.Value;
@@ -1045,9 +1046,13 @@ internal static class FeedSystem
         ? ServerFeedCompletedRetentionTicks
         : ServerFeedPrepareRetentionTicks;
       // A committing transaction is never evicted; its target lock stays held
-      // until the owner's result arrives.
-      if (transaction.Phase != ManualFeedServerPhase.Committing
-        && nowTicks - transaction.UpdatedAtTicks > retention)
+      // until the owner's result arrives, and an idle one is forwarded again.
+      if (transaction.Phase == ManualFeedServerPhase.Committing)
+      {
+        if (nowTicks - transaction.UpdatedAtTicks > retention)
+          (stalledCommits ??= []).Add(transaction);
+      }
+      else if (nowTicks - transaction.UpdatedAtTicks > retention)
       {
         expired ??= [];
         expired.Add(pair.Key);
@@ -1061,6 +1066,12 @@ internal static class FeedSystem
         ReleaseServerFeedLock(ServerManualFeedTransactions[id]);
         ServerManualFeedTransactions.Remove(id);
       }
+    }
+
+    if (stalledCommits != null)
+    {
+      foreach (ServerManualFeedTransaction stalled in stalledCommits)
+        ForwardFeedCommitToOwner(stalled);
     }
 
     // Bound memory by evicting the oldest completed transactions only.
