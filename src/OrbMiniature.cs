@@ -105,7 +105,7 @@ namespace FeedLikeGrandma
                     if (!mesh.isReadable || mesh.vertexCount == 0 || mesh.subMeshCount == 0) return null;
                     Material[] assigned = renderer.sharedMaterials;
                     if (assigned.Length < mesh.subMeshCount) return null;
-                    Matrix4x4 transform = rootToWorld * renderer.transform.localToWorldMatrix;
+                    Matrix4x4 transform = rootToWorld * (skinned ? Matrix4x4.TRS(renderer.transform.position, renderer.transform.rotation, Vector3.one) : renderer.transform.localToWorldMatrix);
                     for (int index = 0; index < mesh.subMeshCount; index++)
                     {
                         Material material = assigned[index];
