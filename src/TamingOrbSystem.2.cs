@@ -136,12 +136,13 @@ namespace FeedLikeGrandma
             RenderTexture previous = RenderTexture.active;
             RenderTexture readTarget = RenderTexture.GetTemporary(sourceTexture.width, sourceTexture.height, 0,
                 RenderTextureFormat.Default, RenderTextureReadWrite.sRGB);
+            Texture2D texture = null;
             try
             {
                 // GPU-resident textures are not CPU-readable; Blit keeps this safe.
                 Graphics.Blit(sourceTexture, readTarget);
                 RenderTexture.active = readTarget;
-                Texture2D texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
+                texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
                 texture.filterMode = FilterMode.Bilinear;
                 texture.wrapMode = TextureWrapMode.Clamp;
                 // This reads the region at its offset in the atlas into the new texture's origin.
@@ -153,6 +154,10 @@ namespace FeedLikeGrandma
             catch (Exception ex)
             {
                 FeedLikeGrandmaPlugin.Log.LogDebug("Could not duplicate FLG_TamingOrb source icon: " + ex.Message);
+                if (texture != null)
+                {
+                    UnityEngine.Object.Destroy(texture);
+                }
                 return null;
             }
             finally
@@ -891,6 +896,12 @@ namespace FeedLikeGrandma
                 {
                     FeedLikeGrandmaPlugin.Log.LogWarning("FLG_TamingOrb owner failed to commit capture for " +
                         request.ExpectedPrefab + ": " + ex.Message);
+                    // A creature still in the world was not captured.
+                    if (view.IsValid())
+                    {
+                        result.Success = false;
+                        result.Message = FeedLocalization.Text("$flg_taming_orb_cannot_capture");
+                    }
                 }
             }
             SendCaptureResultToServer(result);
