@@ -693,7 +693,8 @@ namespace FeedLikeGrandma
                     state = parsed;
                     return true;
                 }
-                catch (Exception ex) when (ex is FormatException or System.IO.IOException or ArgumentException)
+                catch (Exception ex) when (ex is FormatException or System.IO.IOException or
+                    System.IO.InvalidDataException or ArgumentException)
                 {
                     return false;
                 }
