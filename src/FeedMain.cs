@@ -43,9 +43,9 @@ namespace FeedLikeGrandma
 		}
 		internal static void DeregisterSpawnedInstance(ZNetView nview)
 		{
-			// The cast compares the raw reference, so a view that Unity already treats as
+			// "is null" compares the raw reference, so a view that Unity already treats as
 			// destroyed still gets removed here.
-			if ((object)nview == null || InstancesByPrefabHash.Count == 0)
+			if (nview is null || InstancesByPrefabHash.Count == 0)
 			{
 				return;
 			}
@@ -73,21 +73,21 @@ namespace FeedLikeGrandma
 			}
 			// An off switch, an unowned or invalid view, an untamed creature or a pregnancy all
 			// return true, which leaves the outcome to the game's own checks.
-			if ((object)procreation == null || (object)GameAccess.NetworkView(procreation) == null || !GameAccess.NetworkView(procreation).IsValid() || !GameAccess.NetworkView(procreation).IsOwner() || (object)GameAccess.TameableComponent(procreation) == null || !GameAccess.TameableComponent(procreation).IsTamed() || GameAccess.IsPregnant(procreation))
+			if (procreation is null || GameAccess.NetworkView(procreation) is null || !GameAccess.NetworkView(procreation).IsValid() || !GameAccess.NetworkView(procreation).IsOwner() || GameAccess.TameableComponent(procreation) is null || !GameAccess.TameableComponent(procreation).IsTamed() || GameAccess.IsPregnant(procreation))
 			{
 				return true;
 			}
 			// If either prefab cannot be resolved, nothing is blocked.
-			if (!TryEnsureProcreationPrefabs(procreation) || (object)GameAccess.OwnPrefab(procreation) == null || (object)GameAccess.OffspringPrefab(procreation) == null)
+			if (!TryEnsureProcreationPrefabs(procreation) || GameAccess.OwnPrefab(procreation) is null || GameAccess.OffspringPrefab(procreation) is null)
 			{
 				return true;
 			}
 			Vector3 position = procreation.transform.position;
-			int num = CountPrefabInstancesXZ(GameAccess.OwnPrefab(procreation), position, procreation.m_totalCheckRange);
-			int count = CountPrefabInstancesXZ(GameAccess.OffspringPrefab(procreation), position, procreation.m_totalCheckRange);
+			int adults = CountPrefabInstancesXZ(GameAccess.OwnPrefab(procreation), position, procreation.m_totalCheckRange);
+			int offspring = CountPrefabInstancesXZ(GameAccess.OffspringPrefab(procreation), position, procreation.m_totalCheckRange);
 			// Example with m_maxCreatures = 4: three adults and one young in range gives 4 < 4, so
 			// false and breeding is blocked. Two adults and one young gives true.
-			return num + count < procreation.m_maxCreatures;
+			return adults + offspring < procreation.m_maxCreatures;
 		}
 		/// <summary>
 		/// Fills in the missing prefab references once. The offspring prefab is looked up by the
@@ -95,31 +95,31 @@ namespace FeedLikeGrandma
 		/// </summary>
 		private static bool TryEnsureProcreationPrefabs(Procreation procreation)
 		{
-			if ((object)GameAccess.OwnPrefab(procreation) != null && (object)GameAccess.OffspringPrefab(procreation) != null)
+			if (GameAccess.OwnPrefab(procreation) is not null && GameAccess.OffspringPrefab(procreation) is not null)
 			{
 				return true;
 			}
-			if ((object)ZNetScene.instance == null || (object)GameAccess.NetworkView(procreation) == null || !GameAccess.NetworkView(procreation).IsValid())
+			if (ZNetScene.instance is null || GameAccess.NetworkView(procreation) is null || !GameAccess.NetworkView(procreation).IsValid())
 			{
 				return false;
 			}
-			if ((object)GameAccess.OffspringPrefab(procreation) == null)
+			if (GameAccess.OffspringPrefab(procreation) is null)
 			{
-				if ((object)procreation.m_offspring == null)
+				if (procreation.m_offspring is null)
 				{
 					return false;
 				}
 				string prefabName = Utils.GetPrefabName(procreation.m_offspring);
 				GameAccess.OffspringPrefab(procreation) = ZNetScene.instance.GetPrefab(prefabName);
 			}
-			if ((object)GameAccess.OwnPrefab(procreation) == null)
+			if (GameAccess.OwnPrefab(procreation) is null)
 			{
 				int prefab = GameAccess.NetworkView(procreation).GetZDO().GetPrefab();
 				GameAccess.OwnPrefab(procreation) = ZNetScene.instance.GetPrefab(prefab);
 			}
-			if ((object)GameAccess.OwnPrefab(procreation) != null)
+			if (GameAccess.OwnPrefab(procreation) is not null)
 			{
-				return (object)GameAccess.OffspringPrefab(procreation) != null;
+				return GameAccess.OffspringPrefab(procreation) is not null;
 			}
 			return false;
 		}
@@ -133,24 +133,24 @@ namespace FeedLikeGrandma
 				return 0;
 			}
 			EnsureInstanceInterest(prefabHash);
-			if (!InstancesByPrefabHash.TryGetValue(prefabHash, out var value) || value.Count == 0)
+			if (!InstancesByPrefabHash.TryGetValue(prefabHash, out var instances) || instances.Count == 0)
 			{
 				return 0;
 			}
 			// Removes views that became invalid or now report another prefab, so they are not
 			// counted.
-			value.RemoveWhere((ZNetView view) => !IsCachedInstanceValid(view, prefabHash));
-			int num = 0;
-			foreach (ZNetView item in value)
+			instances.RemoveWhere((ZNetView view) => !IsCachedInstanceValid(view, prefabHash));
+			int count = 0;
+			foreach (ZNetView instance in instances)
 			{
 				// A range of 0 or less counts every cached instance. Distance ignores height: an
 				// instance at (3, 0, 4) is 5 from a centre at (0, 50, 0).
-				if (maxRange <= 0f || Utils.DistanceXZ(item.transform.position, center) <= maxRange)
+				if (maxRange <= 0f || Utils.DistanceXZ(instance.transform.position, center) <= maxRange)
 				{
-					num++;
+					count++;
 				}
 			}
-			return num;
+			return count;
 		}
 		private static void EnsureInstanceInterest(int prefabHash)
 		{
@@ -160,18 +160,18 @@ namespace FeedLikeGrandma
 			{
 				return;
 			}
-			HashSet<ZNetView> hashSet = new HashSet<ZNetView>();
-			if ((object)ZNetScene.instance != null && GameAccess.Instances(ZNetScene.instance) != null)
+			HashSet<ZNetView> instances = new HashSet<ZNetView>();
+			if (ZNetScene.instance is not null && GameAccess.Instances(ZNetScene.instance) != null)
 			{
-				foreach (ZNetView value in GameAccess.Instances(ZNetScene.instance).Values)
+				foreach (ZNetView view in GameAccess.Instances(ZNetScene.instance).Values)
 				{
-					if (IsCachedInstanceValid(value, prefabHash))
+					if (IsCachedInstanceValid(view, prefabHash))
 					{
-						hashSet.Add(value);
+						instances.Add(view);
 					}
 				}
 			}
-			InstancesByPrefabHash[prefabHash] = hashSet;
+			InstancesByPrefabHash[prefabHash] = instances;
 		}
 		private static bool IsCachedInstanceValid(ZNetView nview, int prefabHash)
 		{
@@ -188,18 +188,18 @@ namespace FeedLikeGrandma
 			{
 				return false;
 			}
-			ZDO zDO = nview.GetZDO();
-			if (zDO == null)
+			ZDO zdo = nview.GetZDO();
+			if (zdo == null)
 			{
 				return false;
 			}
-			prefabHash = zDO.GetPrefab();
+			prefabHash = zdo.GetPrefab();
 			// A zero prefab hash is treated as unknown.
 			return prefabHash != 0;
 		}
 		private static int GetPrefabHash(GameObject prefab)
 		{
-			if ((object)prefab == null)
+			if (prefab is null)
 			{
 				return 0;
 			}
@@ -260,20 +260,13 @@ namespace FeedLikeGrandma
 		}
 		internal static void Message(Player player, string token, params object[] args)
 		{
-			bool flag;
 			// Picks out the four taming-orb status tokens. Only these can be hidden by the
 			// setting.
-			if (!(token == "$flg_taming_orb_pending") && !(token == "$flg_taming_orb_retry") && !(token == "$flg_taming_orb_captured"))
-			{
-				flag = token == "$flg_taming_orb_released";
-			}
-			else
-			{
-				flag = true;
-			}
+			bool orbStatus = token == OrbPendingToken || token == OrbRetryToken || token == "$flg_taming_orb_captured"
+				|| token == "$flg_taming_orb_released";
 			// Messages are hidden only for the local player and only when the setting is Off. A
 			// setting that was never bound (null) hides nothing.
-			if (flag && (object)player == Player.m_localPlayer && FeedLikeGrandmaPlugin.ShowTamingOrbCenterMessages?.Value == FeedLikeGrandmaPlugin.Toggle.Off)
+			if (orbStatus && (object)player == Player.m_localPlayer && FeedLikeGrandmaPlugin.ShowTamingOrbCenterMessages?.Value == FeedLikeGrandmaPlugin.Toggle.Off)
 			{
 				return;
 			}
