@@ -50,7 +50,7 @@ namespace FeedLikeGrandma
       }
       catch (Exception ex)
       {
-        FeedLikeGrandmaPlugin.Log.LogDebug((object)("Could not capture CL&LC data for " + character.name + ": " + ex.Message));
+        FeedLikeGrandmaPlugin.Log.LogDebug("Could not capture CL&LC data for " + character.name + ": " + ex.Message);
         infusion = string.Empty;
         extraEffect = string.Empty;
       }
@@ -90,7 +90,7 @@ namespace FeedLikeGrandma
       }
       catch (Exception ex)
       {
-        FeedLikeGrandmaPlugin.Log.LogDebug((object)("Could not inherit CreatureManager modifiers during growth: " + ex.Message));
+        FeedLikeGrandmaPlugin.Log.LogDebug("Could not inherit CreatureManager modifiers during growth: " + ex.Message);
       }
     }
 
@@ -105,7 +105,7 @@ namespace FeedLikeGrandma
       }
       catch (Exception ex)
       {
-        FeedLikeGrandmaPlugin.Log.LogDebug((object)("Could not capture CreatureManager modifier state: " + ex.Message));
+        FeedLikeGrandmaPlugin.Log.LogDebug("Could not capture CreatureManager modifier state: " + ex.Message);
         return string.Empty;
       }
     }
@@ -124,7 +124,7 @@ namespace FeedLikeGrandma
       }
       catch (Exception ex)
       {
-        FeedLikeGrandmaPlugin.Log.LogDebug((object)("Could not restore CreatureManager modifier state: " + ex.Message));
+        FeedLikeGrandmaPlugin.Log.LogDebug("Could not restore CreatureManager modifier state: " + ex.Message);
         return false;
       }
     }
@@ -143,7 +143,7 @@ namespace FeedLikeGrandma
       }
       catch (Exception ex)
       {
-        FeedLikeGrandmaPlugin.Log.LogDebug((object)("Could not restore CL&LC " + label + " '" + value + "' for " + character.name + ": " + ex.Message));
+        FeedLikeGrandmaPlugin.Log.LogDebug("Could not restore CL&LC " + label + " '" + value + "' for " + character.name + ": " + ex.Message);
       }
     }
 
@@ -180,7 +180,7 @@ namespace FeedLikeGrandma
       }
       catch (Exception ex)
       {
-        FeedLikeGrandmaPlugin.Log.LogDebug((object)("Could not resolve CL&LC API: " + ex.Message));
+        FeedLikeGrandmaPlugin.Log.LogDebug("Could not resolve CL&LC API: " + ex.Message);
         _cllcApiAvailable = false;
         return false;
       }

@@ -299,7 +299,7 @@ namespace FeedLikeGrandma
                 while (remaining > 0)
                 {
                     int count = legacy.Read(left, 0,
-                        (int)Math.Min((long)left.Length, remaining));
+                        (int)Math.Min(left.Length, remaining));
                     if (count == 0) throw new EndOfStreamException(
                         "Legacy Orb journal changed during comparison.");
                     int offset = 0;
