@@ -252,10 +252,10 @@ namespace FeedLikeGrandma
             if (!TryGetDropSurface(container, animalPosition, point, out point))
                 return false;
 
-            // This is the full 3D squared distance, including height, despite its name.
-            var horizontalDistance = (point - animalPosition).sqrMagnitude;
+            // This is the full 3D squared distance, including height.
+            var sqrDistance = (point - animalPosition).sqrMagnitude;
 
-            if (horizontalDistance > maxRange * maxRange || !monsterAI.HavePath(point))
+            if (sqrDistance > maxRange * maxRange || !monsterAI.HavePath(point))
                 return false;
 
             // Lifts the drop a quarter unit above the hit point so it does not spawn inside the
@@ -337,10 +337,9 @@ namespace FeedLikeGrandma
             // The probe uses the animal's height, not the container's, so the drop lands on ground
             // level with the animal.
             point.y = animalPosition.y + DropSurfaceHeightTolerance;
-            var rayStart = point;
 
             if (!Physics.Raycast(
-                    rayStart,
+                    point,
                     Vector3.down,
                     out var hit,
                     DropSurfaceHeightTolerance * 2f,

@@ -511,8 +511,7 @@ namespace FeedLikeGrandma
                     // instead of registering a partial recipe.
                     if (initializing) return null;
                     FeedLikeGrandmaPlugin.Log.LogWarning(
-                        $"FLG_FeedBarrel build ingredient '" +
-                        $"{itemName}' was not found.");
+                        $"{PrefabName} build ingredient '{itemName}' was not found.");
                     continue;
                 }
                 // Each ingredient costs the same at every level and is returned when the piece is

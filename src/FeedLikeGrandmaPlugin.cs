@@ -292,7 +292,7 @@ namespace FeedLikeGrandma
             // reference even if ShutdownRuntime clears the field.
             var diagnostics = _orbDiagnostics;
             if (diagnostics != null)
-                diagnostics!.Tick();
+                diagnostics.Tick();
         }
 
         private void ApplyOrbDiagnosticsConfig()
@@ -305,7 +305,7 @@ namespace FeedLikeGrandma
             {
                 var diagnostics = _orbDiagnostics;
                 if (diagnostics != null)
-                    diagnostics!.SetEnabled(enabled);
+                    diagnostics.SetEnabled(enabled);
             }
             catch (Exception e)
             {
@@ -752,8 +752,7 @@ namespace FeedLikeGrandma
         /// </summary>
         private void PushLocalYamlToSync()
         {
-            string yamlText = File.ReadAllText(YamlFileFullPath);
-            SyncedYaml.Value = yamlText;
+            SyncedYaml.Value = File.ReadAllText(YamlFileFullPath);
         }
 
         private void OnSyncedYamlChanged()

@@ -1774,13 +1774,13 @@ internal static class FeedSystem
 
     List<string> lines = [];
 
-    if (context.Tameable is { } tameable && !context.Character.IsTamed())
+    if (context.Tameable is not null && !context.Character.IsTamed())
     {
       GetTameProgress(context, out float tameElapsedSeconds, out float tameTotalSeconds);
       lines.Add($"<color=orange>{FeedLocalization.Format("$flg_hover_tame_progress", tameElapsedSeconds.ToString("0", CultureInfo.InvariantCulture), tameTotalSeconds.ToString("0", CultureInfo.InvariantCulture))}</color>");
     }
 
-    if (context.Growup is { } growup)
+    if (context.Growup is not null)
     {
       if (context.Character.IsTamed())
       {
@@ -1793,7 +1793,7 @@ internal static class FeedSystem
       }
     }
 
-    if (context.Tameable is { } tameableForFed && context.Character.IsTamed())
+    if (context.Tameable is not null && context.Character.IsTamed())
     {
       float fedRemainingSeconds = GetFedRemainingSeconds(context, out float fedMaxSeconds);
       if (fedMaxSeconds > 0f)
@@ -2148,7 +2148,7 @@ internal static class FeedSystem
     float feedMultiplier)
   {
     amount = Mathf.Max(0, amount);
-    bool tame = context.Character.IsTamed();
+    bool isTamed = context.Character.IsTamed();
     // With level-up items configured for the current level, only those drive star progress;
     // otherwise the daily food does.
     ResolvedFoodEntry? levelUpSource = hasLevelUpItems ? levelUpFood : dailyFood;
@@ -2156,7 +2156,7 @@ internal static class FeedSystem
     // Star progress needs a tamed, non-growing creature with a taming time and room to level.
     // Example: value 2, constant 10, boost 1 gives 20 progress per item.
     float starDeltaPerItem = levelUpSource != null
-      && tame
+      && isTamed
       && CanUseTamingTimeRequirements(context)
       && context.Growup == null
       && CanGainLevel(context)
@@ -2167,10 +2167,10 @@ internal static class FeedSystem
 
     // Taming applies only before tamed and growth only after, so one food never drives both at
     // once. Example: value 2, constant 30, 3 items, boost 1.5 gives floor(270) = 270 s.
-    int tameDeltaRequested = dailyFood != null && !tame && context.Tameable != null
+    int tameDeltaRequested = dailyFood != null && !isTamed && context.Tameable != null
       ? Mathf.FloorToInt(dailyFood.Value * context.Rule.TamingConstant * amount * feedMultiplier)
       : 0;
-    int growthDeltaRequested = dailyFood != null && tame && context.Growup != null
+    int growthDeltaRequested = dailyFood != null && isTamed && context.Growup != null
       ? Mathf.FloorToInt(dailyFood.Value * context.Rule.GrowthConstant * amount * feedMultiplier)
       : 0;
     int starDeltaRequested = starDeltaPerItem > 0f ? Mathf.FloorToInt(starDeltaPerItem * amount) : 0;
@@ -2594,9 +2594,9 @@ internal static class FeedSystem
     // The prefab's configured duration takes priority over the live instance, because the live
     // instance value is overwritten with the level-scaled result and would otherwise compound on
     // each call.
-    Tameable? baseTamer = context.Rule.Prefab.GetComponent<Tameable>();
-    if (baseTamer != null && baseTamer.m_fedDuration > 0f)
-      return baseTamer.m_fedDuration;
+    Tameable? prefabTameable = context.Rule.Prefab.GetComponent<Tameable>();
+    if (prefabTameable != null && prefabTameable.m_fedDuration > 0f)
+      return prefabTameable.m_fedDuration;
 
     return context.Tameable?.m_fedDuration ?? 0f;
   }
@@ -2782,9 +2782,8 @@ internal static class FeedSystem
     if (appliedTotal > 0f)
       return appliedTotal;
 
-    float safeRemaining = remaining;
-    if (safeRemaining > baseTamingTime)
-      return safeRemaining;
+    if (remaining > baseTamingTime)
+      return remaining;
 
     return baseTamingTime;
   }
@@ -2817,8 +2816,7 @@ internal static class FeedSystem
       return elapsed;
     }
 
-    double rawDelta = new TimeSpan(nowTicks - lastEvalTicks).TotalSeconds;
-    float deltaSeconds = (float)rawDelta;
+    float deltaSeconds = (float)new TimeSpan(nowTicks - lastEvalTicks).TotalSeconds;
     if (deltaSeconds <= 0f)
       return elapsed;
 

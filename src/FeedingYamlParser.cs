@@ -598,18 +598,18 @@ namespace FeedLikeGrandma
             // Each quote kind toggles only when the other is not open. So "'a,\"b'" stays one part
             // and the apostrophe inside double quotes is ignored. Quotes are left in the parts for
             // Unquote to strip.
-            bool single = false;
-            bool quote = false;
+            bool inSingleQuotes = false;
+            bool inDoubleQuotes = false;
             int start = 0;
 
             for (int i = 0; i < text.Length; i++)
             {
                 char c = text[i];
-                if (c == '\'' && !quote)
-                    single = !single;
-                else if (c == '"' && !single)
-                    quote = !quote;
-                else if (c == ',' && !single && !quote)
+                if (c == '\'' && !inDoubleQuotes)
+                    inSingleQuotes = !inSingleQuotes;
+                else if (c == '"' && !inSingleQuotes)
+                    inDoubleQuotes = !inDoubleQuotes;
+                else if (c == ',' && !inSingleQuotes && !inDoubleQuotes)
                 {
                     parts.Add(text.Substring(start, i - start).Trim());
                     start = i + 1;

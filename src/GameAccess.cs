@@ -223,7 +223,7 @@ namespace FeedLikeGrandma
 
         private static readonly Action<Sadle, float> SadleUseStamina =
             AccessTools.MethodDelegate<Action<Sadle, float>>(AccessTools.DeclaredMethod(typeof(Sadle), "UseStamina", new Type[] { typeof(float) }));
-        internal static void UseStamina(this Sadle instance, float v) => SadleUseStamina(instance, v);
+        internal static void UseStamina(this Sadle instance, float stamina) => SadleUseStamina(instance, stamina);
 
         private static readonly Func<Tameable, bool> TameableHaveSaddle =
             AccessTools.MethodDelegate<Func<Tameable, bool>>(AccessTools.DeclaredMethod(typeof(Tameable), "HaveSaddle", Array.Empty<Type>()));
