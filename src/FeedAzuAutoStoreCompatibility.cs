@@ -153,10 +153,10 @@ internal static class FeedAzuAutoStoreCompatibility
         // Ldftn or Ldvirtftn would build a delegate, so store work could run later where this
         // prefix does not reach it.
         Require(!candidateCode.Any(instruction => instruction.opcode == OpCodes.Ldftn || instruction.opcode == OpCodes.Ldvirtftn), "deferred ground-store work");
-        foreach (var item in new[] { (process, dropBuffer), (ask, askedFor) })
+        foreach (var (route, queue) in new[] { (process, dropBuffer), (ask, askedFor) })
         {
-            var code = Code(item.Item1);
-            Require(Calls(code, candidate) == 1 && Calls(code, shouldPause) == 1 && Calls(code, build) == 1 && Calls(code, clear) == 1 && Reads(code, item.Item2), "scheduled collection route " + item.Item1.Name);
+            var code = Code(route);
+            Require(Calls(code, candidate) == 1 && Calls(code, shouldPause) == 1 && Calls(code, build) == 1 && Calls(code, clear) == 1 && Reads(code, queue), "scheduled collection route " + route.Name);
             foreach (var called in CalledMethods(code))
             {
                 // Any call into the plugin besides the four known helpers could be a new route

@@ -440,8 +440,8 @@ internal static class FeedBetterRidingCompatibility
     {
         // Requires a valid network view, so an unsynced saddle always refuses.
         return saddle is not null &&
-            GameAccess.NetworkView(saddle) is { } zNetView &&
-            zNetView.IsValid() &&
+            GameAccess.NetworkView(saddle) is { } netView &&
+            netView.IsValid() &&
             saddle.GetStamina() >= amount;
     }
 
@@ -450,9 +450,9 @@ internal static class FeedBetterRidingCompatibility
         // Only the network owner writes stamina; zero or negative costs are ignored.
         if (amount <= 0f ||
             saddle is null ||
-            GameAccess.NetworkView(saddle) is not { } zNetView ||
-            !zNetView.IsValid() ||
-            !zNetView.IsOwner())
+            GameAccess.NetworkView(saddle) is not { } netView ||
+            !netView.IsValid() ||
+            !netView.IsOwner())
         {
             return;
         }

@@ -699,9 +699,9 @@ namespace FeedLikeGrandma
                     if (MilkSessions.Count >= 256)
                     {
                         List<long> stale = new List<long>();
-                        foreach (KeyValuePair<long, MilkPeerSession> item in MilkSessions)
-                            if (!AuthenticateMilkPlayer(item.Key, item.Value.PlayerId))
-                                stale.Add(item.Key);
+                        foreach (KeyValuePair<long, MilkPeerSession> entry in MilkSessions)
+                            if (!AuthenticateMilkPlayer(entry.Key, entry.Value.PlayerId))
+                                stale.Add(entry.Key);
                         foreach (long key in stale) MilkSessions.Remove(key);
                         if (MilkSessions.Count >= 256 && !MilkSessions.ContainsKey(sender)) return;
                     }

@@ -236,13 +236,13 @@ namespace FeedLikeGrandma
                 // An assembly counts as a template provider when it contains the type
                 // CreatureManager.Creature with a static registeredCreatures field. Each such
                 // assembly gives its own provider.
-                Type creatureManagerType = SafeGetType(assembly, "CreatureManager.Creature");
-                if (creatureManagerType == null)
+                Type creatureType = SafeGetType(assembly, "CreatureManager.Creature");
+                if (creatureType == null)
                 {
                     continue;
                 }
 
-                FieldInfo registeredField = TryGetTypeField(creatureManagerType, "registeredCreatures");
+                FieldInfo registeredField = TryGetTypeField(creatureType, "registeredCreatures");
                 if (registeredField == null)
                 {
                     continue;
@@ -251,10 +251,10 @@ namespace FeedLikeGrandma
                 providers.Add(new ProviderHandle
                 {
                     Kind = ProviderKind.CreatureManagerTemplate,
-                    AssemblyName = assembly.GetName().Name ?? assembly.FullName ?? "Unknown / Untracked",
+                    AssemblyName = assembly.GetName().Name ?? assembly.FullName ?? FeedAssetOwnerCatalog.Unknown,
                     OwnerName = ResolveAssemblyOwnerName(assembly),
                     RegisteredCreaturesField = registeredField,
-                    CreatureConfigsField = TryGetTypeField(creatureManagerType, "creatureConfigs")
+                    CreatureConfigsField = TryGetTypeField(creatureType, "creatureConfigs")
                 });
             }
 
@@ -332,8 +332,7 @@ namespace FeedLikeGrandma
                 rawCreatures = provider.ManagerCreaturesProperty?.GetValue(managerInstance, null);
             }
 
-            IEnumerable creatureEnumerable = GetEnumerable(rawCreatures);
-            foreach (object creature in creatureEnumerable)
+            foreach (object creature in GetEnumerable(rawCreatures))
             {
                 if (creature == null || !TryGetRawMemberValue(creature, "Prefab", out object rawPrefab))
                 {
@@ -535,7 +534,7 @@ namespace FeedLikeGrandma
                 }
             }
 
-            return assembly.GetName().Name ?? "Unknown / Untracked";
+            return assembly.GetName().Name ?? FeedAssetOwnerCatalog.Unknown;
         }
 
         private static bool TryGetWrappedMemberValue(object instance, string memberName, out object value)

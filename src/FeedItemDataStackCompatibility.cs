@@ -52,11 +52,11 @@ namespace FeedLikeGrandma
             List<Provider> result = new List<Provider>(patches.Count);
             foreach (Patch patch in patches)
             {
-                MethodInfo transpiler = patch.PatchMethod;
-                Type type = transpiler.DeclaringType ?? throw new InvalidOperationException("ItemDataManager patch has no declaring type.");
+                MethodInfo patchMethod = patch.PatchMethod;
+                Type type = patchMethod.DeclaringType ?? throw new InvalidOperationException("ItemDataManager patch has no declaring type.");
                 // A wrapTryCatch patch changes how exceptions leave the transpiler, so only
                 // unwrapped patches are accepted.
-                Require(IsProviderType(type) && (transpiler.Name == "HandleAutostackableItems" || transpiler.Name == InventoryCheck)
+                Require(IsProviderType(type) && (patchMethod.Name == "HandleAutostackableItems" || patchMethod.Name == InventoryCheck)
                     && !patch.wrapTryCatch, "unrecognized ItemDataManager transpiler");
                 MethodInfo target = Method(type, "HandleAutostackableItems", typeof(IEnumerable<CodeInstruction>), typeof(IEnumerable<CodeInstruction>), typeof(ILGenerator));
                 Require(HasSignature(target, typeof(IEnumerable<CodeInstruction>), typeof(IEnumerable<CodeInstruction>), typeof(ILGenerator)),
@@ -76,19 +76,19 @@ namespace FeedLikeGrandma
                 Match(policy, vapok ? "BEDE7B296E3AF89CF5B7FFB2DC969EA2E3F9D2866D6980B19B2FEE13C10AF197" : "00D81EAE7BEEB16908E6275EA98FCEA6066E8C73B7DC76A3D8125A87810DA5F5");
                 string extensions = vapok ? "Vapok.Common.Managers.ItemExtensions" : "ItemDataManager.ItemExtensions";
                 MethodInfo data = Method(type.Assembly.GetType(extensions, throwOnError: true), "Data", type, typeof(ItemDrop.ItemData));
-                MethodInfo load = type.GetMethod("IsStackableWithOtherInfo", Declared, null, new[] { type }, null);
+                MethodInfo stackableWithOther = type.GetMethod("IsStackableWithOtherInfo", Declared, null, new[] { type }, null);
                 MethodInfo loadAll = type.GetMethod("LoadAll", Declared, null, Type.EmptyTypes, null);
-                Require(load != null && !load.IsStatic && load.ReturnType == typeof(Dictionary<string, string>)
+                Require(stackableWithOther != null && !stackableWithOther.IsStatic && stackableWithOther.ReturnType == typeof(Dictionary<string, string>)
                     && loadAll != null && !loadAll.IsStatic && loadAll.ReturnType == typeof(void), "ItemDataManager policy binding");
                 Match(data, vapok ? "715A84894D86EC37BF657A1E3C38B5ED2198471DA96D14A40985C0EB9AB1D6C8"
                     : "DF6D0C7BF7FCA8CD05A61AB1AD715E5FAD17056FF4F857AAC4E11CA9819D9B24");
-                MatchWithExceptionFlow(load, vapok ? "24473C6C4FCB3C2D3B8985986D7AFF7FDDE9A1F9C447F423157D9CD8C7BDF5F7"
+                MatchWithExceptionFlow(stackableWithOther, vapok ? "24473C6C4FCB3C2D3B8985986D7AFF7FDDE9A1F9C447F423157D9CD8C7BDF5F7"
                     : "7BDC1639E580C7E261BC3501A48979362FDF86561412D781BA8C87659A0CCBDC");
                 MatchWithExceptionFlow(loadAll, vapok ? "14B13CCFF4FFE612519F44B7DBAD4D54184C5127EC7D4C64550CE634B0402928"
                     : "6A5193C79F2A0A35402EB95D7E6673FCA449587AC11B0593F30A6A3F150A312C");
                 // The policy body must load exactly two delegates declared in types nested in the
                 // provider. They run as part of the policy, so they are fingerprinted too.
-                MethodInfo[] callbacks = PatchProcessor.GetOriginalInstructions(load).Where(instruction => instruction.opcode == OpCodes.Ldftn).Select(instruction => instruction.operand).OfType<MethodInfo>().ToArray();
+                MethodInfo[] callbacks = PatchProcessor.GetOriginalInstructions(stackableWithOther).Where(instruction => instruction.opcode == OpCodes.Ldftn).Select(instruction => instruction.operand).OfType<MethodInfo>().ToArray();
                 Require(callbacks.Length == 2 && callbacks.All(method => method.DeclaringType?.DeclaringType == type), "ItemDataManager result selectors changed");
                 Match(callbacks[0], vapok ? "ABDEF6C737A5A8CC29AD6B91197E86C6ADA498598D34A7F470487522CD89D83B" : "894A013CDA770F76C10ED83C26F05ED960186463163A28D568F408674290AF50");
                 Match(callbacks[1], "BC12D2BC28D89E90A12F848AEDD7E546E3754BDAD2E0DE071F842F6F15C739B0");
@@ -96,34 +96,34 @@ namespace FeedLikeGrandma
                 // later foreign patches on any of them.
                 List<MethodInfo> activeMethods = new List<MethodInfo>
                 {
-                    target, evaluate, apply, prefix, policy, data, load, loadAll,
+                    target, evaluate, apply, prefix, policy, data, stackableWithOther, loadAll,
                     Method(type, "get_modGuid", typeof(string))
                 };
                 activeMethods.AddRange(callbacks);
                 // Only a provider bound through the AddItem prefix also gets its prefix/postfix
                 // pair checked and fingerprinted.
-                if (transpiler.Name == InventoryCheck)
+                if (patchMethod.Name == InventoryCheck)
                 {
                     Patches dataRegistration = Harmony.GetPatchInfo(InventoryTarget);
                     Require(dataRegistration != null, "ItemDataManager inventory registration missing");
                     Patch[] pair = InventoryPair(dataRegistration, type);
                     // The pair found on AddItem must be this very patch with the same owner.
-                    Require(pair[0].PatchMethod == transpiler && pair[0].owner == patch.owner, "ItemDataManager inventory provider changed");
+                    Require(pair[0].PatchMethod == patchMethod && pair[0].owner == patch.owner, "ItemDataManager inventory provider changed");
                     MethodInfo check = Method(type, InventoryCheck, typeof(bool), typeof(Inventory), typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(Dictionary<string, string>).MakeByRefType(), typeof(bool).MakeByRefType());
-                    MethodInfo apply2 = Method(type, InventoryApply, typeof(void), typeof(Inventory), typeof(int), typeof(int), typeof(Dictionary<string, string>), typeof(bool));
-                    Require(check.IsPrivate && apply2.IsPrivate && pair[0].PatchMethod == check && pair[1].PatchMethod == apply2, "ItemDataManager inventory callback access/binding");
+                    MethodInfo inventoryApply = Method(type, InventoryApply, typeof(void), typeof(Inventory), typeof(int), typeof(int), typeof(Dictionary<string, string>), typeof(bool));
+                    Require(check.IsPrivate && inventoryApply.IsPrivate && pair[0].PatchMethod == check && pair[1].PatchMethod == inventoryApply, "ItemDataManager inventory callback access/binding");
                     // Harmony injects these arguments by name, so the names must match exactly and
                     // no HarmonyArgument attribute may remap them at method, type or parameter
                     // level.
                     RequireParameterNames(check, "__instance", "item", "x", "y", "__state", "__result");
-                    RequireParameterNames(apply2, "__instance", "x", "y", "__state", "__result");
+                    RequireParameterNames(inventoryApply, "__instance", "x", "y", "__state", "__result");
                     Match(check, vapok ? "1B0FC5EFA8BDD7CD39168162C5F4EF4863AB0C2B3A62A724D8A67E34E69B2B52"
                         : "47B9E5715BF038C7E6E6257DD514A57ACDA00EEBC1EB48E94B025975FA120AB5");
-                    MatchWithExceptionFlow(apply2, vapok ? "399C771775935D7B0662E72120303674A1B1352974E7573B8922EA6500DF67B6"
+                    MatchWithExceptionFlow(inventoryApply, vapok ? "399C771775935D7B0662E72120303674A1B1352974E7573B8922EA6500DF67B6"
                         : "2E401C647DC04F081F0E36B1A789D3B4D7B4BFA2487F66F8636C751F291177A2");
-                    activeMethods.Add(check); activeMethods.Add(apply2);
+                    activeMethods.Add(check); activeMethods.Add(inventoryApply);
                 }
-                Provider value = new Provider
+                Provider provider = new Provider
                 {
                     Transpiler = target,
                     Methods = activeMethods.ToArray(),
@@ -131,7 +131,7 @@ namespace FeedLikeGrandma
                 };
                 // Fingerprints only describe the original IL. Any Harmony patch on a listed method
                 // means different code would run, so binding fails.
-                Validate(new[] { value });
+                Validate(new[] { provider });
                 // dataKey with an empty argument yields the namespace prefix on its own.
                 string dataPrefix = prefix.Invoke(null, new object[] { "" }) as string;
                 Require(!string.IsNullOrEmpty(dataPrefix) && dataPrefix.Length > 1
@@ -142,7 +142,7 @@ namespace FeedLikeGrandma
                 // deltas merged below can never collide.
                 Require(result.All(existing => !dataPrefix.StartsWith(existing.Prefix, StringComparison.Ordinal)
                     && !existing.Prefix.StartsWith(dataPrefix, StringComparison.Ordinal)), "overlapping ItemDataManager data namespaces");
-                value.Prefix = dataPrefix; result.Add(value);
+                provider.Prefix = dataPrefix; result.Add(provider);
             }
             return result.ToArray();
         }

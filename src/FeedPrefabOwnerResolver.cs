@@ -15,7 +15,7 @@ namespace FeedLikeGrandma
             string normalized = NormalizeName(prefabName);
             if (normalized.Length == 0)
             {
-                return "Unknown / Untracked";
+                return FeedAssetOwnerCatalog.Unknown;
             }
 
             // The base-game check wins over other add-ons for each candidate. For example,
