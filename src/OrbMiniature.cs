@@ -88,7 +88,7 @@ namespace FeedLikeGrandma
             {
                 // Multiplying by the root's world-to-local matrix puts every part in root space,
                 // so the root's own pose does not affect the result.
-                int entries = 0; Matrix4x4 rootToWorld = prefab.transform.worldToLocalMatrix;
+                int entries = 0; Matrix4x4 worldToRoot = prefab.transform.worldToLocalMatrix;
                 foreach (Renderer renderer in parts)
                 {
                     SkinnedMeshRenderer skinned = renderer as SkinnedMeshRenderer;
@@ -105,7 +105,7 @@ namespace FeedLikeGrandma
                     if (!mesh.isReadable || mesh.vertexCount == 0 || mesh.subMeshCount == 0) return null;
                     Material[] assigned = renderer.sharedMaterials;
                     if (assigned.Length < mesh.subMeshCount) return null;
-                    Matrix4x4 transform = rootToWorld * (skinned ? Matrix4x4.TRS(renderer.transform.position, renderer.transform.rotation, Vector3.one) : renderer.transform.localToWorldMatrix);
+                    Matrix4x4 transform = worldToRoot * (skinned ? Matrix4x4.TRS(renderer.transform.position, renderer.transform.rotation, Vector3.one) : renderer.transform.localToWorldMatrix);
                     for (int index = 0; index < mesh.subMeshCount; index++)
                     {
                         Material material = assigned[index];

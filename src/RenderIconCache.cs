@@ -27,7 +27,7 @@ namespace FeedLikeGrandma
         /// <summary>
         /// Folder the last prune was started for.
         /// </summary>
-        private static string _lastRoot;
+        private static string _lastFolder;
 
         internal static string Key(GameObject prefab, string id, string framing, string owner = "")
         {
@@ -134,9 +134,9 @@ namespace FeedLikeGrandma
             string folder = Path.Combine(root, "FeedLikeGrandma");
             // A thread-pool prune starts whenever the folder differs from the previous call's, so
             // the scan does not block the caller; the icon folder itself is not created here.
-            if (_lastRoot != folder)
+            if (_lastFolder != folder)
             {
-                _lastRoot = folder;
+                _lastFolder = folder;
                 Task.Run(() => Prune(folder, @"\A[0-9a-fA-F]{64}\.flgicon\z", "cache", "v1", "icons"));
             }
             return Path.Combine(folder, "cache", "v1", "icons");

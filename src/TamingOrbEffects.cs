@@ -92,9 +92,9 @@ namespace FeedLikeGrandma
             // Each kind keeps its own round-robin index, so successive captures play clips 0, 1,
             // 2, 0.
             if (capture) _captureTake = (clipIndex + 1) % clips.Length; else _releaseTake = (clipIndex + 1) % clips.Length;
-            AudioSource source0 = instance.GetComponent<AudioSource>();
+            AudioSource audioSource = instance.GetComponent<AudioSource>();
             AudioClip clip = clips[clipIndex];
-            if (!source0 || !clip) return;
+            if (!audioSource || !clip) return;
             AudioMixer master = AudioMan.instance ? AudioMan.instance.m_masterMixer : null;
             // The SFX group is looked up again only when the master mixer instance changes, and
             // stays null if no group is named exactly SFX.
@@ -103,12 +103,12 @@ namespace FeedLikeGrandma
                 _mixer = master; _sfx = null;
                 if (master) foreach (AudioMixerGroup group in master.FindMatchingGroups("SFX")) if (group.name == "SFX") { _sfx = group; break; }
             }
-            if (_sfx) source0.outputAudioMixerGroup = _sfx;
+            if (_sfx) audioSource.outputAudioMixerGroup = _sfx;
             // With the SFX group found the volume is a flat 0.86; otherwise, with a master mixer
             // present, the SFX volume setting is multiplied in.
-            source0.volume = 0.86f * (!_sfx && master ? Mathf.Clamp01(AudioMan.GetSFXVolume()) : 1f);
-            source0.clip = clip;
-            source0.Play();
+            audioSource.volume = 0.86f * (!_sfx && master ? Mathf.Clamp01(AudioMan.GetSFXVolume()) : 1f);
+            audioSource.clip = clip;
+            audioSource.Play();
         }
 
         internal static void Clear()

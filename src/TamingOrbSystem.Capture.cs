@@ -168,16 +168,15 @@ namespace FeedLikeGrandma
         }
 
         /// <summary>
-        /// Handlers are registered once per ZRoutedRpc instance; the object casts force a reference
-        /// comparison. When the instance differs from the one recorded, ShutdownOrbTransactions
-        /// runs first. As a result, no transaction, lock or rate entry carries over into the new
+        /// Handlers are registered once per ZRoutedRpc instance. When the instance differs from the
+        /// one recorded, ShutdownOrbTransactions runs first. As a result, no transaction, lock or rate entry carries over into the new
         /// registration. The instance is recorded only after every handler is added, and effects
         /// are preloaded only when not headless.
         /// </summary>
         private static void RegisterOrbNetworkRpcsCore()
         {
             ZRoutedRpc routedRpc = ZRoutedRpc.instance;
-            if (routedRpc == null || (object)_orbRpcInstance == (object)routedRpc)
+            if (routedRpc == null || _orbRpcInstance == routedRpc)
             {
                 return;
             }
@@ -498,7 +497,7 @@ namespace FeedLikeGrandma
                 return;
             }
 
-            ServerCaptureTransaction server = new ServerCaptureTransaction
+            ServerCaptureTransaction reservation = new ServerCaptureTransaction
             {
                 Request = request,
                 RequesterPeerId = sender,
@@ -507,18 +506,18 @@ namespace FeedLikeGrandma
             };
             // The reservation is journaled before any dictionary or lock is touched. If the write
             // fails, the request is rejected and leaves no in-memory trace.
-            if (!PersistCapture(server, "Reserved", null))
+            if (!PersistCapture(reservation, "Reserved", null))
             {
                 LogOrbFailure("capture_reservation_write_failed", request.OrbId,
                     request.TransactionId);
                 RejectCapture("$flg_taming_orb_recovery_blocked");
                 return;
             }
-            ServerCaptureTransactions[request.TransactionId] = server;
+            ServerCaptureTransactions[request.TransactionId] = reservation;
             ServerCaptureLocks[request.TargetId] = request.TransactionId;
             ServerOrbActionLocks[request.OrbId] = request.TransactionId;
             OrbUses.Reserve(sender, request.TransactionId, Time.realtimeSinceStartupAsDouble);
-            ForwardCapturePrepare(server);
+            ForwardCapturePrepare(reservation);
         }
 
         /// <summary>

@@ -516,15 +516,15 @@ namespace FeedLikeGrandma
         }
 
         /// <summary>
-        /// True with no graphics device, as in batch mode, or on a dedicated server. The bool cast
-        /// uses Unity's object test, so a destroyed ZNet counts as absent.
+        /// True with no graphics device, as in batch mode, or on a dedicated server. ZNet.instance
+        /// is tested as a Unity object, so a destroyed ZNet counts as absent.
         /// </summary>
         private static bool Headless
         {
             get
             {
                 return SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null ||
-                    (bool)ZNet.instance && ZNet.instance.IsDedicated();
+                    ZNet.instance && ZNet.instance.IsDedicated();
             }
         }
 

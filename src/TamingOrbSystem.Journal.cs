@@ -36,7 +36,7 @@ internal static partial class TamingOrbSystem
 			long now = OrbNetworkTimeTicks();
 			// The list is created only when the first stale entry turns up, so a pass with nothing
 			// to expire allocates nothing.
-			List<string> stale = null!;
+			List<string> stale = null;
 			foreach (KeyValuePair<string, ServerCaptureTransaction> transaction in ServerCaptureTransactions)
 			{
 				// Completed captures are kept for OrbCompletedRetentionTicks; Reserved or other
@@ -68,7 +68,7 @@ internal static partial class TamingOrbSystem
 					ServerCaptureTransactions.Remove(txId);
 				}
 			}
-			List<string> staleReleases = null!;
+			List<string> staleReleases = null;
 			foreach (KeyValuePair<string, ServerReleaseTransaction> transaction in ServerReleaseTransactions)
 			{
 				// Releases still waiting for a result are never expired here, however old they
@@ -106,7 +106,7 @@ internal static partial class TamingOrbSystem
 		private static void CleanupOwnerCaptureResults()
 		{
 			long cutoff = OrbNetworkTimeTicks() - OrbCompletedRetentionTicks;
-			List<string> stale = null!;
+			List<string> stale = null;
 			foreach (KeyValuePair<string, OwnerCaptureTransaction> result in OwnerCaptureResults)
 			{
 				if (result.Value.CompletedAtTicks < cutoff)
@@ -131,7 +131,7 @@ internal static partial class TamingOrbSystem
 		{
 			while (ServerCaptureTransactions.Count >= MaxOrbServerTransactions)
 			{
-				string oldest = null!;
+				string oldest = null;
 				long oldestTime = long.MaxValue;
 				foreach (KeyValuePair<string, ServerCaptureTransaction> transaction in ServerCaptureTransactions)
 				{
@@ -156,7 +156,7 @@ internal static partial class TamingOrbSystem
 		{
 			while (ServerReleaseTransactions.Count >= MaxOrbServerTransactions)
 			{
-				string oldest = null!;
+				string oldest = null;
 				long oldestTime = long.MaxValue;
 				foreach (KeyValuePair<string, ServerReleaseTransaction> transaction in ServerReleaseTransactions)
 				{
@@ -206,26 +206,26 @@ internal static partial class TamingOrbSystem
 			try
 			{
 				long now = OrbNetworkTimeTicks();
-				ZPackage resultPackage = new ZPackage();
-				resultPackage.Write(transaction);
-				resultPackage.Write(now);
-				resultPackage.Write(capture);
-				resultPackage.Write(position);
-				resultPackage.Write(prefab);
+				ZPackage effectPackage = new ZPackage();
+				effectPackage.Write(transaction);
+				effectPackage.Write(now);
+				effectPackage.Write(capture);
+				effectPackage.Write(position);
+				effectPackage.Write(prefab);
 				ZRoutedRpc routedRpc = ZRoutedRpc.instance;
 				foreach (ZNetPeer peer in ZNet.instance.GetPeers())
 				{
 					if (peer.m_uid != requester && peer.IsReady() &&
 						(peer.m_refPos - position).sqrMagnitude <= 3600f)
 					{
-						routedRpc.InvokeRoutedRPC(peer.m_uid, OrbEffectRpc, resultPackage);
+						routedRpc.InvokeRoutedRPC(peer.m_uid, OrbEffectRpc, effectPackage);
 					}
 				}
 				// On a server that is not dedicated, the host player is reached by routing to the
 				// server's own peer id, unless the host is the requester.
 				if (!ZNet.instance.IsDedicated() && GameAccess.PeerId(routedRpc) != requester)
 				{
-					routedRpc.InvokeRoutedRPC(GameAccess.PeerId(routedRpc), OrbEffectRpc, resultPackage);
+					routedRpc.InvokeRoutedRPC(GameAccess.PeerId(routedRpc), OrbEffectRpc, effectPackage);
 				}
 			}
 			catch (Exception ex) { FeedLikeGrandmaPlugin.Log.LogWarning("Could not send Taming Orb effect: " + ex.Message); }
@@ -730,8 +730,8 @@ internal static partial class TamingOrbSystem
 	private static bool HasUnresolvedCaptureForTarget(ZDOID target)
 	{
 		if (!EnsureOrbJournal() || DurableCaptureTargets.ContainsKey(target)) return true;
-		string orbId = ZDOMan.instance.GetZDO(target)?.GetString(CaptureTransactionHash, string.Empty) ?? string.Empty;
-		return orbId.Length > 0 && _orbJournal!.TryGet(orbId, out TamingOrbJournal.Entry? entry) && entry != null && entry.Kind == "capture" && entry.State != "CompletedFailure";
+		string captureTransactionId = ZDOMan.instance.GetZDO(target)?.GetString(CaptureTransactionHash, string.Empty) ?? string.Empty;
+		return captureTransactionId.Length > 0 && _orbJournal!.TryGet(captureTransactionId, out TamingOrbJournal.Entry? entry) && entry != null && entry.Kind == "capture" && entry.State != "CompletedFailure";
 	}
 
 	/// <summary>

@@ -602,8 +602,8 @@ namespace FeedLikeGrandma
             // Contents are reloaded only on refresh ticks while near, and only with a valid ZDO
             // and a loaded scene.
             if (!refresh || !_nearby || !_view || !_view.IsValid() || !ZNetScene.instance) return;
-            ZDO z = _view.GetZDO();
-            byte[] bytes = z.GetByteArray(ZDOVars.s_itemData, null);
+            ZDO zdo = _view.GetZDO();
+            byte[] bytes = zdo.GetByteArray(ZDOVars.s_itemData, null);
             // Reference comparison: the same array instance skips all work, while a new instance
             // with equal bytes still triggers a reload.
             if (bytes == _itemBytes) return;
@@ -614,7 +614,7 @@ namespace FeedLikeGrandma
             if (bytes == null) return;
             try
             {
-                GameObject creature = TamingOrbSystem.GetDroppedOrbCreature(z);
+                GameObject creature = TamingOrbSystem.GetDroppedOrbCreature(zdo);
                 if (!creature) return;
                 // Miniatures need the glass material; without it, or without a miniature mesh, the
                 // portrait path is tried.
@@ -646,9 +646,9 @@ namespace FeedLikeGrandma
                     _contents.transform.localRotation = Quaternion.identity;
                     // The texture is set through a property block, so the shared _portrait
                     // material stays unchanged for every other orb.
-                    MaterialPropertyBlock contentMaterial = new MaterialPropertyBlock();
-                    contentMaterial.SetTexture("_MainTex", portrait);
-                    _contents.SetPropertyBlock(contentMaterial);
+                    MaterialPropertyBlock contentProperties = new MaterialPropertyBlock();
+                    contentProperties.SetTexture("_MainTex", portrait);
+                    _contents.SetPropertyBlock(contentProperties);
                 }
                 _contents.enabled = true;
             }

@@ -516,14 +516,14 @@ namespace FeedLikeGrandma
 
             // If the pending state cannot be read or updated, this returns without marking a spawn
             // attempt, so a later approval from a retry can try again.
-            if (!TryReadPendingOrbItem(item, out OrbPendingItemState item_state) || item_state == null)
+            if (!TryReadPendingOrbItem(item, out OrbPendingItemState pendingState) || pendingState == null)
             {
                 return;
             }
             // The item records the Spawning phase before anything is instantiated, so it shows
             // that a creature may exist.
-            item_state.Phase = OrbPendingPhase.Spawning;
-            if (!TryUpdatePendingOrbItem(item, item_state))
+            pendingState.Phase = OrbPendingPhase.Spawning;
+            if (!TryUpdatePendingOrbItem(item, pendingState))
             {
                 return;
             }
@@ -574,20 +574,20 @@ namespace FeedLikeGrandma
                 transaction.Result = OrbReleaseResult.SuccessResult(transaction.Request, nview.GetZDO().m_uid);
                 nview.GetZDO().Set(ReleaseReadyHash, 1, false);
                 ZDOMan.instance.ForceSendZDO(nview.GetZDO().m_uid);
-                ItemDrop.ItemData pending_item = FindTransactionItem(
+                ItemDrop.ItemData pendingItem = FindTransactionItem(
                     transaction.Request.TransactionId,
                     transaction.Request.OrbId);
-                if (pending_item != null
-                    && TryReadPendingOrbItem(pending_item, out OrbPendingItemState spawned_state)
-                    && spawned_state != null)
+                if (pendingItem != null
+                    && TryReadPendingOrbItem(pendingItem, out OrbPendingItemState spawnedState)
+                    && spawnedState != null)
                 {
                     ZDOID spawn = nview.GetZDO().m_uid;
                     // The spawned id is stored as "UserID:ID"; for example, UserID 12345 and ID 67
                     // give "12345:67".
-                    spawned_state.SpawnedId = spawn.UserID.ToString(CultureInfo.InvariantCulture)
+                    spawnedState.SpawnedId = spawn.UserID.ToString(CultureInfo.InvariantCulture)
                         + ":"
                         + spawn.ID.ToString(CultureInfo.InvariantCulture);
-                    if (TryUpdatePendingOrbItem(pending_item, spawned_state))
+                    if (TryUpdatePendingOrbItem(pendingItem, spawnedState))
                     {
                         GameAccess.Changed(player.GetInventory());
                     }

@@ -27,10 +27,10 @@ internal sealed class DiagnosticReport
     {
         Directory.CreateDirectory(directory);
         string name = "orb-" + Kind + "-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture);
-        string text = Path.Combine(directory, name + ".txt");
+        string textPath = Path.Combine(directory, name + ".txt");
         File.WriteAllText(Path.Combine(directory, name + ".json"), JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
-        File.WriteAllText(text, ToText());
-        return text;
+        File.WriteAllText(textPath, ToText());
+        return textPath;
     }
 
     private string ToText()

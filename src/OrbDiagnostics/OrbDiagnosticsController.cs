@@ -311,7 +311,7 @@ internal sealed class OrbDiagnosticsController
         _observer?.ReadRuntimeState(snapshot.Facts);
         if (player == null) return snapshot;
 
-        List<ItemDrop.ItemData> inventory = ((Humanoid)player).GetInventory().GetAllItems();
+        List<ItemDrop.ItemData> inventory = player.GetInventory().GetAllItems();
         snapshot.Facts["inventoryItemCount"] = inventory.Count.ToString(CultureInfo.InvariantCulture);
         // 8,388,608 chars shared by all Orbs in this snapshot. Each value is also capped at
         // 1,048,576 chars. A value too large for the remaining budget is omitted, but smaller

@@ -320,8 +320,8 @@ internal sealed class PassiveTrace : IDisposable {
                 return;
             }
 
-            OrbDiagnosticsController plugin = OrbDiagnosticsController.Instance;
-            plugin.Record(method.DeclaringType?.Name + "." + method.Name, phase, facts => {
+            OrbDiagnosticsController controller = OrbDiagnosticsController.Instance;
+            controller.Record(method.DeclaringType?.Name + "." + method.Name, phase, facts => {
                 if (result != null) {
                     facts["returnedBool"] = result.Value.ToString();
                 }
@@ -339,7 +339,7 @@ internal sealed class PassiveTrace : IDisposable {
                         // Packages are parsed only on entry. On return only the read position is
                         // recorded.
                         if (phase == "enter") {
-                            plugin.ReadPackage(package, method.Name, facts, name + ".");
+                            controller.ReadPackage(package, method.Name, facts, name + ".");
                         } else {
                             facts[name + ".readPosition"] = package.GetPos().ToString(CultureInfo.InvariantCulture);
                         }
@@ -351,7 +351,7 @@ internal sealed class PassiveTrace : IDisposable {
                 // Receive handlers take the sender id as their first argument; a sender of 0 never
                 // matches the server peer.
                 if (method.Name.StartsWith("Receive", StringComparison.Ordinal) && args.Length > 0 && args[0] is long sender) {
-                    PassiveTrace observer = plugin.Observer;
+                    PassiveTrace observer = controller.Observer;
                     facts["senderMatchesServerPeer"] = observer._serverPeer != null && ZRoutedRpc.instance != null
                         ? (sender != 0 && sender == observer._serverPeer(ZRoutedRpc.instance)).ToString()
                         : "uninspected";
