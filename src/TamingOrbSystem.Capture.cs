@@ -353,7 +353,7 @@ namespace FeedLikeGrandma
         /// </summary>
         private static IEnumerator RetryCaptureTransaction(string transactionId)
         {
-            WaitForSecondsRealtime wait = new WaitForSecondsRealtime(1f);
+            WaitForSecondsRealtime wait = new WaitForSecondsRealtime(OrbNetworkRetrySeconds);
             while (true)
             {
                 ClientCaptureTransaction transaction;
@@ -379,7 +379,7 @@ namespace FeedLikeGrandma
                 }
                 // TryCommitCaptureOnClient also stamps LastSentRealtime. If a commit goes out at
                 // t=10.4, the tick at 11.0 skips it (0.6 < 1) and the tick at 12.0 resends it.
-                if (Time.realtimeSinceStartup - transaction.LastSentRealtime < 1f) continue;
+                if (Time.realtimeSinceStartup - transaction.LastSentRealtime < OrbNetworkRetrySeconds) continue;
                 transaction.LastSentRealtime = Time.realtimeSinceStartup;
                 string rpc = transaction.Phase == OrbCaptureClientPhase.Preparing
                     ? CaptureRequestServerRpc
@@ -506,7 +506,7 @@ namespace FeedLikeGrandma
             };
             // The reservation is journaled before any dictionary or lock is touched. If the write
             // fails, the request is rejected and leaves no in-memory trace.
-            if (!PersistCapture(reservation, "Reserved", null))
+            if (!PersistCapture(reservation, TamingOrbJournal.Reserved, null))
             {
                 LogOrbFailure("capture_reservation_write_failed", request.OrbId,
                     request.TransactionId);
@@ -651,7 +651,7 @@ namespace FeedLikeGrandma
             transaction.Prepared = prepared;
             // The journal write comes before the phase moves to Prepared and before the client is
             // told.
-            if (!PersistCapture(transaction, "Reserved", null)) return;
+            if (!PersistCapture(transaction, TamingOrbJournal.Reserved, null)) return;
             transaction.Phase = OrbCaptureServerPhase.Prepared;
             transaction.UpdatedAtTicks = OrbNetworkTimeTicks();
             SendCapturePreparedToClient(transaction);
@@ -785,7 +785,7 @@ namespace FeedLikeGrandma
             if (target != null && !CanCaptureReleasedCreature(target)) return;
             // A commit received again while already Committing is journaled and forwarded again,
             // so a lost owner message is covered by client retries.
-            if (!PersistCapture(transaction, "Committing", null)) return;
+            if (!PersistCapture(transaction, TamingOrbJournal.Committing, null)) return;
             transaction.Phase = OrbCaptureServerPhase.Committing;
             ForwardCaptureCommit(transaction);
         }

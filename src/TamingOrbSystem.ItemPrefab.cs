@@ -88,7 +88,7 @@ namespace FeedLikeGrandma
         /// Hashed the same way as the other keys, so they can be matched against the horse's own
         /// ZDO key and RPC names.
         /// </summary>
-        private static readonly int OdinHorseHaveArmorHash = "HaveArmor".GetStableHashCode();
+        private static readonly int OdinHorseHaveArmorHash = OdinHorseHaveArmorKey.GetStableHashCode();
         private static readonly int OdinHorseSetArmorRpcHash = "SetArmor".GetStableHashCode();
         /// <summary>
         /// Resolved once at type initialization from Unity's layer names into a single bit mask.

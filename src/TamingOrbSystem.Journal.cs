@@ -60,7 +60,7 @@ internal static partial class TamingOrbSystem
 						OrbCaptureResult failure = new OrbCaptureResult { TransactionId = txId, TargetId = tx.Request.TargetId, ExpectedPrefab = tx.Request.ExpectedPrefab };
 						// Skipping here keeps the unresolved capture in memory rather than
 						// dropping a transaction the journal never recorded as finished.
-						if (!PersistCapture(tx, "CompletedFailure", failure)) continue;
+						if (!PersistCapture(tx, TamingOrbJournal.CompletedFailure, failure)) continue;
 					}
 					// The orb lock is freed before the entry disappears, so no lock is left
 					// pointing at a removed transaction.
@@ -216,7 +216,7 @@ internal static partial class TamingOrbSystem
 				foreach (ZNetPeer peer in ZNet.instance.GetPeers())
 				{
 					if (peer.m_uid != requester && peer.IsReady() &&
-						(peer.m_refPos - position).sqrMagnitude <= 3600f)
+						(peer.m_refPos - position).sqrMagnitude <= OrbEffectRange * OrbEffectRange)
 					{
 						routedRpc.InvokeRoutedRPC(peer.m_uid, OrbEffectRpc, effectPackage);
 					}
@@ -253,7 +253,7 @@ internal static partial class TamingOrbSystem
 				if (packet.GetPos() != packet.Size()) return;
 				// The 60-unit radius is checked again against the local player, because the sender
 				// filtered on the peer's reference position rather than the player's.
-				if ((position - Player.m_localPlayer.transform.position).sqrMagnitude > 3600f) return;
+				if ((position - Player.m_localPlayer.transform.position).sqrMagnitude > OrbEffectRange * OrbEffectRange) return;
 				// Both the server's start time and the local time are passed, so the effect can be
 				// placed against the time elapsed since the server sent it.
 				TamingOrbEffects.Play(transaction, serverStart, OrbNetworkTimeTicks(), capture, position, prefab);
@@ -351,7 +351,7 @@ internal static partial class TamingOrbSystem
 		if (_orbJournal!.TrySave(entry, out string failure))
 		{
 			UpdateDurableCaptureTarget(entry);
-			if (entry.State == "CompletedSuccess" || entry.State == "CompletedFailure") SessionFinalOrbTransactions.Add(entry.TransactionId);
+			if (entry.State == TamingOrbJournal.CompletedSuccess || entry.State == TamingOrbJournal.CompletedFailure) SessionFinalOrbTransactions.Add(entry.TransactionId);
 			return true;
 		}
 		FeedLikeGrandmaPlugin.Log.LogError("Orb journal write failed; transaction " + entry.TransactionId + " remains unresolved: " + failure);
@@ -365,7 +365,7 @@ internal static partial class TamingOrbSystem
 	private static bool PersistCapture(ServerCaptureTransaction tx, string state, OrbCaptureResult? result = null)
 	{
 		return SaveOrbRecord(new TamingOrbJournal.Entry {
-			TransactionId = tx.Request.TransactionId, OrbId = tx.Request.OrbId, Kind = "capture",
+			TransactionId = tx.Request.TransactionId, OrbId = tx.Request.OrbId, Kind = TamingOrbJournal.Capture,
 			State = state, RequestData = tx.Request.Write().GetBase64(),
 			PreparedData = tx.Prepared != null && tx.Prepared.Success ? tx.Prepared.Write().GetBase64() : string.Empty,
 			ResultData = result == null ? string.Empty : result.Write().GetBase64()
@@ -379,8 +379,8 @@ internal static partial class TamingOrbSystem
 	private static bool PersistReleaseResult(ServerReleaseTransaction tx, OrbReleaseResult? result)
 	{
 		return SaveOrbRecord(new TamingOrbJournal.Entry {
-			TransactionId = tx.Request.TransactionId, OrbId = tx.Request.OrbId, Kind = "release",
-			State = result == null ? "Reserved" : result.Success ? "CompletedSuccess" : "CompletedFailure",
+			TransactionId = tx.Request.TransactionId, OrbId = tx.Request.OrbId, Kind = TamingOrbJournal.Release,
+			State = result == null ? TamingOrbJournal.Reserved : result.Success ? TamingOrbJournal.CompletedSuccess : TamingOrbJournal.CompletedFailure,
 			RequestData = tx.Request.Write().GetBase64(), ResultData = result == null ? string.Empty : result.Write().GetBase64()
 		});
 	}
@@ -588,7 +588,7 @@ internal static partial class TamingOrbSystem
 				outcome = EmptyReleasedOrbRecovery; prepared = retrievedRequest;
 			}
 			else if (EnsureOrbJournal() && _orbJournal!.TryGetBlockingRelease(retrievedOrb, out TamingOrbJournal.Entry? release) &&
-				release != null && release.State == "CompletedSuccess" && CanUseStoredOutcome(release) &&
+				release != null && release.State == TamingOrbJournal.CompletedSuccess && CanUseStoredOutcome(release) &&
 				OrbReleaseRequest.TryRead(new ZPackage(retrievedRequest), out OrbReleaseRequest? releaseRequest) &&
 				releaseRequest != null && releaseRequest.TransactionId == retrievedTx && releaseRequest.OrbId == retrievedOrb &&
 				OrbReleaseRequest.TryRead(new ZPackage(release.RequestData), out OrbReleaseRequest? storedRelease) &&
@@ -597,7 +597,7 @@ internal static partial class TamingOrbSystem
 			{
 				// The client's release matches the orb's completed release by payload and manager
 				// state, so success is reported with no prepared data.
-				outcome = "CompletedSuccess";
+				outcome = TamingOrbJournal.CompletedSuccess;
 			}
 			ZPackage response = new ZPackage();
 			response.Write(retrievedWorld);
@@ -633,7 +633,7 @@ internal static partial class TamingOrbSystem
 				// The return runs whether or not a local player exists to show the message.
 				if (Player.m_localPlayer != null) FeedLocalization.Message(Player.m_localPlayer, "$flg_taming_orb_recovery_blocked"); return;
 			}
-			bool success = state == "CompletedSuccess"; bool completed = success || state == "CompletedFailure";
+			bool success = state == TamingOrbJournal.CompletedSuccess; bool completed = success || state == TamingOrbJournal.CompletedFailure;
 			bool recovered = completed && ResolveOrbItem(txId, orbId, success, prepared);
 			if (recovered) { ClientCaptureTransactions.Remove(txId); ClientReleaseTransactions.Remove(txId); OrbRecoveryRequests.Remove(txId); }
 			else LogOrbFailure(completed ? "recovery_item_unresolved" : "recovery_outcome_unconfirmed", orbId, txId);
@@ -651,8 +651,8 @@ internal static partial class TamingOrbSystem
 	/// </summary>
 	private static TamingOrbJournal.Entry RecoverOrbRecord(TamingOrbJournal.Entry entry, string savedSpawnedId)
 	{
-		if (entry.State == "CompletedSuccess" || entry.State == "CompletedFailure") return entry;
-		if (entry.Kind == "release" && OrbReleaseRequest.TryRead(new ZPackage(entry.RequestData), out OrbReleaseRequest? request) && request != null)
+		if (entry.State == TamingOrbJournal.CompletedSuccess || entry.State == TamingOrbJournal.CompletedFailure) return entry;
+		if (entry.Kind == TamingOrbJournal.Release && OrbReleaseRequest.TryRead(new ZPackage(entry.RequestData), out OrbReleaseRequest? request) && request != null)
 		{
 			if (!string.IsNullOrEmpty(savedSpawnedId))
 			{
@@ -675,14 +675,14 @@ internal static partial class TamingOrbSystem
 				}
 			}
 		}
-		else if (entry.Kind == "capture")
+		else if (entry.Kind == TamingOrbJournal.Capture)
 		{
-			if (entry.State == "Reserved" && OrbCaptureRequest.TryRead(new ZPackage(entry.RequestData), out OrbCaptureRequest? captureRequest) && captureRequest != null)
+			if (entry.State == TamingOrbJournal.Reserved && OrbCaptureRequest.TryRead(new ZPackage(entry.RequestData), out OrbCaptureRequest? captureRequest) && captureRequest != null)
 			{
 				ServerCaptureTransaction recovery = new ServerCaptureTransaction { Request = captureRequest };
 				if (!string.IsNullOrEmpty(entry.PreparedData) && OrbCapturePrepared.TryRead(new ZPackage(entry.PreparedData), out OrbCapturePrepared? prepared)) recovery.Prepared = prepared;
 				OrbCaptureResult failure = new OrbCaptureResult { TransactionId = captureRequest.TransactionId, TargetId = captureRequest.TargetId, ExpectedPrefab = captureRequest.ExpectedPrefab };
-				if (PersistCapture(recovery, "CompletedFailure", failure))
+				if (PersistCapture(recovery, TamingOrbJournal.CompletedFailure, failure))
 				{
 					if (ServerCaptureTransactions.TryGetValue(entry.TransactionId, out ServerCaptureTransaction live))
 					{ live.Result = failure; live.Phase = OrbCaptureServerPhase.Completed; ReleaseCaptureLock(live); }
@@ -719,7 +719,7 @@ internal static partial class TamingOrbSystem
 	{
 		string txId = zdo.GetString(ReleaseTransactionHash, string.Empty);
 		if (string.IsNullOrEmpty(txId) || string.IsNullOrEmpty(zdo.GetString(ReleaseOrbHash, string.Empty))) return true;
-		return EnsureOrbJournal() && _orbJournal!.TryGet(txId, out TamingOrbJournal.Entry? entry) && entry != null && entry.Kind == "release" && entry.State == "CompletedSuccess";
+		return EnsureOrbJournal() && _orbJournal!.TryGet(txId, out TamingOrbJournal.Entry? entry) && entry != null && entry.Kind == TamingOrbJournal.Release && entry.State == TamingOrbJournal.CompletedSuccess;
 	}
 
 	/// <summary>
@@ -731,7 +731,7 @@ internal static partial class TamingOrbSystem
 	{
 		if (!EnsureOrbJournal() || DurableCaptureTargets.ContainsKey(target)) return true;
 		string captureTransactionId = ZDOMan.instance.GetZDO(target)?.GetString(CaptureTransactionHash, string.Empty) ?? string.Empty;
-		return captureTransactionId.Length > 0 && _orbJournal!.TryGet(captureTransactionId, out TamingOrbJournal.Entry? entry) && entry != null && entry.Kind == "capture" && entry.State != "CompletedFailure";
+		return captureTransactionId.Length > 0 && _orbJournal!.TryGet(captureTransactionId, out TamingOrbJournal.Entry? entry) && entry != null && entry.Kind == TamingOrbJournal.Capture && entry.State != TamingOrbJournal.CompletedFailure;
 	}
 
 	/// <summary>

@@ -297,8 +297,8 @@ internal static partial class TamingOrbSystem {
     /// </summary>
     public static bool IsCompletedReleaseForEmptyOrb(
         TamingOrbJournal.Entry entry, string orbId) {
-      if (entry.OrbId != orbId || entry.Kind != "release" ||
-          entry.State != "CompletedSuccess" || !Guid.TryParseExact(orbId, "N", out _) ||
+      if (entry.OrbId != orbId || entry.Kind != TamingOrbJournal.Release ||
+          entry.State != TamingOrbJournal.CompletedSuccess || !Guid.TryParseExact(orbId, "N", out _) ||
           !Guid.TryParseExact(entry.TransactionId, "N", out _)) return false;
       try {
         if (!OrbReleaseRequest.TryRead(new ZPackage(entry.RequestData),
@@ -450,7 +450,7 @@ internal static partial class TamingOrbSystem {
         // Only successful completed release receipts are reported. All other receipts return
         // before the rate-limit timestamp is touched, so they do not use up the window.
         if (!_enabled || ZNet.instance == null || !ZNet.instance.IsServer() ||
-            receipt.Kind != "release" || receipt.State != "CompletedSuccess") return;
+            receipt.Kind != TamingOrbJournal.Release || receipt.State != TamingOrbJournal.CompletedSuccess) return;
         float now = Time.realtimeSinceStartup;
         if (now - _lastReport < IntervalSeconds) return;
         _lastReport = now;
@@ -684,7 +684,7 @@ internal static partial class TamingOrbSystem {
       try {
         ZPackage package = ReadPackage(text);
         int revision = package.ReadInt();
-        if (revision != 3 && revision != 4) return false;
+        if (revision != LegacyPayloadVersion && revision != PayloadVersion) return false;
         string prefab = package.ReadString();
         if (string.IsNullOrWhiteSpace(prefab)) return false;
         hash = prefab.GetStableHashCode();

@@ -71,7 +71,7 @@ namespace FeedLikeGrandma
                     {
                         // Format version. TryDeserialize reads the fields in exactly this order,
                         // so any change here must be mirrored there.
-                        writer.Write((int)1);
+                        writer.Write(FormatVersion);
                         writer.Write(TransactionId);
                         writer.Write(OrbId);
                         writer.Write(WorldUid);
@@ -120,7 +120,7 @@ namespace FeedLikeGrandma
                     using (BinaryReader reader = new BinaryReader(stream, Encoding.UTF8))
                     {
                         // Only version 1 is understood; any other leading int ends the read.
-                        if (reader.ReadInt32() != 1) return false;
+                        if (reader.ReadInt32() != FormatVersion) return false;
                         OrbPendingItemState pending = new OrbPendingItemState
                         {
                             TransactionId = ReadBoundedString(reader, 32),
@@ -267,7 +267,7 @@ namespace FeedLikeGrandma
             /// <summary>
             /// Serialize accepts only versions 3 and 4 and writes CuisineState only for 4.
             /// </summary>
-            public int SerializationVersion { get; init; } = 4;
+            public int SerializationVersion { get; init; } = PayloadVersion;
             public string Prefab { get; init; } = string.Empty;
             public string Name { get; init; } = string.Empty;
             public int Level { get; init; }
@@ -293,8 +293,8 @@ namespace FeedLikeGrandma
             /// </summary>
             public string Serialize()
             {
-                if (SerializationVersion != 3 && SerializationVersion != 4) throw new InvalidOperationException("Unsupported Taming Orb payload version.");
-                if (SerializationVersion == 4 && !FeedCuisineCompatibility.IsValidState(CuisineState))
+                if (SerializationVersion != LegacyPayloadVersion && SerializationVersion != PayloadVersion) throw new InvalidOperationException("Unsupported Taming Orb payload version.");
+                if (SerializationVersion == PayloadVersion && !FeedCuisineCompatibility.IsValidState(CuisineState))
                     throw new InvalidOperationException("Invalid ValheimCuisine state in Taming Orb payload.");
                 // The field order differs from the property order: SaddleStamina sits between
                 // CllcEffect and CllcInfusion. TryDeserialize reads in this exact sequence.
@@ -318,7 +318,7 @@ namespace FeedLikeGrandma
                 package.Write(OdinHorseHasArmor);
                 // Versions 3 and 4 share every field up to this point; only version 4 appends
                 // CuisineState as the last field.
-                if (SerializationVersion == 4) package.Write(CuisineState);
+                if (SerializationVersion == PayloadVersion) package.Write(CuisineState);
                 return Convert.ToBase64String(package.GetArray());
             }
 
@@ -335,7 +335,7 @@ namespace FeedLikeGrandma
                 {
                     ZPackage package = new ZPackage(Convert.FromBase64String(text));
                     int version = package.ReadInt();
-                    if (version != 3 && version != 4) return false;
+                    if (version != LegacyPayloadVersion && version != PayloadVersion) return false;
                     string prefab = package.ReadString();
                     string name = package.ReadString();
                     int level = package.ReadInt();
@@ -352,10 +352,10 @@ namespace FeedLikeGrandma
                     string cllcInfusion = package.ReadString();
                     string cllcExtraEffect = package.ReadString();
                     bool odinHorseHasArmor = package.ReadBool();
-                    string cuisineState = version == 4 ? package.ReadString() : string.Empty;
+                    string cuisineState = version == PayloadVersion ? package.ReadString() : string.Empty;
                     // Only version 4 requires the whole package to be consumed and the cuisine
                     // state to pass IsValidState. Version 3 data may carry trailing bytes.
-                    if (version == 4 && (package.GetPos() != package.Size() || !FeedCuisineCompatibility.IsValidState(cuisineState))) return false;
+                    if (version == PayloadVersion && (package.GetPos() != package.Size() || !FeedCuisineCompatibility.IsValidState(cuisineState))) return false;
                     payload = new CapturedTamePayload
                     {
                         SerializationVersion = version,

@@ -81,7 +81,7 @@ namespace FeedLikeGrandma
             // sent, so memory never runs ahead of the journal.
             if (!PersistCapture(
                 transaction,
-                result.Success ? "CompletedSuccess" : "CompletedFailure",
+                result.Success ? TamingOrbJournal.CompletedSuccess : TamingOrbJournal.CompletedFailure,
                 result))
             {
                 return;
@@ -251,7 +251,7 @@ namespace FeedLikeGrandma
         /// </summary>
         private static IEnumerator RetryReleaseTransaction(string transactionId)
         {
-            WaitForSecondsRealtime wait = new WaitForSecondsRealtime(1f);
+            WaitForSecondsRealtime wait = new WaitForSecondsRealtime(OrbNetworkRetrySeconds);
             while (true)
             {
                 if (!ClientReleaseTransactions.TryGetValue(transactionId, out ClientReleaseTransaction transaction))
@@ -285,7 +285,7 @@ namespace FeedLikeGrandma
                     FeedLocalization.Message(Player.m_localPlayer, "$flg_taming_orb_recovery_blocked");
                     yield break;
                 }
-                if (Time.realtimeSinceStartup - transaction.LastSentRealtime >= 1f)
+                if (Time.realtimeSinceStartup - transaction.LastSentRealtime >= OrbNetworkRetrySeconds)
                 {
                     transaction.LastSentRealtime = Time.realtimeSinceStartup;
                     // The flag is read before the resend. If the resend's approval is handled
@@ -956,7 +956,7 @@ namespace FeedLikeGrandma
                 ExpectedPrefab = transaction.Request.ExpectedPrefab,
                 Message = message,
             };
-            if (!PersistCapture(transaction, "CompletedFailure", failure))
+            if (!PersistCapture(transaction, TamingOrbJournal.CompletedFailure, failure))
             {
                 return;
             }

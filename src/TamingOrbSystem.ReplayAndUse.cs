@@ -41,10 +41,10 @@ namespace FeedLikeGrandma
         private static void UpdateDurableCaptureTarget(TamingOrbJournal.Entry entry)
         {
             OrbCaptureRequest request;
-            if (entry.Kind != "capture" ||
+            if (entry.Kind != TamingOrbJournal.Capture ||
                 !OrbCaptureRequest.TryRead(new ZPackage(entry.RequestData), out request) || request == null)
                 return;
-            if (entry.State == "Reserved" || entry.State == "Committing")
+            if (entry.State == TamingOrbJournal.Reserved || entry.State == TamingOrbJournal.Committing)
             {
                 // The indexer replaces any transaction already mapped to this target, so the
                 // latest reserving entry owns it.
@@ -70,10 +70,10 @@ namespace FeedLikeGrandma
         /// </summary>
         private static bool CanUseStoredOutcome(TamingOrbJournal.Entry entry)
         {
-            if (entry.State != "CompletedSuccess" ||
+            if (entry.State != TamingOrbJournal.CompletedSuccess ||
                 SessionFinalOrbTransactions.Contains(entry.TransactionId))
                 return true;
-            if (entry.Kind == "release")
+            if (entry.Kind == TamingOrbJournal.Release)
             {
                 OrbReleaseRequest request;
                 if (!OrbReleaseRequest.TryRead(new ZPackage(entry.RequestData), out request) || request == null)
@@ -123,7 +123,7 @@ namespace FeedLikeGrandma
             TamingOrbJournal.Entry blocker;
             // Another journal action on the same orb blocks a new capture, even though this
             // transaction id is new.
-            if (!_orbJournal.TryGetBlockingAction(request.OrbId, "capture", out blocker))
+            if (!_orbJournal.TryGetBlockingAction(request.OrbId, TamingOrbJournal.Capture, out blocker))
                 return false;
             OrbCapturePrepared blocked = OrbCapturePrepared.Failure(
                 request, FeedLocalization.Text("$flg_taming_orb_recovery_blocked"));
@@ -163,12 +163,12 @@ namespace FeedLikeGrandma
                 return true;
             }
             TamingOrbJournal.Entry blocker;
-            if (!_orbJournal.TryGetBlockingAction(request.OrbId, "release", out blocker))
+            if (!_orbJournal.TryGetBlockingAction(request.OrbId, TamingOrbJournal.Release, out blocker))
                 return false;
             // Only a successful release counts as completed; any other blocking record is a plain
             // block.
-            bool completed = blocker != null && blocker.Kind == "release" &&
-                blocker.State == "CompletedSuccess";
+            bool completed = blocker != null && blocker.Kind == TamingOrbJournal.Release &&
+                blocker.State == TamingOrbJournal.CompletedSuccess;
             bool resultIsConfirmed = completed && CanUseStoredOutcome(blocker);
             OrbReleaseRequest recordedRequest;
             OrbReleaseResult recordedResult;
@@ -655,7 +655,7 @@ namespace FeedLikeGrandma
                 return false;
             }
             // The same 5-unit reach limits the release raycast in GetReleaseTransform.
-            if (Vector3.Distance(player.transform.position, character.transform.position) > 5f)
+            if (Vector3.Distance(player.transform.position, character.transform.position) > CaptureRange)
             {
                 FeedLocalization.Message(player, "$flg_taming_orb_too_far");
                 return false;
@@ -854,7 +854,7 @@ namespace FeedLikeGrandma
             Camera camera = !(GameCamera.instance is null) ? GameAccess.GameCameraComponent(GameCamera.instance) : null;
             Vector3 forward = !(camera is null) ? camera.transform.forward : player.transform.forward;
             RaycastHit hit;
-            position = Physics.Raycast(player.GetEyePoint(), forward, out hit, 5f, ReleaseRaycastMask)
+            position = Physics.Raycast(player.GetEyePoint(), forward, out hit, ReleaseAimRange, ReleaseRaycastMask)
                 ? hit.point + Vector3.up
                 : player.transform.position + forward + Vector3.up;
             rotation = Quaternion.identity;

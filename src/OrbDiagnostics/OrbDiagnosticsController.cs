@@ -402,7 +402,7 @@ internal sealed class OrbDiagnosticsController
     internal static bool IsCandidate(ItemDrop.ItemData item)
     {
         if (item == null) return false;
-        if (item.m_dropPrefab != null && item.m_dropPrefab.name == "FLG_TamingOrb")
+        if (item.m_dropPrefab != null && item.m_dropPrefab.name == TamingOrbSystem.PrefabName)
             return true;
         if (item.m_shared?.m_name == "$flg_taming_orb") return true;
         return item.m_customData != null && (item.m_customData.ContainsKey("flg.tame.orbId") ||

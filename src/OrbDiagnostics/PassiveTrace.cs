@@ -15,7 +15,7 @@ namespace FeedLikeGrandma.OrbDiagnostics {
 /// records and never alters arguments, results or exceptions.
 /// </summary>
 internal sealed class PassiveTrace : IDisposable {
-    private readonly Harmony _harmony = new Harmony("zenritor.FeedLikeGrandma.OrbDiagnostics.Builtin");
+    private readonly Harmony _harmony = new Harmony(OrbDiagnosticsController.HarmonyId);
     private readonly List<MethodInfo> _targets = new List<MethodInfo>();
     private readonly List<string> _coverage = new List<string>();
     private readonly List<FieldInfo> _stateFields = new List<FieldInfo>();
