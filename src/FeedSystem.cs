@@ -1045,14 +1045,13 @@ internal static class FeedSystem
       long retention = transaction.Phase == ManualFeedServerPhase.Completed
         ? ServerFeedCompletedRetentionTicks
         : ServerFeedPrepareRetentionTicks;
+      if (nowTicks - transaction.UpdatedAtTicks <= retention)
+        continue;
       // A committing transaction is never evicted; its target lock stays held
       // until the owner's result arrives, and an idle one is forwarded again.
       if (transaction.Phase == ManualFeedServerPhase.Committing)
-      {
-        if (nowTicks - transaction.UpdatedAtTicks > retention)
-          (stalledCommits ??= []).Add(transaction);
-      }
-      else if (nowTicks - transaction.UpdatedAtTicks > retention)
+        (stalledCommits ??= []).Add(transaction);
+      else
       {
         expired ??= [];
         expired.Add(pair.Key);
