@@ -33,6 +33,7 @@ namespace FeedLikeGrandma
             public bool HasEggGrow { get; init; }
             public float EggGrowTime { get; init; }
             public List<string> ConsumeItemNames { get; init; } = new();
+            public List<string> MonsterAIConsumeItemNames { get; init; } = new();
 
             /// <summary>
             /// MonsterAI alone does not count, so a creature that only eats is not captured and its
@@ -363,8 +364,9 @@ namespace FeedLikeGrandma
             Growup growup = prefab.GetComponent<Growup>();
             EggGrow eggGrow = prefab.GetComponent<EggGrow>();
             MonsterAI monsterAI = prefab.GetComponent<MonsterAI>();
-            // The consume list joins the items the game resolves with names already configured by
-            // this mod. Those names are deduplicated ignoring case and sorted.
+            // The reference's consume list joins the items the game resolves with the names another
+            // plug-in's settings give. Those names are deduplicated ignoring case and sorted. Only
+            // the MonsterAI's own list is restored.
             FeedConsumeData resolvedData = FeedSystem.ResolveConsumeData(prefab);
             List<string> consumeItemNames = resolvedData.ConsumeItems
                 .Where(static item => item != null)
@@ -390,7 +392,11 @@ namespace FeedLikeGrandma
                 GrowTime = growup?.m_growTime ?? 0f,
                 HasEggGrow = eggGrow != null,
                 EggGrowTime = eggGrow?.m_growTime ?? 0f,
-                ConsumeItemNames = consumeItemNames
+                ConsumeItemNames = consumeItemNames,
+                MonsterAIConsumeItemNames = monsterAI?.m_consumeItems?
+                    .Where(static item => item != null)
+                    .Select(FeedExternalReferenceSupport.ExtractItemDropPrefabName)
+                    .ToList() ?? new List<string>()
             };
         }
 
@@ -427,7 +433,7 @@ namespace FeedLikeGrandma
                 {
                     // The consume list is rebuilt from item names through ObjectDB. Names with no
                     // ItemDrop are dropped, and when ObjectDB is not ready the list becomes empty.
-                    monsterAI.m_consumeItems = ResolveItemDrops(snapshot.ConsumeItemNames);
+                    monsterAI.m_consumeItems = ResolveItemDrops(snapshot.MonsterAIConsumeItemNames);
                 }
             }
 

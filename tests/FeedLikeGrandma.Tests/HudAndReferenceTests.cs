@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using FeedLikeGrandma;
 using HarmonyLib;
 using ServerSync;
@@ -128,6 +129,15 @@ public class HudAndReferenceTests
         {
             Assert.Contains(Reference, _game.Host.Run("flg_writereference"));
             Assert.Contains("# ===== External Creatures =====\nTusker:\n  consumeItems:\n    - Raspberry\n    - RawMeat\n  tame: [30, 1800, false, false]\n", File.ReadAllText(Reference));
+            // A food taken out of its setting, with the rules read again, is no longer eaten.
+            ConfigEntry<string> consumes = plugin.Config.Bind("Tusker", "Consumes", "", "");
+            consumes.Value = "RawMeat";
+            _game.Rewrite(_game.Rules, "# The Tusker eats less now.\n" + Rules);
+            GameObject tusker = Object.Instantiate(CreatureManager.Creature.registeredCreatures[0].Prefab);
+            Assert.True(tusker.GetComponent<MonsterAI>().CanConsume(ObjectDB.instance.GetItemPrefab("RawMeat").GetComponent<ItemDrop>().m_itemData));
+            Assert.False(tusker.GetComponent<MonsterAI>().CanConsume(ObjectDB.instance.GetItemPrefab("Raspberry").GetComponent<ItemDrop>().m_itemData));
+            ZNetScene.instance.Destroy(tusker);
+            consumes.Value = "RawMeat, Raspberry";
             // A prefab the plug-in made by copying another carries the clone suffix, and keeps its foods.
             CreatureManager.Creature.registeredCreatures[0].Prefab.name = "Tusker(Clone)";
             _game.Host.Run("flg_writereference");
